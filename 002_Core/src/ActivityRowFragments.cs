@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Utilities;
+using static Core.Utilities;
 
 namespace Core
 {

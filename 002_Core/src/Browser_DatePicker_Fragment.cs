@@ -1,7 +1,7 @@
 using System;
 using Android.App;
 using Android.OS;
-using Node;
+using static Core.Node;
 using Android.Widget;
 using Android.Content;
 using Android.Views;
@@ -12,9 +12,9 @@ using Android.Graphics;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Utilities;
+using static Core.Utilities;
 using Jint.Native;
-using Node.FormControls;
+using static Core.Node.FormControls;
 
 namespace Core
 {

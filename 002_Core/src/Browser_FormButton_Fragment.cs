@@ -4,14 +4,14 @@ using Android.App;
 using Android.Views;
 using Android.Widget;
 using System.Collections.Generic;
-using Node;
+using static Core.Node;
 using Android.Content;
 using System.Threading;
 using Android.Graphics;
 using Android.Util;
 using Newtonsoft.Json.Linq;
 using System.Timers;
-using Utilities;
+using static Core.Utilities;
 
 
 namespace Core

@@ -1,7 +1,7 @@
 using System;
 using Android.App;
 using Android.OS;
-using Node;
+using static Core.Node;
 using Android.Widget;
 using Android.Content;
 using Android.Views;
@@ -14,11 +14,11 @@ using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Android.Net;
-using Android.Gms.Maps.Model;
 using Newtonsoft.Json.Schema;
-using Utilities;
-using Node.FormControls;
-using Node.Data.Dictionary;
+using static Core.Utilities;
+using static Core.Node.FormControls;
+using static Core.Node.Data.Dictionary;
+using KeyValuePair = Core.Node.Data.Dictionary.KeyValuePair;
 
 namespace Core
 {
@@ -181,7 +181,7 @@ namespace Core
 				// With no configured colour, the text colour follows the app theme so options stay
 				// readable on dark and light backgrounds.
 				Color color;
-				if (this.app.DefaultTheme == CoreApplication.Theme.Dark) {
+				if (this.app.DefaultTheme == CoreApplication.DefaultTemplateTheme.Dark) {
 					color = base.Resources.GetColor (Resource.Color.primaryTextColorDark);
 				} else {
 					color = base.Resources.GetColor (Resource.Color.primaryTextColor);

@@ -7,7 +7,7 @@ using Android.Content;
 using Android.Graphics;
 using Newtonsoft.Json.Linq;
 using Android.Support.V4.App;
-using Node.FormControls;
+using static Core.Node.FormControls;
 using System.Collections.Generic;
 using Java.Util;
 using Android.Util;

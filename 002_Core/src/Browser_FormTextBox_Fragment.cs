@@ -8,7 +8,7 @@ using Android.Widget;
 using Android.Content;
 using Android.Graphics;
 using Android.Util;
-using Node.FormControls;
+using static Core.Node.FormControls;
 using Android.Runtime;
 using System.Timers;
 using System.ComponentModel;

@@ -18,13 +18,13 @@ using Android.Net;
 using Newtonsoft.Json.Linq;
 using Android.Support.V4.App;
 
-using Node;
-using Node.Media;
-using Node.FormControls;
+using static Core.Node;
+using static Core.Node.Media;
+using static Core.Node.FormControls;
 
 using Core.GeoLocation;
 
-using Utilities;
+using static Core.Utilities;
 
 namespace Core
 {

@@ -10,8 +10,6 @@ using Android.Graphics;
 using Android.Content;
 using Android.Views;
 using Android.Widget;
-using Android.Gms.Maps;
-using Android.Gms.Maps.Model;
 using Android.Locations;
 using Android.Media;
 using Android.Provider;
@@ -19,13 +17,14 @@ using Android.Net;
 using Newtonsoft.Json.Linq;
 using Android.Support.V4.App;
 
-using Node;
-using Node.Media;
-using Node.FormControls;
+using static Core.Node;
+using static Core.Node.Media;
+using static Core.Node.FormControls;
+using Button = Android.Widget.Button;
 
 using Core.GeoLocation;
 
-using Utilities;
+using static Core.Utilities;
 
 namespace Core
 {

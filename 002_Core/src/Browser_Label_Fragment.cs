@@ -11,13 +11,15 @@ using Android.Views;
 using Android.Widget;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Utilities;
+using static Core.Utilities;
 using Android.Graphics;
 using Android.Locations;
 using Android.Util;
 using ZXing.Mobile;
 using System.Globalization;
 using Core.Controls;
+using MarkdownSharp = HeyRed.MarkdownSharp;
+using ICharSequence = Java.Lang.ICharSequence;
 
 namespace Core
 {

@@ -15,7 +15,7 @@ using Android.Support.V7.App;
 using Android.Text;
 using Java.Util;
 using Newtonsoft.Json.Linq;
-using Node;
+using static Core.Node;
 using String = System.String;
 using System.Globalization;
 

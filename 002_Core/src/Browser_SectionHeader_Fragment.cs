@@ -10,7 +10,7 @@ using Android.Widget;
 using AlertDialog = Android.App.AlertDialog;
 using Android.Support.V7.App;
 using Newtonsoft.Json.Linq;
-using Node;
+using static Core.Node;
 using Java.Util;
 using Android.Graphics;
 using Android.Text;

@@ -8,7 +8,7 @@ using Android.Widget;
 using AlertDialog = Android.App.AlertDialog;
 using Android.Support.V7.App;
 using Newtonsoft.Json.Linq;
-using Node;
+using static Core.Node;
 using Android.Text;
 
 namespace Core

@@ -91,11 +91,11 @@ namespace Core
 				//Build the user agent once and re-use it.
 				if (null == strUserAgent){
 
-					var app = (CoreApplication)Android.App.Application.Context;
+					var appContext = (CoreApplication)Android.App.Application.Context;
 
-					var packageName = app.PackageName;
+					var packageName = appContext.PackageName;
 
-					PackageInfo info = app.PackageManager.GetPackageInfo(packageName, PackageInfoFlags.MetaData);
+					PackageInfo info = appContext.PackageManager.GetPackageInfo(packageName, PackageInfoFlags.MetaData);
 
 					var androidVersion = "Android " + Build.VERSION.Release;
 
@@ -112,7 +112,7 @@ namespace Core
 
 				System.Net.ServicePointManager.Expect100Continue = false;
 
-				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(cstrHostRoot + URL);
+				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Settings.GetSetting(Android.App.Application.Context, "HostRoot", cstrHostRoot) + URL);
 				request.KeepAlive = false;
 				request.UserAgent = strUserAgent ??"Core";
 				request.ContentType = "application/x-www-form-urlencoded";

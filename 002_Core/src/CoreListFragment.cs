@@ -1875,7 +1875,7 @@ namespace Core
 						else
 						{
                             String fragmentTagName = "Browser_GeoTagMap_Fragment-" + childNode.ID;
-                            Browser_GeoTagMap_Fragment_Clustering fragment = Browser_GeoTagMap_Fragment_Clustering.newInstance(childNode, fragmentTagName, 0f);
+                            Browser_GeoTagImage_Fragment fragment = Browser_GeoTagImage_Fragment.newInstance(childNode, fragmentTagName, 0f);
 
                             listChildNodeDataViews.Add(fragment);
 						}

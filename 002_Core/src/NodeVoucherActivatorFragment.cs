@@ -9,7 +9,7 @@ using Android.Views;
 using Android.Widget;
 
 using Core.Controls;
-using Utilities;
+using static Core.Utilities;
 
 namespace Core
 {

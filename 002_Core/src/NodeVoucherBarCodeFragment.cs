@@ -13,7 +13,7 @@ using Android.Util;
 
 using Core.Controls;
 using Jint;
-using Utilities;
+using static Core.Utilities;
 using ZXing;
 
 using System.Globalization;
@@ -96,7 +96,7 @@ namespace Core
 					// The culture is built as language-locale. An unknown pair falls back to the
 					// invariant culture. It is set on the current thread, so it also affects the
 					// date formatting below.
-					cultureInfo = new CultureInfo (app.Localisation.CurrentLanguage + "-" + app.Localisation.CurrentLocale, false);
+					cultureInfo = new CultureInfo (app.Localisation.GetCurrentLanguage() + "-" + app.Localisation.CurrentLocale, false);
 					System.Threading.Thread.CurrentThread.CurrentCulture = cultureInfo;
 				} catch {
 					cultureInfo = CultureInfo.InvariantCulture;

@@ -111,7 +111,7 @@ namespace Core
             {
                 try 
                 {
-                    cultureInfo = new CultureInfo (app.Localisation.CurrentLanguage + "-" + app.Localisation.CurrentLocale, false);
+                    cultureInfo = new CultureInfo (app.Localisation.GetCurrentLanguage() + "-" + app.Localisation.CurrentLocale, false);
                     Thread.CurrentThread.CurrentCulture = cultureInfo;
                 }
                 catch 
@@ -189,7 +189,7 @@ namespace Core
             }
             else
             {
-                if (app.DefaultTheme == CoreApplication.Theme.Light)
+                if (app.DefaultTheme == CoreApplication.DefaultTemplateTheme.Light)
                 {
                     normalisedTextColor = Resources.GetColor(Resource.Color.primary);
                 }

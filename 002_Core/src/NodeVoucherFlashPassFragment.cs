@@ -12,7 +12,7 @@ using System.Threading;
 using Android.Content.Res;
 using Android.Graphics;
 using Android.Graphics.Drawables;
-using Utilities;
+using static Core.Utilities;
 using System.Text;
 using System.Linq;
 using Newtonsoft.Json;
@@ -119,7 +119,7 @@ namespace Core
 					// The culture name is built as language-locale. An unknown combination throws
 					// and falls back to the invariant culture. The thread culture is set so that
 					// later CurrentCulture formatting of times and dates follows it.
-					cultureInfo = new CultureInfo(app.Localisation.CurrentLanguage + "-" + app.Localisation.CurrentLocale, false);
+					cultureInfo = new CultureInfo(app.Localisation.GetCurrentLanguage() + "-" + app.Localisation.CurrentLocale, false);
 					Thread.CurrentThread.CurrentCulture = cultureInfo;
 				}
 				catch
