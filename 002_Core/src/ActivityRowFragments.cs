@@ -87,15 +87,14 @@ namespace Core
             listRowLayouts.ForEach(rowItem =>
                 {
                     // Row keys hold "ID~pixels" entries joined by '|', as built in
-                    // PopulateRowLayouts; the second field is parsed but the fragment takes the
-                    // full activity width.
+                    // PopulateRowLayouts; the second field is the cell's width.
                     string[] arrRows = rowItem.Key.Split(new char[]{ '|' });
                     for (int i = 0; i < arrRows.Count(); ++i)
                     {
                         string[] arrNode = arrRows[i].Split(new char[] { '~' });
                         INode node = NodeStore.NodeWithID(arrNode[0]);
                         int width = Int32.Parse(arrNode[1]);
-                        Node_Dynamic_Fragment fragment = Node_Dynamic_Fragment.newInstance(node, node.ID, activityWidthPx, false);
+                        Node_Dynamic_Fragment fragment = Node_Dynamic_Fragment.newInstance(node, node.ID, width, false);
                         fragmentTransaction.Add(rowItem.Value.Id, fragment);                        
                     }
 
@@ -107,9 +106,8 @@ namespace Core
 
 
 			//Set our style and variables
-			string bodyForegroundColor = string.Empty;
 			if (nodeRoot.Tags.ContainsKey("Style.Body.ForegroundColor")) {
-				bodyForegroundColor = nodeRoot.Tags ["Style.Body.ForegroundColor"];
+				styleBodyForegroundColor = nodeRoot.Tags ["Style.Body.ForegroundColor"];
 			}
 
         }
@@ -117,18 +115,18 @@ namespace Core
 
         /// <summary>
         /// Groups children into rows whose percentage widths sum to exactly 100. A node with no
-        /// width tag gets a full-width row of its own. Example: widths 30%, 70% make one row; on a
-        /// 1080 px screen the cells are 324 and 756 px.
+        /// width tag, or tagged exactly "100%", gets a full-width row of its own. Example: widths
+        /// 30%, 70% make one row; on a 1080 px screen the cells are 324 and 756 px.
         /// </summary>
         public void PopulateRowLayouts()
         {
-            int rowNumber = 1;
+            int rowNumber = 0;
             int totalWidth = 0;
             string rowOfNodes = string.Empty;
             string rowOfNodesText = string.Empty;
             foreach (INode node in listChildren)
             {
-                if (node.Tags != null && node.Tags.ContainsKey("Style.Cell.Width"))
+                if (node.Tags != null && node.Tags.ContainsKey("Style.Cell.Width") && node.Tags["Style.Cell.Width"] != "100%")
                 {                    
                     int nWidth = 0;
                     string stWidth = node.Tags["Style.Cell.Width"];
@@ -139,7 +137,6 @@ namespace Core
                         //do nothing for now
                     }
 
-                    // A node tagged exactly 100% is skipped: it is added to no row.
                     if (nWidth != 100)
                     {
                         totalWidth += nWidth;
@@ -191,8 +188,7 @@ namespace Core
 
             RunOnUiThread(() =>
                 {
-                    // rowNumber starts at 1 and counts up once per closed row, so it shows one
-                    // more than the rows made.
+                    // rowNumber counts up once per closed row.
                     Toast.MakeText(this, "row count: " + rowNumber, ToastLength.Long).Show();
                 }
             );

@@ -5,7 +5,8 @@ using Android.Widget;
 namespace Core
 {
 	/// <summary>
-	/// The plainest cell, for a screen that is not a browser: the node's name at a given width.
+	/// The plainest cell, for a screen that is not a browser: the node's name at a given width, in
+	/// the screen's body foreground colour.
 	/// </summary>
 	public class Node_Dynamic_Fragment : Android.Support.V4.App.Fragment
 	{
@@ -27,6 +28,9 @@ namespace Core
 			var text = new TextView(Activity);
 			text.Text = node.Name;
 			text.LayoutParameters = new LinearLayout.LayoutParams((int)widthPx, LinearLayout.LayoutParams.WrapContent);
+			string foregroundColour = ((ActivityRowFragments)this.Activity).styleBodyForegroundColor;
+			if (!string.IsNullOrEmpty(foregroundColour))
+				text.SetTextColor(Utilities.GetColorFromHexString(foregroundColour));
 			return text;
 		}
 	}
