@@ -18,10 +18,7 @@ namespace Core
 		readonly Dictionary<string, JObject> nodes = new Dictionary<string, JObject>();
 		readonly Dictionary<string, List<string>> children = new Dictionary<string, List<string>>();
 
-		static string CachePath
-		{
-			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NodeStore.json"); }
-		}
+		readonly string CachePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NodeStore.json");
 
 		public NodeStore()
 		{

@@ -49,7 +49,7 @@ namespace Core.Tests
 		[Fact]
 		public async System.Threading.Tasks.Task StoreIndexesHandsOutCopiesAndReadsItsCacheBack()
 		{
-			AppHost.Boot();
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(AppHost.NewDataDir()).FullName);
 			var store = new NodeStore();
 			var nodes = NodeFactory.FromJson(Reply).ToList();
 			await store.Add(nodes, false, false, true, true);
