@@ -213,6 +213,7 @@ namespace Core
 						if (prefix) {
 							tempPricePrefix = (app as CoreApplication).Localisation.GetStringWithKey ("From") + " ";
 						}
+						text += tempPricePrefix;
 
 						//selectNode has children
 						try {

@@ -2249,6 +2249,8 @@ namespace Core
                 layoutFooter.AddView(this.layoutBucketBar);
 
                 var bucket = app.Buckets.FirstOrDefault(b => b.ID == activity.nodeRoot.Tags["Bucket.ID"]);
+                if (bucket == null)
+                    app.Buckets.Add(bucket = new Bucket(activity.nodeRoot.Tags["Bucket.Name"], activity.nodeRoot.Tags["Bucket.ID"]));
 
                 if (bucket != null)
                 {
