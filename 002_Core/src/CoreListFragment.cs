@@ -674,6 +674,8 @@ namespace Core
 		public void PopulateListChildNodeData()
 		{
             int index = 0;
+            // A refresh records the breaks again, so earlier ones are dropped first.
+            this.listPagingBreaks.Clear();
 
 			foreach (INode childNode in this.activity.listChildren)
 			{
@@ -2028,6 +2030,10 @@ namespace Core
                         try
                         {
                             var nodeToUpdate = this.activity.NodeStore.NodeWithID(childFragment.node.ID); 
+
+                            // A cell that showed its node's script values shows them again.
+                            if (childFragment.hasEvaluatedJavascript)
+                                nodeToUpdate = childFragment.EvaluateNodeJavascript(this.app, nodeToUpdate);
 
                             childFragment.UpdateContent(nodeToUpdate);  
                         }

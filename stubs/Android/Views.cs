@@ -153,12 +153,15 @@ namespace Android.Views
 		public int ChildCount => children.Count;
 		public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
 
-		public void AddView(View child)
+		public virtual void AddView(View child) => AddView(child, -1);
+
+		// An index of -1 adds at the end.
+		public virtual void AddView(View child, int index)
 		{
 			if (child.parent != null)
 				throw new InvalidOperationException("java.lang.IllegalStateException: The specified child already has a parent. You must call removeView() on the child's parent first.");
 			child.LayoutParameters ??= NewLayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
-			children.Add(child);
+			children.Insert(index < 0 ? children.Count : index, child);
 			child.parent = this;
 		}
 

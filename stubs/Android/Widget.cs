@@ -206,6 +206,9 @@ namespace Android.Widget
 		public ScrollView(Context context) : base(context) { }
 		public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public ScrollView(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs) { }
+
+		// At most as tall as the screen, so that longer content scrolls.
+		internal override int ContentHeight => Math.Min(base.ContentHeight, Device.Metrics.HeightPixels);
 	}
 
 	public class DatePicker : FrameLayout

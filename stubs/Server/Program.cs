@@ -14,6 +14,9 @@ using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+// The tests read the state the server keeps (push tokens, region events).
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Core.Tests")]
+
 namespace Server
 {
 	public static class Program
@@ -148,6 +151,13 @@ namespace Server
 			ctx.Response.ContentLength64 = data.Length;
 			ctx.Response.OutputStream.Write(data, 0, data.Length);
 			ctx.Response.Close();
+		}
+
+		// For tests: changes the content, putting the node given as JSON (null removes the node with that ID).
+		public void SetNode(string id, string json)
+		{
+			lock (gate)
+				Store.Set(id, json == null ? null : JObject.Parse(json));
 		}
 
 		public void Stop()

@@ -22,7 +22,7 @@ namespace Server
 	{
 		public readonly List<JObject> All = new List<JObject>();
 		public readonly Dictionary<string, JObject> ById = new Dictionary<string, JObject>();
-		readonly Dictionary<string, List<JObject>> children;
+		Dictionary<string, List<JObject>> children;
 		public readonly List<User> Users = new List<User>();
 		public readonly JObject ClientConfig = new JObject(), Languages = new JObject(), Strings = new JObject();
 		public readonly List<JObject> Regions = new List<JObject>();
@@ -67,6 +67,11 @@ namespace Server
 					Regions.Add(r);
 				}
 			}
+			Index();
+		}
+
+		void Index()
+		{
 			children = All.Where(n => Nodes.Str(n, "ParentID") != null)
 				.GroupBy(n => Nodes.Str(n, "ParentID"))
 				.ToDictionary(g => g.Key, g => g.OrderBy(Nodes.Sort).ThenBy(n => Nodes.Str(n, "Name"), StringComparer.Ordinal).ToList());
@@ -76,6 +81,16 @@ namespace Server
 		{
 			foreach (var p in (from as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
 				into[p.Name] = p.Value.DeepClone();
+		}
+
+		// Puts a node in place of the one with its ID (null removes that node), as a change of the content.
+		public void Set(string id, JObject n)
+		{
+			if (ById.Remove(id, out var old))
+				All.Remove(old);
+			if (n != null)
+				All.Add(ById[id] = n);
+			Index();
 		}
 
 		public int Next(string what)
