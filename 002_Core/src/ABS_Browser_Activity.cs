@@ -29,6 +29,7 @@ namespace Core
 
 		CoreApplication app;
 		float normalBrightness = -1;
+		int brightBarcodes;
 
 		public string styleBodyForegroundColor = string.Empty;
 		public INode nodeRoot;
@@ -102,6 +103,13 @@ namespace Core
 				app.SessionReset();
 				NavigationProcessor.OpenLoginForm(this);
 			}
+			// A voucher changed on another page: the voucher lists here are made again.
+			var list = SupportFragmentManager.FindFragmentByTag("list") as CoreListFragment;
+			if (app.ResetTicketsOnResume && activityHasIteratedNodesToRefresh && list != null)
+			{
+				app.ResetTicketsOnResume = false;
+				list.RefreshIterators();
+			}
 		}
 
 		/// <summary>
@@ -147,7 +155,7 @@ namespace Core
 			}
 			activityHasBucket = nodeRoot.HasTag("Bucket.ID");
 			activityIsVoucher = nodeRoot is Node.Voucher;
-			voucherStatus = activityIsVoucher ? StatusOf((Node.Voucher)nodeRoot, DateTime.UtcNow) : VoucherStatus.none;
+			voucherStatus = activityIsVoucher ? Voucher.CheckStatus((Node.Voucher)nodeRoot, app.NodeStore, app) : VoucherStatus.none;
 
 			var drawerNode = listChildren.LastOrDefault(node => node.HasTag("Style.Page.Drawer"));
 			var transaction = SupportFragmentManager.BeginTransaction();
@@ -161,12 +169,13 @@ namespace Core
 		}
 
 		/// <summary>
-		/// A voucher is expired when forced, past its expiry or, not yet activated, past its
-		/// timeout; active once activated; else available.
+		/// A voucher is expired when forced, activated after now (the clock was put back), past
+		/// its expiry or, not yet activated, past its timeout; active once activated; else
+		/// available.
 		/// </summary>
 		public static VoucherStatus StatusOf(Node.Voucher voucher, DateTime utcNow)
 		{
-			if (voucher.ForceExpired || (voucher.Expiry != DateTime.MinValue && voucher.Expiry.ToUniversalTime() < utcNow))
+			if (voucher.ForceExpired || Voucher.ClockTampered(voucher, utcNow) || (voucher.Expiry != DateTime.MinValue && voucher.Expiry.ToUniversalTime() < utcNow))
 				return VoucherStatus.expired;
 			if (voucher.Activated != DateTime.MinValue)
 				return VoucherStatus.active;
@@ -232,8 +241,13 @@ namespace Core
 			transaction.Commit();
 		}
 
+		/// <summary>
+		/// Full brightness while any barcode is shown; the last one gone restores the user's own.
+		/// </summary>
 		public void IncreaseBrightness()
 		{
+			if (brightBarcodes++ > 0)
+				return;
 			var attributes = Window.Attributes;
 			normalBrightness = attributes.ScreenBrightness;
 			attributes.ScreenBrightness = 1f;
@@ -242,6 +256,8 @@ namespace Core
 
 		public void RestoreBrightness()
 		{
+			if (--brightBarcodes > 0)
+				return;
 			var attributes = Window.Attributes;
 			attributes.ScreenBrightness = normalBrightness;
 			Window.Attributes = attributes;

@@ -202,6 +202,7 @@ namespace Core
 					dialog.SetTitle(app.Localisation.GetStringWithKey("AreYouSure"));
 					dialog.SetPositiveButton(app.Localisation.GetStringWithKey("OK"), (s, e) => { confirmed = true; answered.Set(); });
 					dialog.SetNegativeButton(app.Localisation.GetStringWithKey("Cancel"), (s, e) => answered.Set());
+					dialog.SetCancelable(false);
 					dialog.Show();
 				});
 			answered.Wait();
@@ -246,13 +247,14 @@ namespace Core
 		}
 
 		/// <summary>
-		/// Script bridge: activates the stored voucher and shows the page as active.
+		/// Script bridge: activates the stored voucher, when still available, and shows the page as
+		/// active.
 		/// </summary>
 		public static bool ActivateVoucher(string id)
 		{
 			var activity = VoucherActivity;
 			var voucher = ((CoreApplication)Context).NodeStore.NodeWithID(id) as Node.Voucher;
-			if (activity == null || voucher == null)
+			if (activity == null || voucher == null || ABS_Browser_Activity.StatusOf(voucher, DateTime.UtcNow) != ABS_Browser_Activity.VoucherStatus.available)
 				return false;
 			Utilities.ActivateClientTicket(activity, voucher, new Dictionary<string, string>(), false);
 			activity.RunOnUiThread(() =>

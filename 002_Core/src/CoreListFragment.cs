@@ -1190,12 +1190,12 @@ namespace Core
 
                         // When both timeout tags are present, the underscore form below wins
                         // because it is parsed second.
-                        if (voucher.Tags != null && !String.IsNullOrEmpty(voucher.Tags["Ticket.Timeout"]))
+                        if (voucher.Tags != null && !String.IsNullOrEmpty(voucher.GetTag("Ticket.Timeout")))
                         {
                             voucherTimeoutLocalTime = DateTime.Parse(voucher.Tags["Ticket.Timeout"]).ToLocalTime();    
                         }
 
-                        if (voucher.Tags != null && !String.IsNullOrEmpty(voucher.Tags["Ticket_Timeout"]))
+                        if (voucher.Tags != null && !String.IsNullOrEmpty(voucher.GetTag("Ticket_Timeout")))
                         {
                             voucherTimeoutLocalTime = DateTime.Parse(voucher.Tags["Ticket_Timeout"]).ToLocalTime(); 
                         }

@@ -242,7 +242,7 @@ namespace Core
 			//must pre-fill all voucher code requests in the cache
 			//so that we may draw in OnActivityCreated for all of them just in case the page to page
 			//swipe does not fire off right away
-			if (this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.none) {
+			if (this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.active || this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.none) {
 				// This first bitmap is keyed by the raw logic string, not by its result.
 				// RunBarCodeLogicAndRender then stores a second bitmap under the evaluated value.
 				Bitmap barcodeImageBitmap = Utilities.GenerateBarCodeBitmap (voucherBarCode, voucherBarCode.Logic, codeRequiredHeight);
@@ -258,9 +258,9 @@ namespace Core
 			ConfigureExpiredTextView ();
 
 
-			// Only a voucher in the none state gets its script run. An expired voucher shows the
-			// expiry panel instead. An active voucher keeps whatever was drawn above.
-			if (this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.none) {
+			// Only a valid voucher (active, or none off a voucher page) gets its script run. An
+			// expired voucher shows the expiry panel instead.
+			if (this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.active || this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.none) {
 				RunBarCodeLogicAndRender();
 			} else if (this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.expired) {
 				ShowExpiredView();
@@ -321,7 +321,7 @@ namespace Core
 		}
 
 		public void RunBarCodeLogicAndRender () {
-			if (this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.none) {	
+			if (this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.active || this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.none) {	
 				CoreApplication app = (CoreApplication)activity.Application;
 				
 				string strLogic = voucherBarCode.Logic;

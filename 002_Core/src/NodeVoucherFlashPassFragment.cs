@@ -174,9 +174,9 @@ namespace Core
                             break;
                     }
 
-                    // Only the unchecked and none statuses show the animated pass. Any other
+                    // Only the valid statuses, active and none, show the animated pass. Any other
                     // status is turned into expired below.
-                    if (activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.unchecked_status
+                    if (activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.active
                     || activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.none)
                     {
                         

@@ -66,8 +66,7 @@ namespace Core
 			var strings = ((CoreApplication)activity.Application).Localisation;
 			if (ABS_Browser_Activity.StatusOf(voucher, DateTime.UtcNow) == ABS_Browser_Activity.VoucherStatus.expired)
 				return Tuple.Create(strings.GetStringWithKey("Sorry"), strings.GetStringWithKey("VoucherHasExpired"), "none", false);
-			string message = voucher.GetTag("Ticket.ActivationMessage") ?? strings.GetStringWithKey("AreYouSure");
-			return Tuple.Create(strings.GetStringWithKey("ActivateNow"), message, voucher.GetTag("Ticket.ActivationType") ?? "Client", true);
+			return Tuple.Create(strings.GetStringWithKey("ActivateNow"), strings.GetStringWithKey("AreYouSure"), "Client", true);
 		}
 
 		/// <summary>

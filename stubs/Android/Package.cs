@@ -323,7 +323,10 @@ namespace AndroidHost
 					values.Clear();
 				changes.ForEach(c => c(values));
 				Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-				File.WriteAllText(path, JsonSerializer.Serialize(values));
+				// Written whole then moved in place, as Android does, so a reader never sees half a file.
+				var written = path + "." + Guid.NewGuid().ToString("N");
+				File.WriteAllText(written, JsonSerializer.Serialize(values));
+				File.Move(written, path, true);
 			}
 		}
 
