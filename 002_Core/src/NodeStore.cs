@@ -105,7 +105,8 @@ namespace Core
 		/// <summary>
 		/// Stores nodes. clearStore empties the store first; removeMissingChildren drops the stored
 		/// children of the first node that the new nodes no longer hold; overwriteExisting replaces
-		/// nodes already stored (else they are kept); saveToCache writes the cache afterwards.
+		/// nodes already stored (else they are kept), but not a voucher's activation on this device;
+		/// saveToCache writes the cache afterwards.
 		/// </summary>
 		public Task Add(IEnumerable<INode> newNodes, bool clearStore, bool removeMissingChildren, bool saveToCache, bool overwriteExisting)
 		{
@@ -126,8 +127,17 @@ namespace Core
 				}
 				foreach (var node in list)
 				{
-					if (overwriteExisting || !nodes.ContainsKey(node.ID))
-						Put(node.ToJsonObject());
+					if (!overwriteExisting && nodes.ContainsKey(node.ID))
+						continue;
+					var json = node.ToJsonObject();
+					// The device's own activation of a voucher outlives a new copy from the server.
+					JObject old;
+					if (node is Node.Voucher && nodes.TryGetValue(node.ID, out old) && (DateTime)old["Activated"] > ((Node.Voucher)node).Activated)
+					{
+						foreach (var field in new[] { "Activated", "Expiry", "ForceExpired" })
+							json[field] = old[field];
+					}
+					Put(json);
 				}
 			}
 			return saveToCache ? SaveToCache() : Task.CompletedTask;

@@ -70,6 +70,13 @@ namespace Core.Tests
 			await store.Add(new[] { store.NodeWithID("v1"), store.NodeWithID("bc") }, false, true, true, true);
 			Assert.Equal(new[] { "bc" }, store.Children("v1").Select(n => n.ID));
 			Assert.Equal(new[] { "bc" }, new NodeStore().Children("v1").Select(n => n.ID));
+
+			// A copy from the server does not undo the device's activation of a voucher.
+			voucher.Activated = DateTime.UtcNow;
+			voucher.Expiry = voucher.Activated.AddMinutes(5);
+			store.Update(voucher);
+			await store.Add(NodeFactory.FromJson(Reply), false, false, false, true);
+			Assert.Equal(voucher.Expiry, ((Node.Voucher)store.NodeWithID("v1")).Expiry);
 		}
 
 		[Fact]
