@@ -205,6 +205,10 @@ namespace Core
 						// opens a new browser activity by ID. A null result does nothing.
 						if (node != null) {
 							this.Activity.RunOnUiThread (() => {
+								// The reply is in: the slow-request message is not shown, or goes.
+								if (this.timerSlowRequestMessage != null)
+									this.timerSlowRequestMessage.Stop ();
+								this.activity.pd.Dismiss ();
 								if (node is Link) {
 									NavigationProcessor.StartNavigationIntent ((INode)node, this.activity);
 								} else {

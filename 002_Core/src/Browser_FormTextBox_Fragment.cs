@@ -343,7 +343,7 @@ namespace Core
 		}
 		/// <summary>
 		/// Unlike PopulateEditText, this never falls back to the node's default. It only writes
-		/// back when a form value already exists.
+		/// back a non-empty form value, so invalid text (stored as "") stays unsent.
 		/// </summary>
 		public void PopulateEditTextOnResume()
 		{
@@ -351,7 +351,7 @@ namespace Core
 			if (!string.IsNullOrWhiteSpace(strExistingContent)){
 				editText.Text = strExistingContent;
 			}
-			if (app.FormValues.ContainsKey (nodeTextBox.ID) && !string.IsNullOrWhiteSpace (editText.Text)) {
+			if (app.FormValues.ContainsKey (nodeTextBox.ID) && !string.IsNullOrWhiteSpace (strExistingContent)) {
 				app.FormValues [nodeTextBox.ID] = editText.Text;
 			}
 		}

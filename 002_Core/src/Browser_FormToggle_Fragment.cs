@@ -239,9 +239,8 @@ namespace Core
 		
 		public void SetToggleValue () 
 		{
-			// With no stored value the default state is the negation of State, so a node whose
-			// State is true starts unchecked.
-			var initialState = !nodeToggle.State;
+			// With no stored value the toggle starts in its node's State.
+			var initialState = nodeToggle.State;
 			string initialValue = app.FormValues.ContainsKey(nodeToggle.ID) ? app.FormValues[nodeToggle.ID] : string.Empty;
 				
 			if (!string.IsNullOrEmpty (initialValue)) {
