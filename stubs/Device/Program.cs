@@ -19,7 +19,7 @@ namespace Device
 {
 	public static class Program
 	{
-		const string Help = @"commands (a view is its id or its text; quote text with spaces):
+		const string Help = @"commands (a view is its id, id:n for the n-th with that id, or its text; quote text with spaces):
   screen | tap <view> | type <view> <text> | pick <spinner> <row number or text>
   dialog <button> | date <yyyy-mm-dd> | time <hh:mm> | back | refresh | drawer
   scroll <scrollview> <y> | scrollend <scrollview> | start <activity> [Key=Value ...]
@@ -66,9 +66,12 @@ namespace Device
 			return 0;
 		}
 
+		// "id:n" is the n-th view with that id.
 		static View Find(string viewName)
 		{
-			return AndroidHost.Device.Find(viewName) ?? throw new ArgumentException("no view " + viewName + " on the screen");
+			var nth = Regex.Match(viewName, "^(\\w+):(\\d+)$");
+			var view = nth.Success ? AndroidHost.Device.FindAll(nth.Groups[1].Value).ElementAtOrDefault(int.Parse(nth.Groups[2].Value) - 1) : AndroidHost.Device.Find(viewName);
+			return view ?? throw new ArgumentException("no view " + viewName + " on the screen");
 		}
 
 		static Dialog TopDialog
