@@ -85,13 +85,16 @@ namespace Core
 				return;
 			}
 
-			// Launched: the brand's root content, fetched when the store lacks it, and the launch
-			// check-in.
+			// Launched: the brand's root content, fetched when the store lacks it, the launch
+			// check-in and the regions to monitor (read by the c3-inregions header).
 			if (!string.IsNullOrEmpty(app.BrandContent) && app.NodeStore.NodeWithID(app.BrandContent) != null)
 				ShowNode(app.BrandContent);
 			else
 				Communications.GetBrandContent(() => RunOnUiThread(() => ShowNode(app.BrandContent)), () => RunOnUiThread(() => ShowToast(app.Localisation.GetStringWithKey("UnableToContactServer"))), PackageName, app, this);
+			// The check-in's failure shows its dialogs on the current activity, maybe before OnResume.
+			app.CurrentActivity = this;
 			Communications.CheckInAsync(this, true);
+			Communications.GetRegionsForMonitoring(this, regions => Settings.SaveSetting(app, "MonitoredRegions", regions), () => { });
 		}
 
 		protected override void OnResume()

@@ -287,7 +287,7 @@ namespace Core
 						}
 
 						if (nodes.First() is Node.Internal.User) {
-							Settings.SaveUserSettings ((Activity)Caller, nodes);
+							Settings.SaveUserSettings (app, nodes);
 
 							if (app != null) {
 								app.RuntimeAuthHeader = Utilities.Security.GenerateAuthHeader (nodes.First ().ID, nodes.First () ["AuthToken"]);

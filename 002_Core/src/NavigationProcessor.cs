@@ -16,7 +16,7 @@ namespace Core
 		/// Runs the request named by "InitType" (HandleControlClickEvent with "ControlNodeID",
 		/// SubmitBucket with "BucketID", GetWalletAdditionForm with "SecureWalletPickerItemType"),
 		/// stores the reply and calls back, off the UI thread, with its first node. An error reply
-		/// is shown as a toast; a login reply opens nothing.
+		/// is shown as a toast; a login reply opens nothing, or the page of the request it replayed.
 		/// </summary>
 		public static void GetNodeForNavAction(Dictionary<string, string> request, ABS_Browser_Activity activity, Action<INode> onNode)
 		{
@@ -50,7 +50,11 @@ namespace Core
 						if (first is Node.Internal.User)
 							return;
 						await app.NodeStore.Add(nodes, false, true, true, true);
-						onNode(first);
+						// A login finished the form's activity: the replayed request's page opens from it.
+						if (activity.IsFinishing)
+							activity.RunOnUiThread(() => Open(first, activity));
+						else
+							onNode(first);
 					}
 					catch (Exception ex)
 					{
