@@ -212,8 +212,9 @@ namespace AndroidHost
 				}
 				PendingResult = null;
 				LooseFocus = null;
+				// Application.Context keeps the old app until the new one is made: the old app's
+				// requests still in flight may read it.
 				App = null;
-				Application.Context = null;
 				AppAssembly = app;
 				AppPackage.Reset();
 				Prefs.Reset();
