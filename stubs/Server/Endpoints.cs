@@ -107,7 +107,7 @@ namespace Server
 				N(p, "Node", "Add card"),
 				N("wallet-name", "Node.FormControls.TextBox", "Name on card", p, 1),
 				N("wallet-number", "Node.FormControls.TextBox", "Card number", p, 2).Set("ValidationRegex", "^[0-9]{16}$"),
-				N("wallet-expires", "Node.FormControls.DateTimePicker", "Expires", p, 3).Set("PickerType", "Date"),
+				N("wallet-expires", "Node.FormControls.DateTimePicker", "Expires", p, 3).Set("PickerType", "Date").Set("MinValue", DateTime.UtcNow.Date).Set("MaxValue", DateTime.UtcNow.Date.AddYears(20)),
 				N("wallet-save", "Node.FormControls.Button", "Save card", p, 4).Tag("Server.OnClick", "SaveWalletItem").Tag("Server.ItemType", type));
 		}
 

@@ -162,15 +162,12 @@ namespace Core.Tests
 		[Fact]
 		public void WalletPickerAddsACardThroughTheServersFormAndSendsThePickedCard()
 		{
-			var app = OpenForm();
+			OpenForm();
 			Device.Select(View<Spinner>("spinnerFormSecureWalletPicker"), 1);
 			AppHost.ScreenWith("Save card");
 			Device.Type(View<EditText>("editText"), "Ann Lee");
 			Device.Type(View<EditText>("editText", 1), "4111111111111111");
 			Device.PickDate(OpenDateDialog(), 2028, 1, 31);
-			// The server's wallet form gives its date picker no MaxValue, so the cell refuses
-			// every date; the expiry goes in as the cell stores a date in range.
-			Device.Invoke(() => app.FormValues["wallet-expires"] = "2028-01-31 00:00:00Z");
 			AppHost.Tap("Save card");
 			Assert.Contains("Card ending 1111", AppHost.ScreenWith("Card ending 1111"));
 			Device.Back();
