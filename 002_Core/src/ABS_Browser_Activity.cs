@@ -157,6 +157,7 @@ namespace Core
 				return;
 			}
 			activityHasBucket = nodeRoot.HasTag("Bucket.ID");
+			activityPrice = nodeRoot is Node.Orderable.Purchaseable ? ((Node.Orderable.Purchaseable)nodeRoot).Price : 0;
 			activityIsVoucher = nodeRoot is Node.Voucher;
 			voucherStatus = activityIsVoucher ? Voucher.CheckStatus((Node.Voucher)nodeRoot, app.NodeStore, app) : VoucherStatus.none;
 

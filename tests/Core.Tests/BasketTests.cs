@@ -48,6 +48,15 @@ namespace Core.Tests
 			Assert.Equal("10000100", Ticks());
 		}
 
+		[Fact]
+		public void WithRelativePricesSuppressedOptionsShowTheProductsPriceAdded()
+		{
+			var app = AppHost.Boot();
+			Device.Invoke(() => app.SuppressRelativePriceDisplay = true);
+			Device.StartActivity("ABS_Browser_Activity", new Dictionary<string, string> { { "NodeID", "latte" } });
+			Assert.Contains("\"Large (£3.10)\"", AppHost.ScreenWith("Large ("));
+		}
+
 		[Theory]
 		[InlineData("1 1", "01000100")] // one only: the tapped box replaces the other and stays ticked
 		[InlineData("2 3 4", "10110100")] // up to 2: a third tick is refused
