@@ -249,9 +249,7 @@ namespace Android.App
 			public Builder SetMessage(string message) { dialog.SetMessage(message); return this; }
 			public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.SetButton(-1, text, handler); return this; }
 			public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.SetButton(-2, text, handler); return this; }
-			public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.SetButton(-3, text, handler); return this; }
 			public Builder SetCancelable(bool cancelable) { dialog.SetCancelable(cancelable); return this; }
-			public AlertDialog Create() => dialog;
 			public AlertDialog Show() { dialog.Show(); return dialog; }
 		}
 	}

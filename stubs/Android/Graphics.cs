@@ -1,10 +1,7 @@
 // Stand-in of the Android platform (Android.Graphics, .Drawables, Android.Util, Android.Text and its .Format/.Method): colours, ARGB bitmaps (decoded with StbImageSharp, written as PNG), drawables, and small utilities.
 using System;
 using System.Globalization;
-using System.IO;
-using System.IO.Compression;
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Android.Content;
@@ -26,12 +23,8 @@ namespace Android.Graphics
 		public byte R => (byte)(argb >> 16);
 		public byte G => (byte)(argb >> 8);
 		public byte B => (byte)argb;
-		public int ToArgb() => argb;
 		public static implicit operator int(Color c) => c.argb;
 		public override string ToString() => "#" + argb.ToString("X8");
-
-		public static Color Argb(int alpha, int red, int green, int blue) => new Color(red, green, blue, alpha);
-		public static Color Rgb(int red, int green, int blue) => new Color(red, green, blue);
 
 		// "#RRGGBB" or "#AARRGGBB".
 		public static Color ParseColor(string colorString)
@@ -43,10 +36,6 @@ namespace Android.Graphics
 		}
 
 		public static Color Red => new Color(255, 0, 0);
-		public static Color White => new Color(255, 255, 255);
-		public static Color Black => new Color(0, 0, 0);
-		public static Color Gray => new Color(0x88, 0x88, 0x88);
-		public static Color Transparent => new Color(0);
 	}
 
 	public sealed class Bitmap : Java.Lang.Object, IParcelable
@@ -64,7 +53,6 @@ namespace Android.Graphics
 		public int Height { get; }
 		public bool IsRecycled { get; private set; }
 		public void Recycle() => IsRecycled = true;
-		public int GetPixel(int x, int y) => pixels[y * Width + x];
 		public void SetPixel(int x, int y, int color) => pixels[y * Width + x] = color;
 		public override string ToString() => "bitmap " + Width + "x" + Height;
 
@@ -88,72 +76,10 @@ namespace Android.Graphics
 			return b;
 		}
 
-		// Always writes a PNG (RGBA, 8 bits).
-		public bool Compress(CompressFormat format, int quality, Stream stream)
-		{
-			var raw = new MemoryStream();
-			using (var z = new ZLibStream(raw, CompressionLevel.Optimal, true))
-			{
-				var row = new byte[1 + Width * 4];
-				for (int y = 0; y < Height; y++)
-				{
-					for (int x = 0; x < Width; x++)
-					{
-						int c = pixels[y * Width + x];
-						row[1 + 4 * x] = (byte)(c >> 16);
-						row[2 + 4 * x] = (byte)(c >> 8);
-						row[3 + 4 * x] = (byte)c;
-						row[4 + 4 * x] = (byte)(c >> 24);
-					}
-					z.Write(row, 0, row.Length);
-				}
-			}
-			stream.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
-			var header = new byte[13];
-			BigEndian(header, 0, (uint)Width);
-			BigEndian(header, 4, (uint)Height);
-			header[8] = 8;
-			header[9] = 6;
-			Chunk(stream, "IHDR", header);
-			Chunk(stream, "IDAT", raw.ToArray());
-			Chunk(stream, "IEND", new byte[0]);
-			return true;
-		}
-
-		static void BigEndian(byte[] b, int at, uint v)
-		{
-			for (int i = 0; i < 4; i++)
-				b[at + i] = (byte)(v >> (24 - 8 * i));
-		}
-
-		static void Chunk(Stream s, string type, byte[] data)
-		{
-			var buf = new byte[12 + data.Length];
-			BigEndian(buf, 0, (uint)data.Length);
-			Encoding.ASCII.GetBytes(type, 0, 4, buf, 4);
-			data.CopyTo(buf, 8);
-			uint crc = 0xFFFFFFFF;
-			for (int i = 4; i < 8 + data.Length; i++)
-			{
-				crc ^= buf[i];
-				for (int k = 0; k < 8; k++)
-					crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-			}
-			BigEndian(buf, 8 + data.Length, ~crc);
-			s.Write(buf, 0, buf.Length);
-		}
-
 		public sealed class Config : Java.Lang.Object
 		{
 			Config() { }
 			public static Config Argb8888 { get; } = new Config();
-		}
-
-		public sealed class CompressFormat : Java.Lang.Object
-		{
-			CompressFormat() { }
-			public static CompressFormat Png { get; } = new CompressFormat();
-			public static CompressFormat Jpeg { get; } = new CompressFormat();
 		}
 	}
 
@@ -179,21 +105,6 @@ namespace Android.Graphics
 		}
 
 		public static Task<Bitmap> DecodeByteArrayAsync(byte[] data, int offset, int length) => Task.Run(() => DecodeByteArray(data, offset, length));
-
-		public static Bitmap DecodeStream(Stream stream)
-		{
-			var ms = new MemoryStream();
-			stream.CopyTo(ms);
-			return DecodeByteArray(ms.GetBuffer(), 0, (int)ms.Length);
-		}
-
-		public static Bitmap DecodeFile(string pathName)
-		{
-			if (!File.Exists(pathName))
-				return null;
-			var bytes = File.ReadAllBytes(pathName);
-			return DecodeByteArray(bytes, 0, bytes.Length);
-		}
 	}
 
 	public class ColorFilter : Java.Lang.Object { }
@@ -263,9 +174,7 @@ namespace Android.Graphics.Drawables
 	{
 		public GradientDrawable() : base("gradient") { }
 		public Color Color { get; private set; }
-		public float CornerRadius { get; private set; }
 		public void SetColor(int argb) => Color = new Color(argb);
-		public void SetCornerRadius(float radius) => CornerRadius = radius;
 		public override string ToString() => "gradient " + Color;
 	}
 }
@@ -306,7 +215,6 @@ namespace Android.Util
 		}
 
 		public static int Error(string tag, string msg) => Write("E", tag, msg);
-		public static int Info(string tag, string msg) => Write("I", tag, msg);
 		public static int Debug(string tag, string msg) => Write("D", tag, msg);
 	}
 }

@@ -49,8 +49,6 @@ namespace PushSharp.Client
 
 		static ISharedPreferences Store(Context context) => context.GetSharedPreferences("PushSharp", FileCreationMode.Private);
 
-		public static void CheckDevice(Context context) { }
-		public static void CheckManifest(Context context) { }
 
 		public static void Register(Context context, params string[] senderIds)
 		{

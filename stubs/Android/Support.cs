@@ -26,8 +26,6 @@ namespace Android.Support.V4.App
 		public FragmentManager FragmentManager => manager;
 		public FragmentManager ChildFragmentManager => children ??= new FragmentManager(null, this);
 		public Resources Resources => Activity?.Resources ?? throw new InvalidOperationException("java.lang.IllegalStateException: Fragment " + GetType().Name + " not attached to Activity");
-		public bool IsAdded => added;
-		public bool IsHidden => hidden;
 		public string Tag { get; internal set; }
 		public Bundle Arguments { get; set; }
 		public View View => view;
@@ -302,10 +300,6 @@ namespace Android.Support.V7.App
 			public Builder SetTitle(string title) { dialog.SetTitle(title); return this; }
 			public Builder SetMessage(string message) { dialog.SetMessage(message); return this; }
 			public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.SetButton(-1, text, handler); return this; }
-			public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.SetButton(-2, text, handler); return this; }
-			public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.SetButton(-3, text, handler); return this; }
-			public Builder SetCancelable(bool cancelable) { dialog.SetCancelable(cancelable); return this; }
-			public AlertDialog Create() => dialog;
 			public AlertDialog Show() { dialog.Show(); return dialog; }
 		}
 	}

@@ -323,7 +323,6 @@ namespace Android.Widget
 		public virtual View GetView(int position, View convertView, ViewGroup parent) => Row(resource, position, convertView, parent);
 		public virtual View GetDropDownView(int position, View convertView, ViewGroup parent) => Row(dropDownResource, position, convertView, parent);
 		public void SetDropDownViewResource(int resource) => dropDownResource = resource;
-		public void NotifyDataSetChanged() { }
 
 		View Row(int layout, int position, View convertView, ViewGroup parent)
 		{
