@@ -144,6 +144,8 @@ namespace Core
 					continue;
 				if (property.PropertyType == typeof(bool))
 					property.SetValue(this, tag.Value == "1" || string.Equals(tag.Value, "true", StringComparison.OrdinalIgnoreCase));
+				else if (property.PropertyType.IsEnum)
+					property.SetValue(this, Enum.Parse(property.PropertyType, tag.Value));
 				else
 					property.SetValue(this, Convert.ChangeType(tag.Value, property.PropertyType, CultureInfo.InvariantCulture));
 			}

@@ -305,12 +305,13 @@ namespace Core.Tests
 		public void ClientConfigSetsPropertiesAndClientActionsListControlsToReEnable()
 		{
 			var app = Launch();
-			var reply = NodeFactory.FromJson("[{\"ID\":\"r\",\"Type\":\"Node\",\"Tags\":{\"Config.HideBucketWhenEmpty\":\"true\",\"Config.VoucherAlternateClockInterval\":\"30\",\"Config.NumericFlashPassColor\":\"redgray\",\"Config.Unknown\":\"1\",\"ClientAction.ReEnableControls\":\"a, b\"}}]").First();
+			var reply = NodeFactory.FromJson("[{\"ID\":\"r\",\"Type\":\"Node\",\"Tags\":{\"Config.HideBucketWhenEmpty\":\"true\",\"Config.VoucherAlternateClockInterval\":\"30\",\"Config.NumericFlashPassColor\":\"redgray\",\"Config.DefaultTheme\":\"Dark\",\"Config.Unknown\":\"1\",\"ClientAction.ReEnableControls\":\"a, b\"}}]").First();
 			app.HandleClientConfig(reply);
 			app.HandleClientActions(reply, false, false);
 			Assert.True(app.HideBucketWhenEmpty);
 			Assert.Equal(30, app.VoucherAlternateClockInterval);
 			Assert.Equal("redgray", app.NumericFlashPassColor);
+			Assert.Equal(CoreApplication.DefaultTemplateTheme.Dark, app.DefaultTheme);
 			Assert.Equal(new[] { "a", "b" }, app.ControlsToReEnableByClientAction);
 		}
 	}
