@@ -216,11 +216,13 @@ namespace AndroidHost
 				// requests still in flight may read it.
 				App = null;
 				AppAssembly = app;
+				// The data folder changes before the preferences are read again, so that none is
+				// read from the old one.
+				Directory.CreateDirectory(dataDir);
+				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetFullPath(dataDir));
 				AppPackage.Reset();
 				Prefs.Reset();
 				CardIOAppearance.Instance.Reset();
-				Directory.CreateDirectory(dataDir);
-				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetFullPath(dataDir));
 				if (settings != null)
 				{
 					var editor = Prefs.Get("Settings").Edit();
