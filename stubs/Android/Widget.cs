@@ -238,12 +238,6 @@ namespace Android.Widget
 		}
 	}
 
-	public class ListView : AdapterView
-	{
-		public ListView(Context context) : base(context) { }
-		public ListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-	}
-
 	// ItemSelected is posted and fires when the selection differs from the one last reported (a new adapter resets it).
 	public abstract class AbsSpinner : AdapterView
 	{
