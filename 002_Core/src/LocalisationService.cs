@@ -23,6 +23,7 @@ namespace Core
 		readonly Context context;
 		readonly Dictionary<string, string> english;
 		Dictionary<string, string> strings;
+		string stringsPath;
 
 		public List<Language> AvailableLanguages = new List<Language>();
 
@@ -49,9 +50,8 @@ namespace Core
 		/// </summary>
 		public string GetStringWithKey(string key)
 		{
-			var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Strings_" + currentLanguage + ".json");
-			if (strings == null && File.Exists(path))
-				strings = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path));
+			if (strings == null && File.Exists(stringsPath))
+				strings = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(stringsPath));
 			string value;
 			return strings != null && strings.TryGetValue(key, out value) ? value : english[key];
 		}
@@ -68,6 +68,7 @@ namespace Core
 			CurrentLocale = locale;
 			Settings.SaveSetting(context, "Language", iso);
 			Settings.SaveSetting(context, "Locale", locale);
+			stringsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Strings_" + iso + ".json");
 			strings = null;
 		}
 	}
