@@ -201,14 +201,14 @@ namespace Core
 				NavigationProcessor.GetNodeForNavAction (additionalRequestResponseValues, 
 					this.activity,
 					(INode node) => {
+						// The reply is in: the slow-request message is not shown, or goes.
+						if (this.timerSlowRequestMessage != null)
+							this.timerSlowRequestMessage.Stop ();
+						this.activity.RunOnUiThread (() => this.activity.pd.Dismiss ());
 						// A Link result opens through the navigation processor; any other node
 						// opens a new browser activity by ID. A null result does nothing.
 						if (node != null) {
 							this.Activity.RunOnUiThread (() => {
-								// The reply is in: the slow-request message is not shown, or goes.
-								if (this.timerSlowRequestMessage != null)
-									this.timerSlowRequestMessage.Stop ();
-								this.activity.pd.Dismiss ();
 								if (node is Link) {
 									NavigationProcessor.StartNavigationIntent ((INode)node, this.activity);
 								} else {

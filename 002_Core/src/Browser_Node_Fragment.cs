@@ -74,7 +74,11 @@ namespace Core
 			if (isFormControl)
 			{
 				var request = new Dictionary<string, string> { { "InitType", "HandleControlClickEvent" }, { "ControlNodeID", node.ID } };
-				NavigationProcessor.GetNodeForNavAction(request, activity, reply => activity.RunOnUiThread(() => NavigationProcessor.Open(reply, activity)));
+				NavigationProcessor.GetNodeForNavAction(request, activity, reply =>
+					{
+						if (reply != null)
+							activity.RunOnUiThread(() => NavigationProcessor.Open(reply, activity));
+					});
 			}
 			else if (node is Node.Link)
 				NavigationProcessor.StartNavigationIntent(node, activity);

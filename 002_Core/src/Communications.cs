@@ -650,7 +650,7 @@ namespace Core
 		public static void GetLocalisedResources(Object Caller, string strEnglishJson, string ISO, Action<string> OnCompletion, Action<string> OnFailure)
 		{
 
-			var parameters = new Dictionary<string, string>{{"languageFile", strEnglishJson}};
+			var parameters = new Dictionary<string, string>{{"languageFile", strEnglishJson}, {"language", ISO}};
 
 			PerformRequestAsync(Caller, cstrGetLocalisedResources, parameters, str => 
 				{

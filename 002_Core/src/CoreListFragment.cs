@@ -1467,8 +1467,9 @@ namespace Core
                     var nodeFromJSON = Utilities.CopyWithExecutableProperties(this.app, childIterator);
 
                     // Copies get IDs suffixed "_0", "_1" and so on in wallet order, and have no
-                    // parent so they render at page level.
+                    // parent so they render at page level, in the place of their iterator.
                     nodeFromJSON.ID = nodeFromJSON.ID + "_" + index;
+                    nodeFromJSON.Tags["ParentGroupSortOrder"] = nodeStore.NodeWithID(childIterator.ParentID).SortOrder.ToString();
                     nodeFromJSON.ParentID = String.Empty;
 
                     // The store add runs in the background and is not awaited. The node is listed

@@ -8,8 +8,8 @@ namespace Core
 	/// <summary>
 	/// The list's container of cells; the platform lays them out. It keeps the cells in page
 	/// order, whenever they are added: the page's own cells first, then each cell by its group's
-	/// sort order (else its own) and its own, a generated cell by its iterator's sort order and
-	/// index, a row by its tags.
+	/// or iterator's sort order (else its own) and its own, a generated cell by its iterator's
+	/// sort order and index, a row by its tags.
 	/// </summary>
 	public class FlowLayout : ViewGroup
 	{
@@ -51,7 +51,7 @@ namespace Core
 			if (node.HasTag("ParentGroupSortOrder"))
 				return (Int32.Parse(node.Tags["ParentGroupSortOrder"]), node.SortOrder);
 			INode parent = activity.NodeStore.NodeWithID(node.ParentID);
-			if (parent != null && parent.Type == "Node.Group")
+			if (parent != null && (parent.Type == "Node.Group" || parent is Node.Iterator))
 				return (parent.SortOrder, node.SortOrder);
 			return (node.SortOrder, int.MinValue);
 		}

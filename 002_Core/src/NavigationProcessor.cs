@@ -17,6 +17,7 @@ namespace Core
 		/// SubmitBucket with "BucketID", GetWalletAdditionForm with "SecureWalletPickerItemType"),
 		/// stores the reply and calls back, off the UI thread, with its first node. An error reply
 		/// is shown as a toast; a login reply opens nothing, or the page of the request it replayed.
+		/// A reply with no page (an error, a login, a failed request) calls back with null.
 		/// </summary>
 		public static void GetNodeForNavAction(Dictionary<string, string> request, ABS_Browser_Activity activity, Action<INode> onNode)
 		{
@@ -45,10 +46,14 @@ namespace Core
 						if (first is Node.Internal.Error)
 						{
 							activity.RunOnUiThread(() => activity.ShowToast(first.Name));
+							onNode(null);
 							return;
 						}
 						if (first is Node.Internal.User)
+						{
+							onNode(null);
 							return;
+						}
 						await app.NodeStore.Add(nodes, false, true, true, true);
 						// A login finished the form's activity: the replayed request's page opens from it.
 						if (activity.IsFinishing)
@@ -60,13 +65,18 @@ namespace Core
 					{
 						Utilities.ConsoleLog(ex);
 						activity.RunOnUiThread(() => activity.ShowToast(app.Localisation.GetStringWithKey("UnableToContactServer")));
+						onNode(null);
 					}
 				});
 		}
 
 		public static void GetNodeIDForNavAction(Dictionary<string, string> request, ABS_Browser_Activity activity, Action<string> onNodeID)
 		{
-			GetNodeForNavAction(request, activity, node => onNodeID(node.ID));
+			GetNodeForNavAction(request, activity, node =>
+				{
+					if (node != null)
+						onNodeID(node.ID);
+				});
 		}
 
 		/// <summary>

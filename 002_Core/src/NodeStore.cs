@@ -104,9 +104,9 @@ namespace Core
 
 		/// <summary>
 		/// Stores nodes. clearStore empties the store first; removeMissingChildren drops the stored
-		/// children of the first node that the new nodes no longer hold; overwriteExisting replaces
-		/// nodes already stored (else they are kept), but not a voucher's activation on this device;
-		/// saveToCache writes the cache afterwards.
+		/// children of the first node, and of the new nodes below it, that the new nodes no longer
+		/// hold; overwriteExisting replaces nodes already stored (else they are kept), but not a
+		/// voucher's activation on this device; saveToCache writes the cache afterwards.
 		/// </summary>
 		public Task Add(IEnumerable<INode> newNodes, bool clearStore, bool removeMissingChildren, bool saveToCache, bool overwriteExisting)
 		{
@@ -121,9 +121,19 @@ namespace Core
 				if (removeMissingChildren && list.Count > 0)
 				{
 					var ids = new HashSet<string>(list.Select(n => n.ID));
-					List<string> stored;
-					if (children.TryGetValue(list[0].ID, out stored))
-						stored.Where(id => !ids.Contains(id)).ToList().ForEach(Remove);
+					var below = list.ToLookup(n => n.ParentID ?? string.Empty);
+					// The first node and each node of the reply below it (groups, dictionaries)
+					// keep just the children that the reply gives them.
+					var page = new Stack<string>(new[] { list[0].ID });
+					while (page.Count > 0)
+					{
+						var parentID = page.Pop();
+						List<string> stored;
+						if (children.TryGetValue(parentID, out stored))
+							stored.Where(id => !ids.Contains(id)).ToList().ForEach(Remove);
+						foreach (var child in below[parentID])
+							page.Push(child.ID);
+					}
 				}
 				foreach (var node in list)
 				{

@@ -179,14 +179,14 @@ namespace Core.Tests
 			var app = Launch();
 			var count = Await<int>(r => Communications.GetAvailableLanguages(app, r, e => r(-1)));
 			Assert.Equal(count, app.Localisation.AvailableLanguages.Count);
-			app.Localisation.SetCurrentLanguage("fr");
-			Assert.Equal("FR", app.Localisation.CurrentLocale);
 
 			string english;
 			using (var reader = new StreamReader(app.Assets.Open("Strings.json")))
 				english = reader.ReadToEnd();
+			// Asked while English is current, the strings saved are the language asked for.
 			Assert.Equal("fr", Await<string>(r => Communications.GetLocalisedResources(app, english, "fr", r, r)));
-			Assert.True(File.Exists(DataFile("Strings_fr.json")));
+			Assert.Equal("FR", app.Localisation.CurrentLocale);
+			Assert.Contains("D'accord", File.ReadAllText(DataFile("Strings_fr.json")));
 			Assert.Equal("D'accord", app.Localisation.GetStringWithKey("OK"));
 			Assert.Equal("Add to basket", app.Localisation.GetStringWithKey("AddToBasket"));
 		}

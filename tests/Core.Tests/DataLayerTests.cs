@@ -80,6 +80,24 @@ namespace Core.Tests
 		}
 
 		[Fact]
+		public async System.Threading.Tasks.Task ARefreshDropsWhatTheReplyNoLongerHoldsInGroupsAndDictionariesToo()
+		{
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(AppHost.NewDataDir()).FullName);
+			var store = new NodeStore();
+			INode N(string id, string parent, string type = "Node") => NodeFactory.GetNode(JObject.Parse("{\"ID\":\"" + id + "\",\"Type\":\"" + type + "\",\"ParentID\":\"" + parent + "\"}"));
+			await store.Add(new[] { N("about", "x"), N("about-text", "about") }, false, true, false, true);
+			await store.Add(new[] { N("page", ""), N("crew", "page", "Node.Group"), N("ann", "crew"), N("bob", "crew"), N("facts", "page", "Node.Data.Dictionary"),
+				N("seats", "facts", "Node.Data.Dictionary.KeyValuePair"), N("secret", "facts", "Node.Data.Dictionary.KeyValuePair"), N("link", "page", "Node.Link") }, false, true, false, true);
+
+			// The login-only children are gone from the reply; the linked page is not in it.
+			await store.Add(new[] { N("page", ""), N("crew", "page", "Node.Group"), N("ann", "crew"), N("facts", "page", "Node.Data.Dictionary"),
+				N("seats", "facts", "Node.Data.Dictionary.KeyValuePair"), N("link", "page", "Node.Link") }, false, true, false, true);
+			Assert.Equal(new[] { "ann" }, store.Children("crew").Select(n => n.ID));
+			Assert.Equal(new[] { "seats" }, store.Children("facts").Select(n => n.ID));
+			Assert.Equal(new[] { "about-text" }, store.Children("about").Select(n => n.ID));
+		}
+
+		[Fact]
 		public void RestartShowsCachedPagesAndKeepsSettings()
 		{
 			var dir = AppHost.NewDataDir();

@@ -248,6 +248,19 @@ namespace Core.Tests
 			Assert.False(cell.timerSlowRequestMessage.Enabled);
 		}
 
+		[Fact]
+		public void AnErrorReplyStopsTheSlowRequestMessageToo()
+		{
+			OpenForm();
+			var list = (CoreListFragment)((ABS_Browser_Activity)Device.CurrentActivity).SupportFragmentManager.FindFragmentByTag("list");
+			var cell = (Browser_FormButton_Fragment)list.ChildFragmentManager.FindFragmentByTag("Browser_FormButton_Fragment-forms-later");
+			AppHost.Tap("Order for tomorrow");
+			Assert.True(Device.Until(() => Device.Toasts.Contains("Not found")), Screen.Dump());
+			// Stopped by the reply, not by its own firing at 3 s, which opens the message.
+			Assert.True(Device.Until(() => !cell.timerSlowRequestMessage.Enabled, 1500));
+			Assert.Equal(2, Device.Activities.Count);
+		}
+
 		[Theory]
 		[InlineData(NetworkState.Disconnected, "There is no network connection.")]
 		[InlineData(NetworkState.Connecting, "The network is connecting. Please try again in a moment.")]

@@ -85,6 +85,17 @@ namespace Core.Tests
 			Assert.Equal(new[] { "Ready to activate, valid 15 minutes", "Ready to activate, valid 60 minutes" }, Texts("txtNodeDesc"));
 			Assert.Equal(new[] { "Ask at the counter to move a ticket to this phone", savedCard ? "Pay with Visa 1111" : "No saved cards" }, Texts("txtBrowserLabel"));
 			Assert.Empty(Device.Errors);
+
+			// The transfer and card cells stand where their iterators stand, also after a refresh.
+			for (int refresh = 0; refresh < 2; refresh++)
+			{
+				var order = new[] { "Free coffee", "Season ticket (active)", "January pass (expired)", "Ask at the counter", savedCard ? "Pay with Visa" : "No saved cards", "All my tickets" };
+				var at = order.Select(text => Screen.Dump().IndexOf(text, StringComparison.Ordinal)).ToList();
+				Assert.True(at.Zip(at.Skip(1), (a, b) => 0 <= a && a < b).All(ok => ok), Screen.Dump());
+				Device.Refresh();
+				Assert.True(Device.Until(() => !((Android.Support.V4.Widget.SwipeRefreshLayout)AppHost.Find("SwipeRefreshLayout")).Refreshing));
+				Show("All my tickets");
+			}
 		}
 
 		[Theory]
