@@ -177,26 +177,36 @@ namespace Device
 			return null;
 		}
 
-		// Waits until the screen has stayed the same for a moment (requests run in the
-		// background), then prints it.
+		// Waits until no request is in flight, the UI thread is idle and the screen has stayed
+		// the same for a moment (10 s at most), then prints it.
 		static void Print()
 		{
-			string last = null, now = Settle();
-			for (int i = 0; i < 40 && now != last; i++)
+			var end = DateTime.UtcNow.AddSeconds(10);
+			string last = null, now = Settle(end);
+			while (now != last && DateTime.UtcNow < end)
 			{
 				System.Threading.Thread.Sleep(250);
 				last = now;
-				now = Settle();
+				now = Settle(end);
 			}
 			screen.WriteLine(AndroidHost.Screen.Dump());
 			screen.WriteLine("> ");
 			screen.Flush();
 		}
 
-		static string Settle()
+		// The app's requests, and its work on their replies, run on pool threads.
+		static string Settle(DateTime end)
 		{
-			AndroidHost.Device.WaitIdle();
+			while (!(AndroidHost.Device.WaitIdle() && PoolIdle()) && DateTime.UtcNow < end)
+				System.Threading.Thread.Sleep(20);
 			return AndroidHost.Device.Invoke(() => AndroidHost.Device.Activities.Count + string.Join(",", AndroidHost.Device.Dialogs.Select(d => d.Title)) + AndroidHost.Device.Toasts.Count + AndroidHost.Device.OpenedIntents.Count + Signature(AndroidHost.Device.CurrentActivity?.Window.DecorView));
+		}
+
+		static bool PoolIdle()
+		{
+			System.Threading.ThreadPool.GetMaxThreads(out int max, out _);
+			System.Threading.ThreadPool.GetAvailableThreads(out int available, out _);
+			return max == available && System.Threading.ThreadPool.PendingWorkItemCount == 0;
 		}
 
 		// The visible views and their texts.
