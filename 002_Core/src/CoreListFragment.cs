@@ -1436,6 +1436,7 @@ namespace Core
             var nodeStore = ((CoreApplication)activity.Application).NodeStore;
 
             int index = 0;
+            String iteratorSortOrder = nodeStore.NodeWithID(childIterator.ParentID).SortOrder.ToString();
 
             // Wallet cards with identical JSON are collapsed to one entry.
             List<SecureWalletItem> walletItems = this.app.SecureWalletItemRepository.GetAllWalletItems("CreditDebitCard").GroupBy(x => x.JSON).Select(x => x.First()).ToList();
@@ -1469,7 +1470,7 @@ namespace Core
                     // Copies get IDs suffixed "_0", "_1" and so on in wallet order, and have no
                     // parent so they render at page level, in the place of their iterator.
                     nodeFromJSON.ID = nodeFromJSON.ID + "_" + index;
-                    nodeFromJSON.Tags["ParentGroupSortOrder"] = nodeStore.NodeWithID(childIterator.ParentID).SortOrder.ToString();
+                    nodeFromJSON.Tags["ParentGroupSortOrder"] = iteratorSortOrder;
                     nodeFromJSON.ParentID = String.Empty;
 
                     // The store add runs in the background and is not awaited. The node is listed

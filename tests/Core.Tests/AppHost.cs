@@ -48,6 +48,17 @@ namespace Core.Tests
 			return Device.Find(idOrText);
 		}
 
+		public static void AssertInOrder(string screen, params string[] texts)
+		{
+			int at = -1;
+			foreach (var text in texts)
+			{
+				int next = screen.IndexOf(text, at + 1, StringComparison.Ordinal);
+				Xunit.Assert.True(next > at, text + " is not in order in:\n" + screen);
+				at = next;
+			}
+		}
+
 		public static void Tap(string idOrText)
 		{
 			Device.Tap(Find(idOrText) ?? throw new ArgumentException(idOrText + " is not on the screen:\n" + Screen.Dump()));

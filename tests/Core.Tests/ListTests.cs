@@ -6,6 +6,7 @@ using Android.Widget;
 using AndroidHost;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Core.Tests.AppHost;
 
 namespace Core.Tests
 {
@@ -28,17 +29,6 @@ namespace Core.Tests
 			Device.StartActivity("ABS_Browser_Activity", new Dictionary<string, string> { { "NodeID", nodeID } });
 			Assert.True(Device.Until(() => Current.ActivityBrowserID == nodeID && AppHost.Find(text) != null), Screen.Dump());
 			return Screen.Dump();
-		}
-
-		static void AssertInOrder(string screen, params string[] texts)
-		{
-			int at = -1;
-			foreach (var text in texts)
-			{
-				int next = screen.IndexOf(text, at + 1, StringComparison.Ordinal);
-				Assert.True(next > at, text + " is not in order in:\n" + screen);
-				at = next;
-			}
 		}
 
 		static INode N(string id, string type = "Node", string tags = "{}")

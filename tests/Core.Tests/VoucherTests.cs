@@ -89,9 +89,7 @@ namespace Core.Tests
 			// The transfer and card cells stand where their iterators stand, also after a refresh.
 			for (int refresh = 0; refresh < 2; refresh++)
 			{
-				var order = new[] { "Free coffee", "Season ticket (active)", "January pass (expired)", "Ask at the counter", savedCard ? "Pay with Visa" : "No saved cards", "All my tickets" };
-				var at = order.Select(text => Screen.Dump().IndexOf(text, StringComparison.Ordinal)).ToList();
-				Assert.True(at.Zip(at.Skip(1), (a, b) => 0 <= a && a < b).All(ok => ok), Screen.Dump());
+				AppHost.AssertInOrder(Screen.Dump(), "Free coffee", "Season ticket (active)", "January pass (expired)", "Ask at the counter", savedCard ? "Pay with Visa" : "No saved cards", "All my tickets");
 				Device.Refresh();
 				Assert.True(Device.Until(() => !((Android.Support.V4.Widget.SwipeRefreshLayout)AppHost.Find("SwipeRefreshLayout")).Refreshing));
 				Show("All my tickets");
