@@ -116,7 +116,8 @@ namespace Core
         /// <summary>
         /// Groups children into rows whose percentage widths sum to exactly 100. A node with no
         /// width tag, or tagged exactly "100%", gets a full-width row of its own. Example: widths
-        /// 30%, 70% make one row; on a 1080 px screen the cells are 324 and 756 px.
+        /// 30%, 70% make one row; on a 1080 px screen the cells are 324 and 756 px. A row short of,
+        /// or past, 100 is closed by the next node without a width or by the end of the list.
         /// </summary>
         public void PopulateRowLayouts()
         {
@@ -131,8 +132,8 @@ namespace Core
                     int nWidth = 0;
                     string stWidth = node.Tags["Style.Cell.Width"];
                     // The last character, the percent sign, is cut off before parsing; if parsing
-                    // fails nWidth stays 0. An empty tag value throws here.
-                    if (Int32.TryParse(stWidth.Remove(stWidth.Length - 1), out nWidth))
+                    // fails, or the tag value is empty, nWidth stays 0.
+                    if (stWidth.Length > 0 && Int32.TryParse(stWidth.Remove(stWidth.Length - 1), out nWidth))
                     {
                         //do nothing for now
                     }
@@ -141,8 +142,8 @@ namespace Core
                     {
                         totalWidth += nWidth;
                         // Only an exact total of 100 closes a row; totals that pass 100 keep
-                        // adding to the same pending row, and a pending row left at the end of the
-                        // list is never added.
+                        // adding to the same pending row, which a node without a width, or the end
+                        // of the list, closes.
                         if (totalWidth == 100)
                         {
                             //add a new row with just this one in it
@@ -172,8 +173,13 @@ namespace Core
                 }
                 else
                 {
-                    // Replaces rather than appends, so any partly filled row before this node is
-                    // dropped; totalWidth is not reset and carries into the next row.
+                    // A partly filled row before this node is closed first, as a row of its own.
+                    if (rowOfNodes != string.Empty)
+                    {
+                        listRowLayouts.Add(new KeyValuePair<string, LinearLayout>(rowOfNodes.TrimEnd('|'), CreateRowLayout(rowOfNodes.TrimEnd('|'), rowOfNodesText)));
+                        rowNumber++;
+                    }
+                    totalWidth = 0;
                     rowOfNodes = node.ID + "~" + activityWidthPx;
                     rowOfNodesText = node.Name;
 
@@ -184,6 +190,12 @@ namespace Core
                     rowOfNodesText = string.Empty;
                     rowNumber++;
                 }
+            }
+            // A row still partly filled at the end of the list is closed too.
+            if (rowOfNodes != string.Empty)
+            {
+                listRowLayouts.Add(new KeyValuePair<string, LinearLayout>(rowOfNodes.TrimEnd('|'), CreateRowLayout(rowOfNodes.TrimEnd('|'), rowOfNodesText)));
+                rowNumber++;
             }
 
             RunOnUiThread(() =>

@@ -2113,9 +2113,10 @@ namespace Core
                     String key = f.node.Tags["Style.Cell.Width"];
 
                     // The width tag is read as a number followed by one unit character, so "50%"
-                    // gives 50. A value that does not parse leaves the width at 0. A value of 0 is
-                    // still added to the current row, but it never moves the total toward 100.
-                    if (Int32.TryParse(key.Remove(key.Length - 1), out intWidthOut))
+                    // gives 50. A value that does not parse, or is empty, leaves the width at 0. A
+                    // value of 0 is still added to the current row, but it never moves the total
+                    // toward 100.
+                    if (key.Length > 0 && Int32.TryParse(key.Remove(key.Length - 1), out intWidthOut))
                     {
                     }
 

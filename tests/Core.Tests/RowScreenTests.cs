@@ -52,6 +52,20 @@ namespace Core.Tests
 			Assert.Equal(1080, AppHost.Find("Free refills").Width);
 		}
 
+		// A row left short of 100 before a node without a width, a width tag left empty, and a row
+		// past 100 at the end of the list: each node still has its row.
+		[Fact]
+		public void RowsShortOfOrPastAHundredAreClosedNotLost()
+		{
+			OpenRowScreen();
+			Assert.Equal(1, Row("Half price on Mondays").ChildCount);
+			Assert.Equal(540, AppHost.Find("Half price on Mondays").Width);
+			Assert.Equal(1, Row("Cards welcome").ChildCount);
+			Assert.Same(Row("Seats outside"), Row("Soy milk"));
+			Assert.Equal(3, Row("Oat milk").ChildCount);
+			Assert.Empty(Device.Errors);
+		}
+
 		[Fact]
 		public void ToastCountsTheRowsMade()
 		{
