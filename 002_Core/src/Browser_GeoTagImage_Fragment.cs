@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 using System.Runtime;
 using System.Threading.Tasks;
 using Java.Lang;
@@ -118,11 +119,10 @@ namespace Core
 					// be null right after start-up.
 					Location currentLocation = GeoLocationListener.GetLastKnownLocation ();
 					if (currentLocation != null) {
-						// The coordinates use the current culture's ToString, so a culture with a
-						// decimal comma changes the URL format.
+						// The coordinates are written with a decimal point whatever the culture.
 						string strUri = "http://maps.google.com/maps" +
-							"?saddr=" + currentLocation.Latitude.ToString () + "," + currentLocation.Longitude.ToString () + 
-							"&daddr=" + nodeGeoTag.Lat + "," + nodeGeoTag.Long;
+							"?saddr=" + currentLocation.Latitude.ToString (CultureInfo.InvariantCulture) + "," + currentLocation.Longitude.ToString (CultureInfo.InvariantCulture) + 
+							"&daddr=" + nodeGeoTag.Lat.ToString (CultureInfo.InvariantCulture) + "," + nodeGeoTag.Long.ToString (CultureInfo.InvariantCulture);
 						Android.Content.Intent geoIntent = new Android.Content.Intent (Android.Content.Intent.ActionView, 
 						                                                               Android.Net.Uri.Parse (strUri));
 						activity.StartActivity (geoIntent);
@@ -168,9 +168,10 @@ namespace Core
 			btnNavigate = fragmentView.FindViewById (Resource.Id.linkEl_button) as Button;
 			
 			// set up the source for the image
-			string strUri = "http://maps.google.com/maps/api/staticmap?center=" + nodeGeoTag.Lat + "," + nodeGeoTag.Long + 
+			// The marker's label is the name's first letter, none for an empty name.
+			string strUri = "http://maps.google.com/maps/api/staticmap?center=" + nodeGeoTag.Lat.ToString (CultureInfo.InvariantCulture) + "," + nodeGeoTag.Long.ToString (CultureInfo.InvariantCulture) + 
 				"&zoom=16&size=320x160&maptype=roadmap" + 
-				"&mobile=true&markers=color:green|label:" + nodeGeoTag.Name.Substring(0, 1) + "|" + nodeGeoTag.Lat + "," + nodeGeoTag.Long +
+				"&mobile=true&markers=color:green|label:" + nodeGeoTag.Name.Substring(0, System.Math.Min(1, nodeGeoTag.Name.Length)) + "|" + nodeGeoTag.Lat.ToString (CultureInfo.InvariantCulture) + "," + nodeGeoTag.Long.ToString (CultureInfo.InvariantCulture) +
 					"&sensor=false&shadow=false";
 			
 			imgView.LayoutParameters.Width = innerWidthPx;

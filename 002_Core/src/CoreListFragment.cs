@@ -249,6 +249,9 @@ namespace Core
             foreach (CollapseItem defaultVisibleItem in this.listDefaultVisibleItems)
             {
                 var frag = this.listChildNodeDataViews.FirstOrDefault(f => f.node.ID == defaultVisibleItem.NodeID);
+                // A node after a paging break has no fragment yet.
+                if (frag == null)
+                    continue;
 
                 // The state map is indexed directly, so every SetID here must have been seeded by
                 // ChildNodeFirstPass. Otherwise the lookup throws KeyNotFoundException.
@@ -265,6 +268,8 @@ namespace Core
             foreach (CollapseItem defaultHiddenItem in this.listDefaultHiddenItems)
             {
                 var frag = this.listChildNodeDataViews.FirstOrDefault(f => f.node.ID == defaultHiddenItem.NodeID);
+                if (frag == null)
+                    continue;
 
                 // Hidden-list items use the inverse state, showing while the set is closed.
                 if (!activity.collapseGroupState[defaultHiddenItem.SetID])
@@ -1042,6 +1047,9 @@ namespace Core
             foreach (CollapseItem defaultVisibleItem in this.listDefaultVisibleItems)
             {
                 var frag = this.listChildNodeDataViews.FirstOrDefault(f => f.node.ID == defaultVisibleItem.NodeID);
+                // A node after a paging break has no fragment yet.
+                if (frag == null)
+                    continue;
 
                 if (activity.collapseGroupState[defaultVisibleItem.SetID])
                 {
@@ -1056,6 +1064,8 @@ namespace Core
             foreach (CollapseItem defaultHiddenItem in this.listDefaultHiddenItems)
             {
                 var frag = this.listChildNodeDataViews.FirstOrDefault(f => f.node.ID == defaultHiddenItem.NodeID);
+                if (frag == null)
+                    continue;
 
                 if (!activity.collapseGroupState[defaultHiddenItem.SetID])
                 {
@@ -1671,6 +1681,8 @@ namespace Core
             if (nodesToPage.Count > 0)
             {
                 nodesToPage = this.ProcessAdjacentViewsIntoRows(nodesToPage);
+                // Kept with the others, so refreshes, removals and collapse sets reach them too.
+                this.listChildNodeDataViews.AddRange(nodesToPage);
 
                 nodesToPage.ForEach(childFragment =>
                     {
@@ -1996,9 +2008,8 @@ namespace Core
                 {
                     if (dvRow.node.Type == "Node.Layout.Row")
                     {
-                        // This is a contains-test on the joined row ID, so removing node "a" also
-                        // removes a row whose ID contains "a" anywhere.
-                        bool doesRowContainAnyToRemove = listRefreshedChildDataViewsToRemove.Any(dv => dvRow.node.ID.Contains(dv.node.ID));
+                        // The row ID is "Row_" and its members' IDs joined by '|'.
+                        bool doesRowContainAnyToRemove = listRefreshedChildDataViewsToRemove.Any(dv => dvRow.node.ID.Substring(4).Split('|').Contains(dv.node.ID));
 
                         if (doesRowContainAnyToRemove)
                         {

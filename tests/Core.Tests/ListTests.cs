@@ -114,18 +114,29 @@ namespace Core.Tests
 			Assert.True(Device.Until(() => AppHost.Find("Wednesday: new beans") != null));
 			Assert.Null(AppHost.Find("Friday"));
 			Device.ScrollToEnd(scroll);
-			Assert.True(Device.Until(() => AppHost.Find("Friday: cake day") != null));
+			// The last page holds a cell of a collapse set that is open.
+			Assert.True(Device.Until(() => AppHost.Find("Friday: cake day") != null && AppHost.Find("Saturday: open late") != null));
 
-			// A refresh records the breaks anew: scrolling again adds no page twice.
-			Device.Scroll(scroll, 0);
-			Device.Refresh();
-			Assert.True(Device.Until(() => !((Android.Support.V4.Widget.SwipeRefreshLayout)AppHost.Find("SwipeRefreshLayout")).Refreshing));
-			Device.ScrollToEnd(scroll);
-			Device.WaitIdle();
-			var screen = Screen.Dump();
-			Assert.Single(screen.Split('\n'), line => line.Contains("Friday: cake day"));
-			Assert.Single(screen.Split('\n'), line => line.Contains("Wednesday: new beans"));
-			AssertInOrder(screen, "bitmap", "Wednesday", "Friday");
+			// A refresh records the breaks anew: scrolling again adds no page twice; it reaches the
+			// paged cells too.
+			try
+			{
+				AppHost.Backend.SetNode("list-day3", "{\"ID\":\"list-day3\",\"Type\":\"Node.FormControls.Label\",\"Name\":\"Wednesday: beans from Peru\",\"ParentID\":\"list-paged\",\"SortOrder\":4,\"Tags\":{}}");
+				Device.Scroll(scroll, 0);
+				Device.Refresh();
+				Assert.True(Device.Until(() => !((Android.Support.V4.Widget.SwipeRefreshLayout)AppHost.Find("SwipeRefreshLayout")).Refreshing));
+				Device.ScrollToEnd(scroll);
+				Device.WaitIdle();
+				var screen = Screen.Dump();
+				Assert.Single(screen.Split('\n'), line => line.Contains("Friday: cake day"));
+				Assert.Single(screen.Split('\n'), line => line.Contains("Wednesday: beans from Peru"));
+				AssertInOrder(screen, "bitmap", "Wednesday", "Friday");
+				Assert.Empty(Device.Errors);
+			}
+			finally
+			{
+				AppHost.Backend.SetNode("list-day3", "{\"ID\":\"list-day3\",\"Type\":\"Node.FormControls.Label\",\"Name\":\"Wednesday: new beans\",\"ParentID\":\"list-paged\",\"SortOrder\":4,\"Tags\":{}}");
+			}
 		}
 
 		[Fact]
@@ -173,8 +184,18 @@ namespace Core.Tests
 			Open("list", "Directions");
 			if (hasFix)
 				Device.LastLocation = new Android.Locations.Location("gps") { Latitude = 51.5, Longitude = -0.12 };
-			AppHost.Tap("Directions");
-			Device.WaitIdle();
+			// On a device whose culture writes a decimal comma.
+			var culture = Device.Invoke(() => System.Globalization.CultureInfo.CurrentCulture);
+			Device.Invoke(() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("fr-FR"));
+			try
+			{
+				AppHost.Tap("Directions");
+				Device.WaitIdle();
+			}
+			finally
+			{
+				Device.Invoke(() => System.Globalization.CultureInfo.CurrentCulture = culture);
+			}
 			Assert.Equal(opened, Device.OpenedIntents.Select(i => i.Data.ToString()).SingleOrDefault());
 			Assert.Equal(dialog, Device.Dialogs.Select(d => d.Message).SingleOrDefault());
 		}
