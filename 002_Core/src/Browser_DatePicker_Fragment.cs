@@ -209,7 +209,7 @@ namespace Core
 				if (dateToSet != DateTime.MinValue)
 				{
 					showButton = true;
-					imgClearDate.Visibility=ViewStates.Gone;
+					imgClearDate.Visibility=ViewStates.Visible;
 
 				}
 

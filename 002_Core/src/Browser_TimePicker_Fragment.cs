@@ -180,13 +180,15 @@ namespace Core
 		}
 
 		public void SetUpTime(){
-			timeToSet = pickerNode.Value;
+			// A time already in the form values, such as one the user picked, comes before the
+			// node's own.
+			timeToSet = app.FormValues.ContainsKey (pickerNode.ID) ? app.FormValues [pickerNode.ID].ToUTCDateTime () : pickerNode.Value;
 			bool hasTime = false;
-			// DateTime.MinValue on the node means no time has been set yet. In that case the clock
-			// falls back to now and only a hint is shown.
+			// DateTime.MinValue means no time has been set yet. In that case the clock falls back
+			// to now and only a hint is shown.
 			if (timeToSet != DateTime.MinValue) {
 				hasTime = true;
-				imgClearTime.Visibility = ViewStates.Gone;
+				imgClearTime.Visibility = ViewStates.Visible;
 			}
 			if (!hasTime) {
 				timeToSet = DateTime.Now;
@@ -203,7 +205,7 @@ namespace Core
 		{
 			base.OnResume ();
 			// The time is applied on each resume, after the views exist, so the text and the
-			// stored value match the node again.
+			// stored value match again.
 			SetUpTime ();
 		}
 		public  void OnTimeSet(string timeSet)

@@ -18,6 +18,12 @@ namespace Core
 		public System.DateTime startDate;
 		public bool saveUserSelection;
 
+		// The platform re-creates a dialog fragment, after a rotation or a restart, through this
+		// constructor; such a dialog has no cell to tell.
+		public DatePickerDialogFragment()
+		{
+		}
+
 		public DatePickerDialogFragment(Context _context, System.DateTime _startDate, DatePickerDialog.IOnDateSetListener _listener)
 		{
 			context = _context;
@@ -28,13 +34,14 @@ namespace Core
 		public override Dialog OnCreateDialog(Bundle savedInstanceState)
 		{
 			// Android counts months from 0.
-			return new DatePickerDialog(context, this, startDate.Year, startDate.Month - 1, startDate.Day);
+			return new DatePickerDialog(context ?? Activity, this, startDate.Year, startDate.Month - 1, startDate.Day);
 		}
 
 		public void OnDateSet(DatePicker view, int year, int monthOfYear, int dayOfMonth)
 		{
 			saveUserSelection = true;
-			listener.OnDateSet(view, year, monthOfYear, dayOfMonth);
+			if (listener != null)
+				listener.OnDateSet(view, year, monthOfYear, dayOfMonth);
 		}
 	}
 }

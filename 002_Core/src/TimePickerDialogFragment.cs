@@ -15,6 +15,12 @@ namespace Core
 		// Will start at the currently assigned time by default
 		public System.DateTime startTime;
 
+		// The platform re-creates a dialog fragment, after a rotation or a restart, through this
+		// constructor; such a dialog has no text field to fill.
+		public TimePickerDialogFragment()
+		{
+		}
+
 		public TimePickerDialogFragment(EditText _editTextTimeDialog, System.DateTime _startTime)
 		{
 			editTextTimeDialog = _editTextTimeDialog;
@@ -32,7 +38,8 @@ namespace Core
 		{
 			// Update the text field given to us
 			System.DateTime newTime = new System.DateTime(1, 1, 1, hourOfDay, minute, 0);
-			editTextTimeDialog.Text = newTime.ToString("HH:mm");
+			if (editTextTimeDialog != null)
+				editTextTimeDialog.Text = newTime.ToString("HH:mm");
 		}
 
 

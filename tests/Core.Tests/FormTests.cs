@@ -159,6 +159,44 @@ namespace Core.Tests
 			Assert.Equal(sent, Send().FirstOrDefault(l => l.StartsWith("Collection time")));
 		}
 
+		// Pickers whose nodes hold a date and a time: each can be cleared, and a time the user
+		// picked stays after the form resumes.
+		[Fact]
+		public void PickersWithAValueCanBeClearedAndKeepAPickedTimeOnResume()
+		{
+			var day = AppHost.Backend.Store.Find("forms-day").ToString();
+			var time = AppHost.Backend.Store.Find("forms-time").ToString();
+			try
+			{
+				AppHost.Backend.SetNode("forms-day", day.Replace("\"PickerType\"", "\"Value\": \"2030-03-04T00:00:00\", \"PickerType\""));
+				AppHost.Backend.SetNode("forms-time", time.Replace("\"PickerType\"", "\"Value\": \"0001-01-01T08:15:00\", \"PickerType\""));
+				OpenForm();
+				Assert.Equal("08:15", ((EditText)AppHost.Find("editTextTimeDialog")).Text);
+				AppHost.Tap("editTextTimeDialog");
+				Assert.True(Device.Until(() => Device.Dialogs.LastOrDefault() is TimePickerDialog));
+				Device.PickTime((TimePickerDialog)Device.Dialogs.Last(), 10, 45);
+				AppHost.Tap("Ask for a table");
+				AppHost.ScreenWith("Please ask again");
+				Device.Back();
+				Assert.True(Device.Until(() => Device.CurrentActivity.Title == "Order form"));
+				Assert.Equal("10:45", ((EditText)AppHost.Find("editTextTimeDialog")).Text);
+
+				AppHost.Tap("imgClearDate");
+				var lines = Send();
+				Assert.Contains("Collection time: 0001-01-01 10:45:00Z", lines);
+				Assert.DoesNotContain(lines, l => l.StartsWith("Collection day"));
+				Device.Back();
+				Assert.True(Device.Until(() => Device.CurrentActivity.Title == "Order form"));
+				AppHost.Tap("imgClearTime");
+				Assert.DoesNotContain(Send(), l => l.StartsWith("Collection time"));
+			}
+			finally
+			{
+				AppHost.Backend.SetNode("forms-day", day);
+				AppHost.Backend.SetNode("forms-time", time);
+			}
+		}
+
 		[Fact]
 		public void WalletPickerAddsACardThroughTheServersFormAndSendsThePickedCard()
 		{
