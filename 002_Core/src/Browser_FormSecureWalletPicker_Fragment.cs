@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using Android.Support.V4.App;
 using static Core.Node.FormControls;
 using System.Collections.Generic;
+using System.Linq;
 using Java.Util;
 using Android.Util;
 using Android.Runtime;
@@ -136,11 +137,9 @@ namespace Core
 					}else{
 						if (secureWalletItems != null){
 							try {
-								// Stores the chosen item's JSON as this field's form value. The
-								// index can fall outside the list, for example when the dictionary
-								// has more rows than secureWalletItems, and the catch swallows
-								// that.
-								app.FormValues [nodeSecureWalletPicker.ID] = secureWalletItems[e.Position - 2].JSON;
+								// Stores the chosen row's JSON as this field's form value. The rows
+								// are the dictionary's entries in order, as PopulatePicker lists them.
+								app.FormValues [nodeSecureWalletPicker.ID] = dictAdapterWalletItems.Values.ElementAt (e.Position);
 							} catch {
 							}
 						}
@@ -196,10 +195,12 @@ namespace Core
 		/// </summary>
 		public void PopulatePicker(){
 			secureWalletItems = app.SecureWalletItemRepository.GetAllWalletItems (nodeSecureWalletPicker.ItemType);
+			// Only the two fixed rows are kept from the last call, so an item gone from the
+			// repository, or of another item type, leaves no row.
+			dictAdapterWalletItems = dictAdapterWalletItems.Take (2).ToDictionary (p => p.Key, p => p.Value);
 			secureWalletItems.ForEach (item => {
-				// Skips items whose JSON is already present, so repeated calls do not add
-				// duplicates. An item whose name matches an existing key overwrites that entry's
-				// value.
+				// Skips items whose JSON is already present. An item whose name matches an
+				// existing key overwrites that entry's value.
 				if (!dictAdapterWalletItems.ContainsValue(item.JSON)){
 					dictAdapterWalletItems [item.Name] = item.JSON;
 				}

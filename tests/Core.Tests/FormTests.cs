@@ -216,6 +216,30 @@ namespace Core.Tests
 			Assert.Contains("Pay with: {\"last4\":\"1111\",\"expires\":\"2028-01-31\"}", Send());
 		}
 
+		// Two cards under one name show as one row; the row picked is the card sent, and a card
+		// no longer saved leaves the picker when the form resumes.
+		[Fact]
+		public void WalletPickerSendsThePickedRowsCardAndDropsCardsNoLongerSaved()
+		{
+			var app = AppHost.Boot();
+			foreach (var card in new[] { "{'name':'Ann Lee','data':{'last4':'1111','expires':'2028-01-31'}}", "{'name':'Ann Lee','data':{'last4':'1111','expires':'2029-05-31'}}", "{'name':'Bob Ray','data':{'last4':'3333','expires':'2031-03-31'}}" })
+				app.SecureWalletItemRepository.Save(Newtonsoft.Json.Linq.JObject.Parse(card.Replace("{'name'", "{'type':'CreditDebitCard','name'")));
+			AppHost.ScreenWith("Order form");
+			AppHost.Tap("Order form");
+			AppHost.ScreenWith("Send order");
+			Assert.Equal(4, View<Spinner>("spinnerFormSecureWalletPicker").Adapter.Count);
+			Device.Select(View<Spinner>("spinnerFormSecureWalletPicker"), 3);
+			Assert.Contains("Pay with: {\"last4\":\"3333\",\"expires\":\"2031-03-31\"}", Send());
+
+			var wallet = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SecureWallet.json");
+			var saved = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(wallet));
+			saved.Where(i => (string)i["Name"] == "Bob Ray").ToList().ForEach(i => i.Remove());
+			File.WriteAllText(wallet, saved.ToString());
+			Device.Back();
+			Assert.True(Device.Until(() => Device.CurrentActivity.Title == "Order form"));
+			Assert.True(Device.Until(() => View<Spinner>("spinnerFormSecureWalletPicker").Adapter.Count == 3), Screen.Dump());
+		}
+
 		[Fact]
 		public void ImagePickerSendsThePickedImage()
 		{
