@@ -176,8 +176,8 @@ namespace Core
 		public void SetUpView (bool reinflateView = false) 
 		{
 			
-			// UpdateContent asks for a fresh inflate; the new view is only assigned to the field
-			// and not added to the container here.
+			// A fresh inflate is only assigned to the field and not added to the container here;
+			// UpdateContent sets up the view that is shown.
 			if (reinflateView) {
 				LayoutInflater fragmentInflater = (LayoutInflater)fragmentView.Context.GetSystemService (Context.LayoutInflaterService);
 				fragmentView = fragmentInflater.Inflate (Resource.Layout.Browser_Image, fragContainer, false);
@@ -195,15 +195,15 @@ namespace Core
 			// need to grab the stored image dimensions from the parent Image and calc a display height that's appropriate
 			// to the screen width.
 			
-			float imageAspectYX = (float)nodeImage.SizeY / (float)nodeImage.SizeX;
+			float imageAspectYX = nodeImage.SizeX == 0 ? 0 : (float)nodeImage.SizeY / (float)nodeImage.SizeX;
 			
 			// The height follows the stored aspect: SizeX 800 and SizeY 600 at 400 px wide give
-			// 300 px. A SizeX of zero makes the ratio infinite or NaN.
+			// 300 px. With no stored aspect the height is the image's own.
 			int imageViewWidthPx = Convert.ToInt32 (innerWidthPx);
 			int imageViewHeightPx = Convert.ToInt32 (imageAspectYX * imageViewWidthPx);
 			
 			imgView.LayoutParameters.Width = imageViewWidthPx;
-			imgView.LayoutParameters.Height = imageViewHeightPx;
+			imgView.LayoutParameters.Height = imageViewHeightPx == 0 ? ViewGroup.LayoutParams.WrapContent : imageViewHeightPx;
 			
 			imgView.RequestLayout ();
 
@@ -274,9 +274,10 @@ namespace Core
 				fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag> (tag);
 				
 				((Activity)activity).RunOnUiThread (() => {
-					// Reinflating here is needed because SetUpView reattaches the click handlers'
-					// target view reference.
-					SetUpView (true);
+					// The shown view is set up again in place, so its click handlers stay; as in
+					// OnCreateView, the fragment's tag goes back on it afterwards.
+					SetUpView (false);
+					fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag> (tag);
 				});
 
 			} catch { }

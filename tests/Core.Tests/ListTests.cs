@@ -164,6 +164,32 @@ namespace Core.Tests
 			}
 		}
 
+		// A refresh shows the image at its node's new size; a node with no stored width shows it
+		// at the image's own.
+		[Fact]
+		public void ImageCellFollowsItsNodesSizeOnRefresh()
+		{
+			Open("list", "Tap the picture for opening hours");
+			var photo = AppHost.Backend.Store.Find("list-photo").ToString();
+			try
+			{
+				foreach (var (sizeX, sizeY, shown) in new[] { (16, 12, 810), (0, 8, 1080) })
+				{
+					var changed = JObject.Parse(photo);
+					changed["SizeX"] = sizeX;
+					changed["SizeY"] = sizeY;
+					AppHost.Backend.SetNode("list-photo", changed.ToString());
+					Device.Refresh();
+					Assert.True(Device.Until(() => Screen.Dump().Contains("bitmap 1080x" + shown)), Screen.Dump());
+				}
+				Assert.Empty(Device.Errors);
+			}
+			finally
+			{
+				AppHost.Backend.SetNode("list-photo", photo);
+			}
+		}
+
 		[Fact]
 		public void DrawerShowsTheDrawerNodesChildrenAndItsCellsWork()
 		{
