@@ -179,12 +179,12 @@ namespace Core
 										activity.UpdateListFragment ();
 										if (app.PlayVoucherActivationSound) {
 											try {
-												// Stop and Reset run only when the sound is already
-												// playing. If mp is null, Start throws and the catch
-												// swallows it.
+												// Stop and Prepare run only when the sound is already
+												// playing, so it starts again. If mp is null, Start
+												// throws and the catch swallows it.
 												if (mp != null && mp.IsPlaying) {
 													mp.Stop ();
-													mp.Reset ();
+													mp.Prepare ();
 												}
 												mp.Start ();
 											} catch (Exception exc) {
@@ -263,6 +263,9 @@ namespace Core
 		public override void OnDestroyView ()
 		{
 			base.OnDestroyView ();
+			// The player made in OnActivityCreated goes with the view.
+			if (mp != null)
+				mp.Release ();
 		}
 		
 		public override void OnCreateContextMenu (IContextMenu menu, View view, IContextMenuContextMenuInfo menuInfo)

@@ -139,16 +139,16 @@ namespace Core
 						// Only the horizontal DPI is used, truncated to an int. With 320.5 dpi,
 						// "1.5 in" gives (int)(1.5 * 320) = 480 px.
 						int DPI = (int)outMetrics.Xdpi;
-						// float.Parse uses the thread culture set above, so a comma-decimal locale
-						// reads "1.5" differently or throws.
-						codeRequiredHeight = (int)(float.Parse (value) * (float)DPI);
+						// The number is read with a decimal point, whatever the thread culture set
+						// above.
+						codeRequiredHeight = (int)(float.Parse (value, CultureInfo.InvariantCulture) * (float)DPI);
 
 					} else if (units == "mm") {
 						// Pixels per millimetre come from the truncated X DPI times 0.0393 inches
-						// per millimetre, truncated again. With 320 dpi, that gives (int)12.576 =
-						// 12 px/mm, so "30 mm" gives 360 px.
-						int DPmm = (int)(((int)outMetrics.Xdpi) * 0.0393);
-						codeRequiredHeight = (int)(float.Parse (value) * (float)DPmm);
+						// per millimetre. With 320 dpi, that gives 12.576 px/mm, so "30 mm" gives
+						// 377 px.
+						float DPmm = (float)(((int)outMetrics.Xdpi) * 0.0393);
+						codeRequiredHeight = (int)(float.Parse (value, CultureInfo.InvariantCulture) * DPmm);
 					}
 
 					//trim is to screen if required
@@ -233,8 +233,10 @@ namespace Core
 			if (activity.voucherCodeRows == null) {
 				activity.voucherCodeRows = new List<Tuple<INode,View,int>> ();
 			}
-			// Each fragment adds its own row. GetVoucherCode later looks a row up by node ID, so
-			// the size stored here is the size used when the barcode is redrawn.
+			// Each fragment adds its own row, in place of one an earlier view of the same node
+			// added. GetVoucherCode later looks a row up by node ID, so the size stored here is
+			// the size used when the barcode is redrawn.
+			activity.voucherCodeRows.RemoveAll (v => v.Item1.ID == voucherBarCode.ID);
 			activity.voucherCodeRows.Add (new Tuple<INode, View, int> (voucherBarCode, fragmentView, codeRequiredHeight));
 
 
@@ -327,11 +329,16 @@ namespace Core
 				string strLogic = voucherBarCode.Logic;
 				
 				// The completion value of the barcode script becomes the encoded text. A script
-				// error here is not caught.
-				string strLogicResult = app.jsEngine.Execute (strLogic).GetCompletionValue ().ToString ();
+				// that fails draws no code, so the error dialog below shows.
+				Bitmap barcodeImageBitmap = null;
+				try {
+					string strLogicResult = app.jsEngine.Execute (strLogic).GetCompletionValue ().ToString ();
 				
-				Bitmap barcodeImageBitmap = GetVoucherCode (activity, strLogicResult, voucherBarCode.ID);
-				activity.BitmapCache [strLogicResult] = barcodeImageBitmap;
+					barcodeImageBitmap = GetVoucherCode (activity, strLogicResult, voucherBarCode.ID);
+					activity.BitmapCache [strLogicResult] = barcodeImageBitmap;
+				} catch (Exception e) {
+					Utilities.ConsoleLog (e);
+				}
 				
 				if (barcodeImageBitmap != null) {
 					imgVoucherCode.SetImageBitmap (barcodeImageBitmap);

@@ -400,10 +400,12 @@ namespace Core
 
         public void UpdateCountdown()
         {
-            // The TimeSpan can go negative after expiry, and then every component is negative. For
-            // example, 1 day 2 h 3 min 4 s left shows Days=1, Hours=2, Minutes=3, Seconds=4. Hours
-            // never exceeds 23 because the whole days sit in Days.
+            // After expiry the countdown stays at zero. For example, 1 day 2 h 3 min 4 s left shows
+            // Days=1, Hours=2, Minutes=3, Seconds=4. Hours never exceeds 23 because the whole days
+            // sit in Days.
             TimeSpan ts = voucherExpiry.Subtract (DateTime.UtcNow);
+            if (ts < TimeSpan.Zero)
+                ts = TimeSpan.Zero;
             Utilities.ConsoleLog(ts.Days + " " + ts.Hours + " " + ts.Minutes + " " + ts.Seconds);
             // the days element tvCountdownDays doesnt exist in the short style
             // leading zero values are shown as empty

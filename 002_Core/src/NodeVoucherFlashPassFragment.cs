@@ -669,7 +669,7 @@ namespace Core
 					layoutExpired.Visibility = ViewStates.Visible;
 
 					// Something malicious happened i.e clock tamepring
-					if (nodeVoucher.ForceExpired || app.VouchersTimeTampered.Contains(nodeVoucher.ID))
+					if (nodeVoucher != null && (nodeVoucher.ForceExpired || app.VouchersTimeTampered.Contains(nodeVoucher.ID)))
 					{
 						// This replaces the dated expiry text with the tampering message.
 						txtExpiredAR.Text = app.Localisation.GetStringWithKey("ExpiredDueToClockTampering");

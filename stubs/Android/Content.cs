@@ -254,7 +254,7 @@ namespace Android.Locations
 
 namespace Android.Media
 {
-	// Plays nothing. As on Android, Start() after Stop() or Reset() throws (the player is no longer prepared).
+	// Plays nothing. As on Android, Start() after Stop() throws until Prepare() (the player is no longer prepared).
 	public class MediaPlayer : Java.Lang.Object
 	{
 		bool prepared = true;
@@ -278,7 +278,12 @@ namespace Android.Media
 			prepared = false;
 		}
 
-		public void Reset()
+		public void Prepare()
+		{
+			prepared = true;
+		}
+
+		public void Release()
 		{
 			IsPlaying = false;
 			prepared = false;

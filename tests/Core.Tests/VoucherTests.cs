@@ -302,6 +302,47 @@ namespace Core.Tests
 				Assert.Equal(code, Decode(bitmap));
 		}
 
+		// The season ticket's code is 1.5 in wide: 720 px at 480 dpi, also where the language
+		// chosen writes a decimal comma.
+		[Fact]
+		public void BarcodeOfAPhysicalSizeIsThatWideInACommaDecimalLanguage()
+		{
+			Device.Boot(typeof(CoreApplication).Assembly, AppHost.NewDataDir(), new Dictionary<string, string> { { "HostRoot", AppHost.Backend.Root }, { "Language", "fr" }, { "Locale", "FR" } });
+			((CoreApplication)Device.App).LanguageSupport = true;
+			var culture = Device.Invoke(() => System.Globalization.CultureInfo.CurrentCulture);
+			try
+			{
+				Open("v-season", "imgVoucherCode");
+				Assert.Equal("fr-FR", Device.Invoke(() => System.Globalization.CultureInfo.CurrentCulture.Name));
+				Assert.Equal(720, ((BitmapDrawable)((ImageView)AppHost.Find("imgVoucherCode")).Drawable).Bitmap.Width);
+				Assert.Equal("GAL-SEASON-42", ShownCode());
+			}
+			finally
+			{
+				Device.Invoke(() => System.Globalization.CultureInfo.CurrentCulture = culture);
+			}
+		}
+
+		[Fact]
+		public void BarcodeScriptThatFailsShowsTheErrorDialog()
+		{
+			var code = AppHost.Backend.Store.Find("v-season-code").ToString();
+			try
+			{
+				var broken = JObject.Parse(code);
+				broken["Logic"] = "'GAL-' +";
+				AppHost.Backend.SetNode("v-season-code", broken.ToString());
+				AppHost.Boot();
+				Open("v-season", "imgVoucherCode");
+				Assert.True(Device.Until(() => Device.Dialogs.Any(d => d.Title == "Sorry" && d.Message == "The voucher code could not be created")), Screen.Dump());
+				Assert.Empty(Device.Errors);
+			}
+			finally
+			{
+				AppHost.Backend.SetNode("v-season-code", code);
+			}
+		}
+
 		// Issue 10, item 2: an active voucher's flash pass is valid, not expired.
 		[Fact]
 		public void FlashPassOfAnActiveVoucherIsAnimated()
