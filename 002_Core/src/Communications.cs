@@ -121,7 +121,7 @@ namespace Core
 				request.Headers.Add (HttpRequestHeader.AcceptEncoding, "gzip");
 				request.AutomaticDecompression = DecompressionMethods.GZip;
 				//Use UTC time only to avoid depending on the regional settings of the device.
-				request.Headers["c3-clienttime"] = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds.ToString();
+				request.Headers["c3-clienttime"] = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
 				if (Parameters == null) {
 					Parameters = new Dictionary<string, string> ();
@@ -216,16 +216,16 @@ namespace Core
 				Console.WriteLine (URL.Split('?')[0]);
 
 				if (app != null && app.LocationLatitude != 0 && app.LocationLongitude != 0) {
-					Parameters["c3-userlat"] = app.LocationLatitude.ToString();
-					Parameters["c3-userlong"] = app.LocationLongitude.ToString();
+					Parameters["c3-userlat"] = app.LocationLatitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+					Parameters["c3-userlong"] = app.LocationLongitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
 				} else {
 					try{
 						if(GeoLocation.GeoLocationListener.Initialised){
 							var location = GeoLocation.GeoLocationListener.GetLastKnownLocation();
 
 							if(location != null){
-								Parameters["c3-userlat"] = location.Latitude.ToString();
-								Parameters["c3-userlong"] = location.Longitude.ToString();
+								Parameters["c3-userlat"] = location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+								Parameters["c3-userlong"] = location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
 							}
 						}
 					}catch{}
@@ -244,7 +244,13 @@ namespace Core
 
 				Utilities.ConsoleLog (request.RequestUri.GetLeftPart(UriPartial.Path));
 
-				HttpWebResponse response = (HttpWebResponse)request.GetResponse ();
+				HttpWebResponse response;
+				try {
+					response = (HttpWebResponse)request.GetResponse ();
+				} catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Forbidden) {
+					// A 403 answer comes as an exception; it is handled below like any answer.
+					response = (HttpWebResponse)ex.Response;
+				}
 				requestStream = response.GetResponseStream ();
 
 				if(response.StatusCode == HttpStatusCode.Forbidden){
@@ -258,7 +264,7 @@ namespace Core
 								//so the current activity is finished here.
 								((CoreApplication)Android.App.Application.Context).CurrentActivity.Finish();
 
-								Toast.MakeText(Android.App.Application.Context, app.Localisation.GetStringWithKey("Message403"), ToastLength.Long).Show();
+								Toast.MakeText(Android.App.Application.Context, ((CoreApplication)Android.App.Application.Context).Localisation.GetStringWithKey("Message403"), ToastLength.Long).Show();
 							});
 					}
 					catch(Exception ex){
@@ -517,7 +523,7 @@ namespace Core
 			
 			if(Caller != null){
 
-				 app = Communications.GetAppInstanceFromCaller(Caller);
+				 app = Communications.GetAppInstanceFromCaller(Caller) ?? (CoreApplication)Android.App.Application.Context;
 
 				PerformRequestAsync(Caller, cstrCheckIn, new Dictionary<string, string>(), str => 
 					{
@@ -639,6 +645,7 @@ namespace Core
 
 					}catch(Exception ex){
 						Utilities.ConsoleLog( ex + "");
+						OnFailure.Invoke(ex.Message);
 					}
 
 				}, ex => {
@@ -719,7 +726,7 @@ namespace Core
 		{
 			var endpoint = cstrGetBrandContent;
 
-			PerformRequestAsync(null, endpoint, new Dictionary<string, string>(), async str =>
+			PerformRequestAsync(null, endpoint, new Dictionary<string, string>(), str =>
 				{
 					var nodes = NodeFactory.FromJson(str);
 
@@ -734,9 +741,10 @@ namespace Core
 						Settings.SaveSetting(Android.App.Application.Context, "BrandContent", nodes.First().ID);
 						app.BrandContent = nodes.First().ID;
 
-						await app.NodeStore.Add(nodes, false, false, false, true);
+						// Waited for here, so that a failure reaches the request's own error handling.
+						app.NodeStore.Add(nodes, false, false, false, true).Wait();
 
-						await app.NodeStore.SaveToCache();
+						app.NodeStore.SaveToCache().Wait();
 					
 						OnSuccess();
 
@@ -852,7 +860,7 @@ namespace Core
 				if (reply.Count () > 0) {
 
 					CoreApplication app = null;
-					app = Communications.GetAppInstanceFromCaller(Caller);
+					app = Caller == null ? null : Communications.GetAppInstanceFromCaller(Caller);
 
 					if (Caller != null) {
 
@@ -1073,11 +1081,14 @@ namespace Core
 
 		public static void GetAutoCompleteResults(Object Caller, INode node, Action<INode> OnSuccess, Action OnFailure)
 		{
-			var uri = string.Format (cstrAddBookmark);
+			// The text box's postback part-URI ("part://A.B.C" is the endpoint "A/B/C"); the caller
+			// sends the typed text with the form values.
+			var uri = node.Tags["Style.Cell.PostbackUri"].Substring(7).Replace('.', '/');
 
 			var parameters = new Dictionary<string, string> ();
+			parameters ["node"] = node.ToXml ();
 			
-			PerformRequestAsync(null, uri, parameters, str => 
+			PerformRequestAsync(Caller, uri, parameters, str => 
 				{
 					var nodes = NodeFactory.FromJson(str);
 
@@ -1121,9 +1132,9 @@ namespace Core
 			var apiEndpoint = partUri.Substring(7, (partUri.Length - 7)).Replace('.', '/');
 
 			var dictParams = new Dictionary<string, string>();
-			dictParams ["c3-mapregion-latitude"] = latitude.ToString();
-			dictParams ["c3-mapregion-longitude"] = longitude.ToString();
-			dictParams ["c3-mapregion-radius"] = radius.ToString("n3");
+			dictParams ["c3-mapregion-latitude"] = latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+			dictParams ["c3-mapregion-longitude"] = longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+			dictParams ["c3-mapregion-radius"] = radius.ToString("n3", System.Globalization.CultureInfo.InvariantCulture);
 			
 			PerformRequestAsync(null, apiEndpoint, dictParams, str => 
 				{

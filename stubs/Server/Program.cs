@@ -95,12 +95,18 @@ namespace Server
 				Req.AddQuery(req.P, q < 0 ? "" : raw.Substring(q + 1));
 				Req.AddQuery(req.P, Encoding.UTF8.GetString(ReadBody(ctx.Request)));
 				object reply;
+				int status = 200;
 				lock (gate)
 				{
 					try
 					{
 						req.User = Store.Authed(req.H("c3-userauth"));
 						reply = Endpoints.Handle(req);
+					}
+					catch (UnauthorizedAccessException ex)
+					{
+						status = 403;
+						reply = Nodes.Error(ex.Message);
 					}
 					catch (Exception ex)
 					{
@@ -109,7 +115,7 @@ namespace Server
 					}
 				}
 				var text = reply as string ?? JsonConvert.SerializeObject(reply, Formatting.None);
-				Send(ctx, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(text));
+				Send(ctx, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(text));
 			}
 			catch (Exception ex)
 			{

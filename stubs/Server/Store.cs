@@ -117,6 +117,9 @@ namespace Server
 		// leaving out the subtrees that need login when the request has no valid auth.
 		public JArray Page(JObject root, bool authed)
 		{
+			// A page with Forbidden: true is refused to every device (HTTP 403).
+			if ((bool?)root["Forbidden"] == true)
+				throw new UnauthorizedAccessException("Forbidden");
 			if (!Visible(root, authed))
 				return Nodes.AuthRequired();
 			var page = new JArray();

@@ -70,6 +70,18 @@ namespace Core.Tests
 		}
 
 		[Fact]
+		public void PageTheServerRefusesEndsTheSessionAndOpensTheLoginForm()
+		{
+			var app = Launch();
+			Assert.Equal("ok", Await<string>(r => Communications.Login(app, "07700900001", "1234", () => r("ok"), r)));
+			Device.StartActivity("ABS_Browser_Activity", new Dictionary<string, string> { { "NodeID", "staff" } });
+			Assert.StartsWith("ABS_Browser_Activity \"Log in\"", AppHost.ScreenWith("PIN"));
+			Assert.Contains("Your session has ended. Please log in again.", Device.Toasts);
+			Assert.Empty(app.RuntimeAuthHeader);
+			Assert.Equal(2, Device.Activities.Count);
+		}
+
+		[Fact]
 		public void AccountEditorNeedsTheAuthHeaderTheServerIssuedAtLogin()
 		{
 			var app = Launch();
@@ -252,6 +264,15 @@ namespace Core.Tests
 			Assert.Equal("bookmarks", Await<INode>(r => Communications.AddBookmark(app, about, r, () => r(null))).ID);
 			Assert.Same(about, Await<INode>(r => Communications.RemoveBookmark(app, about, r, () => r(null))));
 			Assert.Null(Await<INode>(r => Communications.RemoveBookmark(app, about, r, () => r(null))));
+		}
+
+		[Fact]
+		public void AutoCompleteResultsComeFromTheTextBoxsPostbackUri()
+		{
+			var app = Launch();
+			app.FormValues["forms-find-q"] = "Crois";
+			var box = NodeFactory.GetNode(AppHost.Backend.Store.Find("forms-find-q"));
+			Assert.Equal("forms-find", Await<INode>(r => Communications.GetAutoCompleteResults(app, box, r, () => r(null)))?.ID);
 		}
 
 		[Theory]
