@@ -164,7 +164,10 @@ namespace Core
 				}
 				if (!string.IsNullOrEmpty (this.strSlowRequestMessage)) {
 					// After 3000 ms the slow-request text is shown in the activity's progress
-					// dialog; the timer stops itself after firing once.
+					// dialog; the timer stops itself after firing once. An earlier submit's timer
+					// is let go first.
+					if (this.timerSlowRequestMessage != null)
+						this.timerSlowRequestMessage.Dispose ();
 					this.timerSlowRequestMessage = new System.Timers.Timer ();
 					this.timerSlowRequestMessage.Interval = 3000;
 					this.timerSlowRequestMessage.Enabled = true;

@@ -33,6 +33,8 @@ namespace Core
 		System.Timers.Timer timerAutoComplete;
 
 		bool isGettingResults;
+		// Set when a pause stopped a running countdown, which the next resume starts again.
+		bool isAutoCompletePaused;
 
 		float parentWidthPx;
 
@@ -144,14 +146,18 @@ namespace Core
 									}
 								}
 
+								// The progress bar goes whatever came back, and on a failure.
+								activity.RunOnUiThread(() => { progressBar.Visibility = ViewStates.Invisible; });
 								isGettingResults = false;
 								timerAutoComplete.Stop();
 
 							}catch {
+								activity.RunOnUiThread(() => { progressBar.Visibility = ViewStates.Invisible; });
 								isGettingResults = false;
 								timerAutoComplete.Stop();
 							}
 						}, (ex) => {
+							activity.RunOnUiThread(() => { progressBar.Visibility = ViewStates.Invisible; });
 							isGettingResults = false;
 							timerAutoComplete.Stop();
 						});
@@ -186,6 +192,7 @@ namespace Core
 				if (isAutoComplete) {
 					// Every text change restarts the countdown, so a fetch happens only after
 					// typing stops for the full delay.
+					timerAutoComplete.Stop();
 					timerAutoComplete.Start();
 				}
 			};
@@ -271,13 +278,13 @@ namespace Core
 					editText.InputType = Android.Text.InputTypes.ClassNumber;
 					break;
 				case "Email":
-					editText.InputType = Android.Text.InputTypes.TextVariationEmailAddress;
+					editText.InputType = Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationEmailAddress;
 					break;
 				case "Uppercase":
 					// Uppercase input only affects new typing, so existing text is converted
 					// first.
 					editText.Text = editText.Text.ToUpper (); // change any existing text to uppercase first
-					editText.InputType = Android.Text.InputTypes.TextFlagCapCharacters;
+					editText.InputType = Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextFlagCapCharacters;
 					break;
 				default:
 					break;
@@ -287,11 +294,11 @@ namespace Core
 			}
 			if (nodeTextBox.Password) {
 				editText.TransformationMethod = Android.Text.Method.PasswordTransformationMethod.Instance;
-				// Each InputType assignment replaces the previous one, so only
-				// TextFlagNoSuggestions stays in effect. Masking comes from the transformation
+				// Each InputType assignment replaces the previous one, so the last holds the text
+				// class, the variation and no suggestions. Masking comes from the transformation
 				// method.
 				editText.InputType = Android.Text.InputTypes.TextVariationVisiblePassword;
-				editText.InputType = Android.Text.InputTypes.TextFlagNoSuggestions;
+				editText.InputType = Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationVisiblePassword | Android.Text.InputTypes.TextFlagNoSuggestions;
 			} else {
 				editText.TransformationMethod = null;
 			}
@@ -368,15 +375,17 @@ namespace Core
 		{
 			base.OnResume ();
 			PopulateEditTextOnResume ();
-			if (timerAutoComplete != null && timerAutoComplete.Enabled) {
+			if (timerAutoComplete != null && isAutoCompletePaused) {
+				isAutoCompletePaused = false;
 				timerAutoComplete.Start ();
 			}
 		}
 		public override void OnPause ()
 		{
 			base.OnPause ();
-			if (timerAutoComplete != null && !timerAutoComplete.Enabled) {
+			if (timerAutoComplete != null && timerAutoComplete.Enabled) {
 				timerAutoComplete.Stop ();
+				isAutoCompletePaused = true;
 			}
 		}
 		/// <summary>

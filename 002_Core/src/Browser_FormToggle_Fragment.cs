@@ -166,9 +166,13 @@ namespace Core
 				textTitle.Visibility = ViewStates.Gone;
 			}
 			
-			if (!string.IsNullOrEmpty (foregroundColor)) {
-				Color foregroundColorValue = Utilities.GetColorFromHexString (foregroundColor);
-				textTitle.SetTextColor (foregroundColorValue);
+			try {
+				if (!string.IsNullOrEmpty (foregroundColor)) {
+					Color foregroundColorValue = Utilities.GetColorFromHexString (foregroundColor);
+					textTitle.SetTextColor (foregroundColorValue);
+				}
+			} catch (System.Exception) {
+				// a colour that does not parse leaves the default
 			}
 			
 			try {

@@ -54,6 +54,7 @@ namespace Core
             }
 
             Utilities.ConsoleLog(this.GetType().Name + "--> Full response was: " + string.Join(", ", fullResponse));
+            p.Dispose();
             return fullResponse;
         }
     }
