@@ -25,6 +25,8 @@ namespace Core
 		{
 			app = (CoreApplication)activity.Application;
 			RestoreNode(app, bundle);
+			if (node == null)
+				return RemoveForMissingNode();
 			fragmentView = inflater.Inflate(Resource.Layout.Browser_FormButton_Fragment_Cell, container, false);
 			btnAddToBucket = fragmentView.FindViewById<Button>(Resource.Id.btnFormControlButton);
 			btnAddToBucket.Text = app.Localisation.GetStringWithKey("AddToBasket");

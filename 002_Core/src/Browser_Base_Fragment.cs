@@ -54,6 +54,16 @@ namespace Core
 				tagName = bundle.GetString("tagName");
 		}
 
+		/// <summary>
+		/// For a re-created cell whose node neither the store nor the saved JSON gives back: it has
+		/// nothing to show, so it takes itself out of its list and has no view.
+		/// </summary>
+		protected View RemoveForMissingNode()
+		{
+			FragmentManager.BeginTransaction().Remove(this).CommitAllowingStateLoss();
+			return null;
+		}
+
 		public override void OnAttach(Android.App.Activity _activity)
 		{
 			base.OnAttach(_activity);

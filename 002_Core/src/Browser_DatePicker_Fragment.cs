@@ -93,6 +93,8 @@ namespace Core
 			if (this.tagName == null) {
 				this.tagName = bundle.GetString ("tagName");
 			}
+			if (this.node == null)
+				return RemoveForMissingNode ();
 
 
 			this.fragmentView = inflater.Inflate (Resource.Layout.Browser_DatePicker_Fragment_Cell, container, false);

@@ -79,6 +79,8 @@ namespace Core
 			if (this.tagName == null) {
 				this.tagName = bundle.GetString ("tagName");
 			}
+			if (this.node == null)
+				return RemoveForMissingNode ();
 
 			// Nodes tagged "Node.HasJavascript" = "1" are replaced by their evaluated form; the
 			// flag makes OnResume evaluate again with the stored node.
@@ -120,7 +122,9 @@ namespace Core
 		public override void OnDestroy ()
 		{
 			base.OnDestroy ();
-			this.btnFormControlButton.Click -= this.btnFormControlButton_Click;
+			// A cell removed for a missing node has no button.
+			if (this.btnFormControlButton != null)
+				this.btnFormControlButton.Click -= this.btnFormControlButton_Click;
 			if (this.timerSlowRequestMessage != null) {
 				this.timerSlowRequestMessage.Stop ();
 				this.timerSlowRequestMessage.Dispose ();

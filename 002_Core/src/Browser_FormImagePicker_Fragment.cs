@@ -28,6 +28,8 @@ namespace Core
 		{
 			app = (CoreApplication)activity.Application;
 			RestoreNode(app, bundle);
+			if (node == null)
+				return RemoveForMissingNode();
 			fragmentView = inflater.Inflate(Resource.Layout.Browser_FormImagePicker, container, false);
 			fragmentView.FindViewById<TextView>(Resource.Id.textTitle).Text = node.Name;
 			imgPicked = fragmentView.FindViewById<ImageView>(Resource.Id.imgPicked);

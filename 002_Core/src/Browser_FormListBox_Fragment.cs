@@ -83,6 +83,8 @@ namespace Core
 			if (this.tagName == null) {
 				this.tagName = bundle.GetString ("tagName");
 			}
+			if (this.node == null)
+				return RemoveForMissingNode ();
 
 
 			this.fragmentView = inflater.Inflate (Resource.Layout.Browser_FormListBox_Fragment_Cell, container, false);
@@ -267,7 +269,9 @@ namespace Core
 		{
 
 			base.OnResume ();
-			this.PopulatePicker();
+			// A cell removed for a missing node has nothing to fill.
+			if (this.node != null)
+				this.PopulatePicker();
 		}
 
 	}

@@ -23,6 +23,8 @@ namespace Core
 		{
 			app = (CoreApplication)activity.Application;
 			RestoreNode(app, bundle);
+			if (node == null)
+				return RemoveForMissingNode();
 			fragmentView = inflater.Inflate(Resource.Layout.Browser_FormListBox_Fragment_Cell, container, false);
 			fragmentView.FindViewById<TextView>(Resource.Id.textTitle).Text = node.Name;
 

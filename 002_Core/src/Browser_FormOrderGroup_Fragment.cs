@@ -23,6 +23,8 @@ namespace Core
 		{
 			app = (CoreApplication)activity.Application;
 			RestoreNode(app, bundle);
+			if (node == null)
+				return RemoveForMissingNode();
 			fragmentView = inflater.Inflate(Resource.Layout.browser_orderable_option, container, false);
 			var layoutOptions = fragmentView.FindViewById<LinearLayout>(Resource.Id.layoutBrowserOrderableOption);
 

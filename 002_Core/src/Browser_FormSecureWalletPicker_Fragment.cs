@@ -70,7 +70,7 @@ namespace Core
 			// restore node from serialisation
 			if (node == null) {
 				// Tries the node store first and falls back to parsing the saved JSON. If both
-				// fail, node stays null and the later node.Name access throws.
+				// fail, node stays null and the cell removes itself.
 				node = app.NodeStore.NodeWithID (bundle.GetString ("nodeID"));
 				if (node == null) { // handle recreation from serialised node
 					var strNodeJSON = bundle.GetString ("nodeJSON");
@@ -84,6 +84,8 @@ namespace Core
 			if (tagName == null) {
 				tagName = bundle.GetString ("tagName");
 			}
+			if (node == null)
+				return RemoveForMissingNode ();
 			fragmentView = inflater.Inflate (Resource.Layout.FormSecureWalletPicker, container, false);
 
 			nodeSecureWalletPicker = node as SecureWalletPicker;
@@ -259,7 +261,9 @@ namespace Core
 		public override void OnResume ()
 		{
 			base.OnResume ();
-			PopulatePicker ();
+			// A cell removed for a missing node has nothing to fill.
+			if (node != null)
+				PopulatePicker ();
 		}
 	}
 }

@@ -78,6 +78,8 @@ namespace Core
 			if (tagName == null) {
 				tagName = bundle.GetString ("tagName");
 			}
+			if (node == null)
+				return RemoveForMissingNode ();
 			fragmentView = inflater.Inflate (Resource.Layout.FormTextBox, container, false);
 
 			nodeTextBox = node as TextBox;
@@ -374,7 +376,9 @@ namespace Core
 		public override void OnResume ()
 		{
 			base.OnResume ();
-			PopulateEditTextOnResume ();
+			// A cell removed for a missing node has nothing to fill.
+			if (node != null)
+				PopulateEditTextOnResume ();
 			if (timerAutoComplete != null && isAutoCompletePaused) {
 				isAutoCompletePaused = false;
 				timerAutoComplete.Start ();

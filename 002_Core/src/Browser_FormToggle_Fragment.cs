@@ -95,7 +95,7 @@ namespace Core
 					string strJSON = bundle.GetString ("nodeJSON");
 					try {
 						// A null or malformed JSON string is swallowed, so node stays null and the
-						// later cast gives a null nodeToggle.
+						// cell removes itself below.
 						JObject jsonNode = JObject.Parse (strJSON);
 						node = NodeFactory.GetNode (jsonNode);
 					} catch {
@@ -106,6 +106,8 @@ namespace Core
 			if (tagName == null) {
 				tagName = bundle.GetString ("tagName");
 			}
+			if (node == null)
+				return RemoveForMissingNode ();
 			
 			// inflate the Fragment view
 			fragmentView = inflater.Inflate (Resource.Layout.Browser_FormToggle, container, false);
@@ -238,7 +240,9 @@ namespace Core
 		public override void OnResume() {
 			base.OnResume ();
 			
-			SetToggleValue ();
+			// A cell removed for a missing node has nothing to set.
+			if (node != null)
+				SetToggleValue ();
 		}
 		
 		public void SetToggleValue () 

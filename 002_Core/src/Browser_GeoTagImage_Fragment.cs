@@ -99,6 +99,8 @@ namespace Core
 			if (tagName == null) {
 				tagName = bundle.GetString ("tagName");
 			}
+			if (node == null)
+				return RemoveForMissingNode ();
 			
 			// inflate the Fragment view
 			fragmentView = inflater.Inflate (Resource.Layout.Browser_GeoTagImage, container, false);

@@ -100,6 +100,8 @@ namespace Core
 			if (tagName == null) {
 				tagName = bundle.GetString ("tagName");
 			}
+			if (node == null)
+				return RemoveForMissingNode ();
 			
 			if (node.Tags != null) {
 				// Script evaluation happens before the collapse check and the styling so that both

@@ -78,6 +78,8 @@ namespace Core
 			if (tagName == null) {
 				tagName = bundle.GetString("tagName");
 			}
+			if (node == null)
+				return RemoveForMissingNode ();
 
 			// The node may be swapped for its JavaScript-evaluated copy. The flag tells OnResume
 			// to evaluate it again against a fresh copy from the store.

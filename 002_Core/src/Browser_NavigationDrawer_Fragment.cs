@@ -27,6 +27,8 @@ namespace Core
 		{
 			app = (CoreApplication)activity.Application;
 			RestoreNode(app, bundle);
+			if (node == null)
+				return RemoveForMissingNode();
 			fragmentView = inflater.Inflate(Resource.Layout.Browser_NavigationDrawer, container, false);
 			return fragmentView;
 		}
@@ -34,7 +36,9 @@ namespace Core
 		public override void OnActivityCreated(Bundle bundle)
 		{
 			base.OnActivityCreated(bundle);
-			UpdateViewData();
+			// A drawer removed for a missing node has nothing to list.
+			if (node != null)
+				UpdateViewData();
 		}
 
 		/// <summary>

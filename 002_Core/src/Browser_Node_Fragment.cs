@@ -31,6 +31,8 @@ namespace Core
 		{
 			app = (CoreApplication)activity.Application;
 			RestoreNode(app, bundle);
+			if (node == null)
+				return RemoveForMissingNode();
 
 			fragmentView = inflater.Inflate(Resource.Layout.Browser_Node, container, false);
 			SetUpView();

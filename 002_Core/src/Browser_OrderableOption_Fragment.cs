@@ -78,6 +78,8 @@ namespace Core
 			if (tagName == null) {
 				tagName = bundle.GetString ("tagName");
 			}
+			if (this.node == null)
+				return RemoveForMissingNode ();
 
 
 			fragmentView = inflater.Inflate(Resource.Layout.browser_orderable_option, container, false);

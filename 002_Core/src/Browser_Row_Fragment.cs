@@ -40,6 +40,8 @@ namespace Core
 		{
 			app = (CoreApplication)activity.Application;
 			RestoreNode(app, bundle);
+			if (node == null)
+				return RemoveForMissingNode();
 
 			fragmentView = inflater.Inflate(Resource.Layout.Browser_Row, container, false);
 			var layoutRow = (LinearLayout)fragmentView;

@@ -79,6 +79,8 @@ namespace Core
 			if (this.tagName == null) {
 				this.tagName = bundle.GetString ("tagName");
 			}
+			if (this.node == null)
+				return RemoveForMissingNode ();
 
 			this.fragmentView = inflater.Inflate (Resource.Layout.browser_sectionheader_1, container, false);
 			// This tag is replaced a few lines below by the FragmentViewTag wrapper, and the

@@ -76,6 +76,8 @@ namespace Core
 			if (tagName == null) {
 				tagName = bundle.GetString ("tagName");
 			}
+			if (this.node == null)
+				return RemoveForMissingNode ();
 
 			fragmentView = inflater.Inflate(Resource.Layout.browser_timepicker, container,false);
 			SetUpView ();
@@ -205,8 +207,9 @@ namespace Core
 		{
 			base.OnResume ();
 			// The time is applied on each resume, after the views exist, so the text and the
-			// stored value match again.
-			SetUpTime ();
+			// stored value match again. A cell removed for a missing node has nothing to set.
+			if (this.node != null)
+				SetUpTime ();
 		}
 		public  void OnTimeSet(string timeSet)
 		{

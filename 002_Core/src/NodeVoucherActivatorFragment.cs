@@ -71,6 +71,8 @@ namespace Core
 			if (tagName == null) {
 				tagName = bundle.GetString ("tagName");
 			}
+			if (node == null)
+				return RemoveForMissingNode ();
 			
 			fragmentView = inflater.Inflate (Resource.Layout.browser_activate_ticket_fragment, container, false);
 			
@@ -85,6 +87,9 @@ namespace Core
 		public override void OnActivityCreated (Bundle p0)
 		{
 			base.OnActivityCreated (p0);
+			// A cell removed for a missing node has no button to wire.
+			if (node == null)
+				return;
 
 			if (app.PlayVoucherActivationSound) {
 				try {

@@ -82,7 +82,7 @@ namespace Core
 
             // A fragment recreated by the system has no node, so it is restored from the saved
             // bundle. The store lookup is tried first, with the saved JSON as fallback. If the
-            // parse fails, node stays null and later uses of node will throw.
+            // parse fails, node stays null and the cell removes itself.
             if (node == null)
             {
                 node = app.NodeStore.NodeWithID (bundle.GetString ("nodeID"));
@@ -103,6 +103,8 @@ namespace Core
             {
                 tagName = bundle.GetString ("tagName");
             }
+            if (node == null)
+                return RemoveForMissingNode ();
 
             // This sets the culture for the whole UI thread, not just this fragment, because the
             // date strings below format with CurrentCulture. If the language/locale pair is not a

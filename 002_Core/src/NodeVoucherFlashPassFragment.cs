@@ -111,6 +111,8 @@ namespace Core
 			{
 				tagName = bundle.GetString("tagName");
 			}
+			if (node == null)
+				return RemoveForMissingNode ();
 			// Language
 			if (app.LanguageSupport)
 			{

@@ -71,7 +71,7 @@ namespace Core
                 node = app.NodeStore.NodeWithID(bundle.GetString("nodeID"));
 
                 // If the JSON is absent or does not parse, the error is swallowed and node stays
-                // null, so node.Name below throws.
+                // null, so the cell removes itself below.
                 if (node == null)
                 {
                     String nodeJSON = bundle.GetString("nodeJSON");
@@ -87,6 +87,8 @@ namespace Core
             {
                 tagName = bundle.GetString("tagName");
             }
+            if (node == null)
+                return RemoveForMissingNode ();
             // Zero counts as unset, so a saved paging count of zero is read back as zero either
             // way.
             if (pagingCount == 0)
