@@ -121,7 +121,7 @@ namespace Core
 				request.Headers.Add (HttpRequestHeader.AcceptEncoding, "gzip");
 				request.AutomaticDecompression = DecompressionMethods.GZip;
 				//Use UTC time only to avoid depending on the regional settings of the device.
-				request.Headers["c3-clienttime"] = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
+				request.Headers["c3-clienttime"] = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds.ToString();
 
 				if (Parameters == null) {
 					Parameters = new Dictionary<string, string> ();
@@ -216,16 +216,16 @@ namespace Core
 				Console.WriteLine (URL.Split('?')[0]);
 
 				if (app != null && app.LocationLatitude != 0 && app.LocationLongitude != 0) {
-					Parameters["c3-userlat"] = app.LocationLatitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
-					Parameters["c3-userlong"] = app.LocationLongitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+					Parameters["c3-userlat"] = app.LocationLatitude.ToString();
+					Parameters["c3-userlong"] = app.LocationLongitude.ToString();
 				} else {
 					try{
 						if(GeoLocation.GeoLocationListener.Initialised){
 							var location = GeoLocation.GeoLocationListener.GetLastKnownLocation();
 
 							if(location != null){
-								Parameters["c3-userlat"] = location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
-								Parameters["c3-userlong"] = location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+								Parameters["c3-userlat"] = location.Latitude.ToString();
+								Parameters["c3-userlong"] = location.Longitude.ToString();
 							}
 						}
 					}catch{}
@@ -523,7 +523,7 @@ namespace Core
 			
 			if(Caller != null){
 
-				 app = Communications.GetAppInstanceFromCaller(Caller) ?? (CoreApplication)Android.App.Application.Context;
+				 app = Communications.GetAppInstanceFromCaller(Caller);
 
 				PerformRequestAsync(Caller, cstrCheckIn, new Dictionary<string, string>(), str => 
 					{
@@ -1132,9 +1132,9 @@ namespace Core
 			var apiEndpoint = partUri.Substring(7, (partUri.Length - 7)).Replace('.', '/');
 
 			var dictParams = new Dictionary<string, string>();
-			dictParams ["c3-mapregion-latitude"] = latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
-			dictParams ["c3-mapregion-longitude"] = longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
-			dictParams ["c3-mapregion-radius"] = radius.ToString("n3", System.Globalization.CultureInfo.InvariantCulture);
+			dictParams ["c3-mapregion-latitude"] = latitude.ToString();
+			dictParams ["c3-mapregion-longitude"] = longitude.ToString();
+			dictParams ["c3-mapregion-radius"] = radius.ToString("n3");
 			
 			PerformRequestAsync(null, apiEndpoint, dictParams, str => 
 				{

@@ -54,7 +54,6 @@ namespace Core
             }
 
             Utilities.ConsoleLog(this.GetType().Name + "--> Full response was: " + string.Join(", ", fullResponse));
-            p.Dispose();
             return fullResponse;
         }
     }
