@@ -222,8 +222,8 @@ namespace Core.Tests
 		public void WalletPickerSendsThePickedRowsCardAndDropsCardsNoLongerSaved()
 		{
 			var app = AppHost.Boot();
-			foreach (var card in new[] { "{'name':'Ann Lee','data':{'last4':'1111','expires':'2028-01-31'}}", "{'name':'Ann Lee','data':{'last4':'1111','expires':'2029-05-31'}}", "{'name':'Bob Ray','data':{'last4':'3333','expires':'2031-03-31'}}" })
-				app.SecureWalletItemRepository.Save(Newtonsoft.Json.Linq.JObject.Parse(card.Replace("{'name'", "{'type':'CreditDebitCard','name'")));
+			foreach (var (name, last4, expires) in new[] { ("Ann Lee", "1111", "2028-01-31"), ("Ann Lee", "1111", "2029-05-31"), ("Bob Ray", "3333", "2031-03-31") })
+				app.SecureWalletItemRepository.Save(Newtonsoft.Json.Linq.JObject.FromObject(new { type = "CreditDebitCard", name, data = new { last4, expires } }));
 			AppHost.ScreenWith("Order form");
 			AppHost.Tap("Order form");
 			AppHost.ScreenWith("Send order");
