@@ -119,13 +119,17 @@ namespace Core.Tests
 
 			// A refresh records the breaks anew: scrolling again adds no page twice; it reaches the
 			// paged cells too.
+			var day3 = AppHost.Backend.Store.Find("list-day3").ToString();
 			try
 			{
-				AppHost.Backend.SetNode("list-day3", "{\"ID\":\"list-day3\",\"Type\":\"Node.FormControls.Label\",\"Name\":\"Wednesday: beans from Peru\",\"ParentID\":\"list-paged\",\"SortOrder\":4,\"Tags\":{}}");
+				var changed = JObject.Parse(day3);
+				changed["Name"] = "Wednesday: beans from Peru";
+				AppHost.Backend.SetNode("list-day3", changed.ToString());
 				Device.Scroll(scroll, 0);
 				Device.Refresh();
 				Assert.True(Device.Until(() => !((Android.Support.V4.Widget.SwipeRefreshLayout)AppHost.Find("SwipeRefreshLayout")).Refreshing));
 				Device.ScrollToEnd(scroll);
+				Assert.True(Device.Until(() => ((ImageView)AppHost.Find("imageEl_image")).Drawable != null));
 				Device.WaitIdle();
 				var screen = Screen.Dump();
 				Assert.Single(screen.Split('\n'), line => line.Contains("Friday: cake day"));
@@ -135,7 +139,7 @@ namespace Core.Tests
 			}
 			finally
 			{
-				AppHost.Backend.SetNode("list-day3", "{\"ID\":\"list-day3\",\"Type\":\"Node.FormControls.Label\",\"Name\":\"Wednesday: new beans\",\"ParentID\":\"list-paged\",\"SortOrder\":4,\"Tags\":{}}");
+				AppHost.Backend.SetNode("list-day3", day3);
 			}
 		}
 
