@@ -88,12 +88,12 @@ namespace Core
                 {
                     // Row keys hold "ID~pixels" entries joined by '|', as built in
                     // PopulateRowLayouts; the second field is the cell's width.
-                    string[] arrRows = rowItem.Key.Split(new char[]{ '|' });
-                    for (int i = 0; i < arrRows.Count(); ++i)
+                    string[] arrCells = rowItem.Key.Split(new char[]{ '|' });
+                    for (int i = 0; i < arrCells.Count(); ++i)
                     {
-                        string[] arrNode = arrRows[i].Split(new char[] { '~' });
-                        INode node = NodeStore.NodeWithID(arrNode[0]);
-                        int width = Int32.Parse(arrNode[1]);
+                        string[] arrCellFields = arrCells[i].Split(new char[] { '~' });
+                        INode node = NodeStore.NodeWithID(arrCellFields[0]);
+                        int width = Int32.Parse(arrCellFields[1]);
                         Node_Dynamic_Fragment fragment = Node_Dynamic_Fragment.newInstance(node, node.ID, width, false);
                         fragmentTransaction.Add(rowItem.Value.Id, fragment);                        
                     }
@@ -147,7 +147,7 @@ namespace Core
                         if (totalWidth == 100)
                         {
                             //add a new row with just this one in it
-                            int pixelWidth = (int)Math.Round((double)(nWidth * (activityWidthPx / 100f)), 0);
+                            int pixelWidth = (int)Math.Round(nWidth * (activityWidthPx / 100f), 0);
                             // The closing entry gets no trailing '|', so splitting the key yields
                             // no empty entry.
                             rowOfNodes += node.ID + "~" + pixelWidth;
@@ -163,7 +163,7 @@ namespace Core
                         }
                         else
                         {
-                            int pixelWidth = (int)Math.Round((double)(nWidth * (activityWidthPx / 100f)), 0);
+                            int pixelWidth = (int)Math.Round(nWidth * (activityWidthPx / 100f), 0);
                             rowOfNodes += node.ID + "~" + pixelWidth + "|";
                             rowOfNodesText += node.Name + "|";
 

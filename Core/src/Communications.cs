@@ -53,7 +53,7 @@ namespace Core
 		{
 			CoreApplication app = (CoreApplication)Android.App.Application.Context;
 
-			Task checkConnect = new Task (() => {
+			Task requestTask = new Task (() => {
 				try
 				{
 					var strResponse = PerformRequest(Caller, URL, Parameters);
@@ -81,7 +81,7 @@ namespace Core
 				}
 			});
 
-			checkConnect.Start ();
+			requestTask.Start ();
 		}
 
 		public static string PerformRequest (Object Caller, string URL, IDictionary<string, string> Parameters)
@@ -188,8 +188,7 @@ namespace Core
 						foreach(KeyValuePair<string, string> pair in controlValues){
 							if(pair.Value.Contains("&")){
 								// replace & with 'and' so the value can be included in the post request
-								string string2Save = pair.Value.Replace("&", "and");
-								app.FormValues[pair.Key] = string2Save;
+								app.FormValues[pair.Key] = pair.Value.Replace("&", "and");
 							}
 						}
 
@@ -251,7 +250,7 @@ namespace Core
 					// A 403 answer comes as an exception; it is handled below like any answer.
 					response = (HttpWebResponse)ex.Response;
 				}
-				requestStream = response.GetResponseStream ();
+				Stream responseStream = response.GetResponseStream ();
 
 				if(response.StatusCode == HttpStatusCode.Forbidden){
 					//Reset to the login screen on the UI thread.
@@ -274,7 +273,7 @@ namespace Core
 					}
 				}
 
-				using (StreamReader reader = new StreamReader (requestStream)) {
+				using (StreamReader reader = new StreamReader (responseStream)) {
 					string reply = reader.ReadToEnd ();
 
 					//Here we return prematurely, and the global process is NOT used
@@ -345,14 +344,14 @@ namespace Core
 
 			using (WebResponse response = request.GetResponse ())
 			{
-				using (System.IO.Stream requestStream = response.GetResponseStream ())
+				using (System.IO.Stream responseStream = response.GetResponseStream ())
 				{
 					using (MemoryStream ms = new MemoryStream ())
 					{
 						int read = 0;
 						do
 						{
-							read = requestStream.Read (buf, 0, buf.Length);
+							read = responseStream.Read (buf, 0, buf.Length);
 							ms.Write (buf, 0, read);
 						} while (read != 0);
 
@@ -556,13 +555,13 @@ namespace Core
 						}
 
 						if (launchCheck) {
-							int checkinFailedCheck = int.Parse(app.OfflineFailedCheckInCount);
-							checkinFailedCheck++;
-							app.OfflineFailedCheckInCount = checkinFailedCheck.ToString();
+							int failedCheckInCount = int.Parse(app.OfflineFailedCheckInCount);
+							failedCheckInCount++;
+							app.OfflineFailedCheckInCount = failedCheckInCount.ToString();
 
-							if (checkinFailedCheck > 9 && checkinFailedCheck < 15) {
+							if (failedCheckInCount > 9 && failedCheckInCount < 15) {
 								app.CheckIn_ShowWarning = true;
-							}else if (checkinFailedCheck >= 15) {
+							}else if (failedCheckInCount >= 15) {
 								app.CheckIn_BlockSession = true;
 							}
 						}
@@ -616,20 +615,20 @@ namespace Core
 
 									foreach (var innerItem in prop.Children<JObject>()) {
 
-										foreach (var prop2 in innerItem.Properties()) {
+										foreach (var languageProp in innerItem.Properties()) {
 
-											Utilities.ConsoleLog(prop2.Name + ": " + prop2.Value);
+											Utilities.ConsoleLog(languageProp.Name + ": " + languageProp.Value);
 
-											if (prop2.Name.Equals("iso", StringComparison.OrdinalIgnoreCase)) {
-												language.ISO = prop2.Value.ToString ();
+											if (languageProp.Name.Equals("iso", StringComparison.OrdinalIgnoreCase)) {
+												language.ISO = languageProp.Value.ToString ();
 											}
 
-											if (prop2.Name.Equals("active", StringComparison.OrdinalIgnoreCase)) {
-												language.Active = prop2.Value.ToString ();
+											if (languageProp.Name.Equals("active", StringComparison.OrdinalIgnoreCase)) {
+												language.Active = languageProp.Value.ToString ();
 											}
 
-											if (prop2.Name.Equals("locale", StringComparison.OrdinalIgnoreCase)) {
-												language.Locale = prop2.Value.ToString ();
+											if (languageProp.Name.Equals("locale", StringComparison.OrdinalIgnoreCase)) {
+												language.Locale = languageProp.Value.ToString ();
 											}
 										}
 									}
@@ -927,7 +926,7 @@ namespace Core
 
 		public static void AddBookmark(Object Caller, INode node, Action<INode> OnSuccess, Action OnFailure)
 		{
-			var uri = string.Format (cstrAddBookmark);
+			var uri = cstrAddBookmark;
 
 			var parameters = new Dictionary<string, string> ();
 			parameters ["node"] = node.ToXml ();
@@ -955,7 +954,7 @@ namespace Core
 
 		public static void RemoveBookmark(Object Caller, INode node, Action<INode> OnSuccess, Action OnFailure)
 		{
-			var uri = string.Format (cstrRemoveBookmark);
+			var uri = cstrRemoveBookmark;
 			
 			var parameters = new Dictionary<string, string> ();
 			parameters ["node"] = node.ToXml ();
@@ -1074,8 +1073,6 @@ namespace Core
 
 			var strResult = Communications.PerformRequest(Caller, endpoint, parameters);
 
-			var nodes = NodeFactory.FromJson(strResult);
-
 			return NodeFactory.FromJson(strResult);
 		}
 
@@ -1129,7 +1126,7 @@ namespace Core
 
 		public static void GetRegionChangedGeoTags(Object Caller, string partUri, double latitude, double longitude, float radius, Action<IEnumerable<INode>> OnSuccess, Action OnFailure){
 
-			var apiEndpoint = partUri.Substring(7, (partUri.Length - 7)).Replace('.', '/');
+			var apiEndpoint = partUri.Substring(7).Replace('.', '/');
 
 			var dictParams = new Dictionary<string, string>();
 			dictParams ["c3-mapregion-latitude"] = latitude.ToString();
@@ -1161,7 +1158,7 @@ namespace Core
 
 		public static void GetRegionsForMonitoring(Object Caller, Action<string> OnSuccess, Action OnFailure)
 		{
-			var uri = string.Format (cstrGetRegionsForMonitoring);
+			var uri = cstrGetRegionsForMonitoring;
 			
 			PerformRequestAsync(null, uri, null, str => 
 				{
@@ -1188,7 +1185,7 @@ namespace Core
 
 		public static void RegisterRegionEvent(Object Caller, Action<IEnumerable<INode>> OnSuccess, String strEventType, String strAt, String strMonitorRegionID, String strBeaconUUID, String strBeaconMajor, String strBeaconMinor, String strType){
 
-			var uri = string.Format (cstrRegisterRegionEvent);
+			var uri = cstrRegisterRegionEvent;
 			
 			var dictParams = new Dictionary<string, string>();
 			dictParams ["eventtype"] = strEventType;

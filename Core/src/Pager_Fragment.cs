@@ -116,10 +116,10 @@ namespace Core
 
             this.fragmentView.Click += (object sender, EventArgs args) =>
             {
-                var fragTransaction2 = parentListFragment.ChildFragmentManager.BeginTransaction();
-                fragTransaction2.SetTransition(Android.Support.V4.App.FragmentTransaction.TransitFragmentFade);
-                fragTransaction2.Remove(this);
-                fragTransaction2.Commit();
+                var fragTransaction = parentListFragment.ChildFragmentManager.BeginTransaction();
+                fragTransaction.SetTransition(Android.Support.V4.App.FragmentTransaction.TransitFragmentFade);
+                fragTransaction.Remove(this);
+                fragTransaction.Commit();
             };
 
             SetUpView();
@@ -158,9 +158,9 @@ namespace Core
 
         }
 
-        public override void OnActivityCreated(Bundle p0)
+        public override void OnActivityCreated(Bundle savedInstanceState)
         {
-            base.OnActivityCreated(p0);
+            base.OnActivityCreated(savedInstanceState);
         }
 
 
