@@ -1091,7 +1091,6 @@ namespace Core
 
             activity.activityHasIteratedNodesToRefresh = true;
 
-            int index = iterator.SortOrder;
             String status = String.Empty;
             String jsCode = String.Empty;
 
@@ -1360,9 +1359,7 @@ namespace Core
                     }
                 }
 
-                var formattedChildTemplateNode = listChildTemplateContent[templateIndex];
-
-                formattedChildTemplateNode = this.FormatIteratorGeneratedNode(iterator, formattedChildTemplateNode, index);
+                var formattedChildTemplateNode = this.FormatIteratorGeneratedNode(iterator, listChildTemplateContent[templateIndex], index);
 
                 listIteratedVouchers.Add(formattedChildTemplateNode);
 
@@ -1413,9 +1410,7 @@ namespace Core
                     }
                 }
 
-                var formattedChildTemplateNode = listChildTemplateContent[templateIndex];
-
-                formattedChildTemplateNode = this.FormatIteratorGeneratedNode(iterator, formattedChildTemplateNode, index);
+                var formattedChildTemplateNode = this.FormatIteratorGeneratedNode(iterator, listChildTemplateContent[templateIndex], index);
 
                 listIteratedVouchers.Add(formattedChildTemplateNode);
 
@@ -1429,9 +1424,7 @@ namespace Core
             // NoExpiredVouchers.
             listChildTemplateContent.ForEach(templateNode =>
                 {
-                    var formattedChildTemplateNode = templateNode;
-
-                    formattedChildTemplateNode = this.FormatIteratorGeneratedNode(iterator, formattedChildTemplateNode, index);
+                    var formattedChildTemplateNode = this.FormatIteratorGeneratedNode(iterator, templateNode, index);
 
                     listIteratedVouchers.Add(formattedChildTemplateNode);
 
@@ -1451,12 +1444,12 @@ namespace Core
             // Wallet cards with identical JSON are collapsed to one entry.
             List<SecureWalletItem> walletItems = this.app.SecureWalletItemRepository.GetAllWalletItems("CreditDebitCard").GroupBy(x => x.JSON).Select(x => x.First()).ToList();
 
-            walletItems.ForEach(i => 
+            walletItems.ForEach(walletItem => 
                 {
-                    String walletItemID = i.rowID.ToString();
-                    String walletItemName = i.Name;
+                    String walletItemID = walletItem.rowID.ToString();
+                    String walletItemName = walletItem.Name;
 
-                    JObject walletItemDataObject = JObject.Parse(i.JSON);
+                    JObject walletItemDataObject = JObject.Parse(walletItem.JSON);
                     JToken walletItemExpires = walletItemDataObject["expires"];
 
                     // Each item's JSON must contain a parseable "expires" value. Otherwise the
@@ -1464,7 +1457,7 @@ namespace Core
                     DateTime walletItemExpiresTime = DateTime.Parse(walletItemExpires.ToString());
                     double walletItemExpiresTimeTotalMilliseconds = walletItemExpiresTime.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
 
-                    String walletItemJSON = i.JSON;
+                    String walletItemJSON = walletItem.JSON;
 
                     String jsCode = "var item = { ";
                     jsCode += "id : \"" + walletItemID + "\", ";
@@ -1574,24 +1567,24 @@ namespace Core
 
                     if (renderFullContent == false)
                     {
-                        String fragmentTagName1 = "Browser_Label_Fragment_Parent_Price-" + _parent.ID;
-                        Browser_Label_Fragment fragment1 = Browser_Label_Fragment.newInstance(_parent, fragmentTagName1);
+                        String priceLabelTagName = "Browser_Label_Fragment_Parent_Price-" + _parent.ID;
+                        Browser_Label_Fragment priceLabelFragment = Browser_Label_Fragment.newInstance(_parent, priceLabelTagName);
 
-                        listParentNodeDataViews.Add(fragment1);
+                        listParentNodeDataViews.Add(priceLabelFragment);
 
-                        String fragmentTagName2 = "Browser_AddToBucketButton_Fragment-" + _parent.ID;
-                        Browser_AddToBucketButton_Fragment fragment2 = Browser_AddToBucketButton_Fragment.newInstance(_parent, fragmentTagName2);
+                        String addToBucketTagName = "Browser_AddToBucketButton_Fragment-" + _parent.ID;
+                        Browser_AddToBucketButton_Fragment addToBucketFragment = Browser_AddToBucketButton_Fragment.newInstance(_parent, addToBucketTagName);
 
-                        listParentNodeDataViews.Add(fragment2);
+                        listParentNodeDataViews.Add(addToBucketFragment);
                     }
                 }
 
                 if (!String.IsNullOrEmpty(_parent.Desc))
                 {
-                    String fragmentTag = "Browser_Label_Fragment_Parent_Desc-" + _parent.ID;
-                    Browser_Label_Fragment fragment3 = Browser_Label_Fragment.newInstance(_parent, fragmentTag);
+                    String descLabelTagName = "Browser_Label_Fragment_Parent_Desc-" + _parent.ID;
+                    Browser_Label_Fragment descLabelFragment = Browser_Label_Fragment.newInstance(_parent, descLabelTagName);
 
-                    listParentNodeDataViews.Add(fragment3);
+                    listParentNodeDataViews.Add(descLabelFragment);
                 }
             }
 
@@ -1622,7 +1615,7 @@ namespace Core
 			}
 		    
 			// Get the bottom view in the list
-			View view = (View) scrollView.GetChildAt(scrollView.ChildCount - 1);
+			View view = scrollView.GetChildAt(scrollView.ChildCount - 1);
 
 			// Calculate total difference in scrolling
 			int diff = (view.Bottom - (scrollView.Height + scrollView.ScrollY));
@@ -1674,17 +1667,17 @@ namespace Core
 
         public void PageNextNodes(int startIndex, int pageCount)
         {
-            var nodesToPage = this.ReturnChildNodeDataViews(this.listChildNodeData, startIndex, pageCount);
+            var viewsToPage = this.ReturnChildNodeDataViews(this.listChildNodeData, startIndex, pageCount);
 
             var transaction = ChildFragmentManager.BeginTransaction();
 
-            if (nodesToPage.Count > 0)
+            if (viewsToPage.Count > 0)
             {
-                nodesToPage = this.ProcessAdjacentViewsIntoRows(nodesToPage);
+                viewsToPage = this.ProcessAdjacentViewsIntoRows(viewsToPage);
                 // Kept with the others, so refreshes, removals and collapse sets reach them too.
-                this.listChildNodeDataViews.AddRange(nodesToPage);
+                this.listChildNodeDataViews.AddRange(viewsToPage);
 
-                nodesToPage.ForEach(childFragment =>
+                viewsToPage.ForEach(childFragment =>
                     {
                         bool isRowChildItem = FragmentIsRowChildItem(this.listRowAdjacentViews, childFragment);
 
@@ -1719,8 +1712,6 @@ namespace Core
             }
 
             List<Browser_Base_Fragment> listChildNodeDataViews = new List<Browser_Base_Fragment>();
-
-			int index = 0;
 
 			if (_listNodes.Count > 0) 
 			{
@@ -1963,8 +1954,6 @@ namespace Core
 
                         listChildNodeDataViews.Add(fragment);
 					}
-
-					index++;
 				}
 			}
 
@@ -1990,12 +1979,12 @@ namespace Core
 
             this.listChildNodeDataViews.ForEach(frag => 
                 {
-                    bool doesNodeContainDataView = this.listChildNodeData.Any(node => frag.node.ID == node.ID);
+                    bool hasMatchingNode = this.listChildNodeData.Any(node => frag.node.ID == node.ID);
 
                     // Row fragments are never removed just for lacking a matching node, because no
                     // node has a "Row_" ID. They are removed only in the step below, when one of
                     // their members goes.
-                    if (!doesNodeContainDataView && !frag.node.ID.StartsWith("Row_"))
+                    if (!hasMatchingNode && !frag.node.ID.StartsWith("Row_"))
                     {
                         listRefreshedChildDataViewsToRemove.Add(frag);
                     }
@@ -2030,10 +2019,9 @@ namespace Core
             this.listChildNodeDataViews.RemoveAll(f => nodeIDToRemove.Contains(f.node.ID));    
 
             // Get frag list to refresh data
-            listRefreshedChildDataViewsToUpdate = new List<Browser_Base_Fragment>();
             // Fragments that survive are refreshed from the node store. Lookup failures are
             // ignored, and those fragments keep their old content.
-            listRefreshedChildDataViewsToUpdate = this.listChildNodeDataViews.Where(n => this.listChildNodeData.Any(n2 => n2.ID == n.node.ID)).ToList();
+            listRefreshedChildDataViewsToUpdate = this.listChildNodeDataViews.Where(frag => this.listChildNodeData.Any(node => node.ID == frag.node.ID)).ToList();
 
             // Get the same nodes within our fragment list (this is to ensure new autos update)
             if (listRefreshedChildDataViewsToUpdate.Count > 0)
@@ -2056,7 +2044,7 @@ namespace Core
                     });
             }
 
-            listChildNodeToAdd = this.listChildNodeData.Where(n => !this.listChildNodeDataViews.Any(n2 => n2.node.ID == n.ID)).ToList();
+            listChildNodeToAdd = this.listChildNodeData.Where(node => !this.listChildNodeDataViews.Any(frag => frag.node.ID == node.ID)).ToList();
 
             List<Browser_Base_Fragment> listDataViewsToAdd = this.ReturnChildNodeDataViews(listChildNodeToAdd);  
             listDataViewsToAdd = this.ProcessAdjacentViewsIntoRows(listDataViewsToAdd);
@@ -2120,14 +2108,14 @@ namespace Core
             {
                 if (f.node.Tags != null && f.node.Tags.ContainsKey("Style.Cell.Width"))
                 {
-                    int intWidthOut = 0;
-                    String key = f.node.Tags["Style.Cell.Width"];
+                    int cellWidth = 0;
+                    String widthTag = f.node.Tags["Style.Cell.Width"];
 
                     // The width tag is read as a number followed by one unit character, so "50%"
                     // gives 50. A value that does not parse, or is empty, leaves the width at 0. A
                     // value of 0 is still added to the current row, but it never moves the total
                     // toward 100.
-                    if (key.Length > 0 && Int32.TryParse(key.Remove(key.Length - 1), out intWidthOut))
+                    if (widthTag.Length > 0 && Int32.TryParse(widthTag.Remove(widthTag.Length - 1), out cellWidth))
                     {
                     }
 
@@ -2135,9 +2123,9 @@ namespace Core
                     // and a row closes only when the total reaches exactly 100. For example, 30+70
                     // closes a row, while 60+60 never hits 100 and keeps all following narrow
                     // cells in the same row.
-                    if (intWidthOut != 100)
+                    if (cellWidth != 100)
                     {
-                        totalWidth += intWidthOut;
+                        totalWidth += cellWidth;
 
                         if (totalWidth == 100)
                         {
@@ -2160,10 +2148,10 @@ namespace Core
 
                 for (int i = 1; i < maxRows + 1; i++)
                 {
-                    var view = this.listRowAdjacentViews.Where(v => v.RowNumber == i);
+                    var rowMembers = this.listRowAdjacentViews.Where(v => v.RowNumber == i);
 
                     // Create row ID from child node ID's joined
-                    string ID = String.Join("|", view.Select(v => v.NodeID).ToArray());
+                    string ID = String.Join("|", rowMembers.Select(v => v.NodeID).ToArray());
 
                     // create row node of data class node.Layout.Row
                     JObject rowNodeObject = new JObject();
@@ -2171,7 +2159,7 @@ namespace Core
                     rowNodeObject["Type"] = "Node.Layout.Row";
 
                     // The row takes the sort order of its last member.
-                    rowNodeObject["SortOrder"] = view.LastOrDefault().SortOrder;
+                    rowNodeObject["SortOrder"] = rowMembers.LastOrDefault().SortOrder;
 
                     // Set tags to empty jobject
                     JObject TagsObject = new JObject();
@@ -2188,7 +2176,7 @@ namespace Core
 
                     // This lookup assumes every recorded member is in the list passed in. A
                     // missing member would leave frag null.
-                    view.ForEach(item =>
+                    rowMembers.ForEach(item =>
                         {
                             var frag = listChildNodeDataViews.Where(dv => dv.node.ID == item.NodeID).FirstOrDefault();
 
@@ -2224,7 +2212,7 @@ namespace Core
                     INode parentNode = null;
                     try
                     {
-                        parentNode = this.app.NodeStore.NodeWithID(view.FirstOrDefault().ParentNodeID);
+                        parentNode = this.app.NodeStore.NodeWithID(rowMembers.FirstOrDefault().ParentNodeID);
                     }
                     catch 
                     {
