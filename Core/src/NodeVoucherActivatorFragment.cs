@@ -84,9 +84,9 @@ namespace Core
 			return fragmentView;
 		}
 
-		public override void OnActivityCreated (Bundle p0)
+		public override void OnActivityCreated (Bundle savedInstanceState)
 		{
-			base.OnActivityCreated (p0);
+			base.OnActivityCreated (savedInstanceState);
 			// A cell removed for a missing node has no button to wire.
 			if (node == null)
 				return;
@@ -163,8 +163,8 @@ namespace Core
 							AD.SetTitle (dialogTitle);
 							AD.SetMessage (dialogMessage);
 							if (hasConfirmButton) {
-								AD.SetPositiveButton (app.Localisation.GetStringWithKey ("OK"), delegate(object btnConfirm, DialogClickEventArgs de) {
-									bool blnActivate = false;
+								AD.SetPositiveButton (app.Localisation.GetStringWithKey ("OK"), delegate(object dialog, DialogClickEventArgs de) {
+									bool timedOut = false;
 									// Without a Ticket.Timeout tag, the timeout stays at the
 									// default DateTime, so activation always proceeds.
 									DateTime dtTimeout = new DateTime ();
@@ -174,11 +174,11 @@ namespace Core
 										// before activation. It is marked expired instead of
 										// activated.
 										if (dtTimeout < DateTime.UtcNow) {
-											blnActivate = true;
+											timedOut = true;
 										}
 									}
 
-									if (!blnActivate) {
+									if (!timedOut) {
 										activity.voucherStatus = ABS_Browser_Activity.VoucherStatus.active;
 										Utilities.ActivateClientTicket (activity, voucherNode, new Dictionary<string, string> (), false);	
 										activity.UpdateListFragment ();
@@ -208,7 +208,7 @@ namespace Core
 										activity.voucherStatus = ABS_Browser_Activity.VoucherStatus.expired;
 										activity.UpdateListFragment ();
 
-										((AlertDialog)btnConfirm).Dismiss ();
+										((AlertDialog)dialog).Dismiss ();
 										AlertDialog.Builder ADTimeout = new AlertDialog.Builder (activity);
 										ADTimeout.SetTitle (app.Localisation.GetStringWithKey ("Sorry"));
 										ADTimeout.SetMessage (app.Localisation.GetStringWithKey ("VoucherHasExpired"));
@@ -260,7 +260,7 @@ namespace Core
 			FragmentViewTag tag = new FragmentViewTag (node, tagName);
 			fragmentView.Tag  = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
 			
-			((Activity)activity).RunOnUiThread(() => {
+			activity.RunOnUiThread(() => {
 				SetUpView();
 			});
 		}

@@ -117,8 +117,8 @@ namespace Core
 			voucherBarCode = node as Node.Voucher.BarCode;
 
 			BrowserViewHelper.CellStyle cs = new BrowserViewHelper.CellStyle (node);
-			int codeRequiredHeight = 0;
-			int screenPlusOffsetsWidth = (int)activity.activityWidthPx;
+			int codeSizePx = 0;
+			int activityWidth = (int)activity.activityWidthPx;
 
 			//barcodeSizedPhysically - assumption is that we have a known physical constraint
 			//if present we should extract this and set our imageview to a set known physical size that never changes
@@ -129,7 +129,7 @@ namespace Core
 
 					// The tag is expected to hold a number and a unit separated by one space, as
 					// "1.5 in" or "30 mm". A single token throws on parts[1]. The catch below then
-					// leaves codeRequiredHeight at 0.
+					// leaves codeSizePx at 0.
 					string[] parts = physicalConstraintString.Split (' ');
 					string value = parts [0];
 					string units = parts [1];
@@ -143,19 +143,19 @@ namespace Core
 						int DPI = (int)outMetrics.Xdpi;
 						// The number is read with a decimal point, whatever the thread culture set
 						// above.
-						codeRequiredHeight = (int)(float.Parse (value, CultureInfo.InvariantCulture) * (float)DPI);
+						codeSizePx = (int)(float.Parse (value, CultureInfo.InvariantCulture) * DPI);
 
 					} else if (units == "mm") {
 						// Pixels per millimetre come from the truncated X DPI times 0.0393 inches
 						// per millimetre. With 320 dpi, that gives 12.576 px/mm, so "30 mm" gives
 						// 377 px.
 						float DPmm = (float)(((int)outMetrics.Xdpi) * 0.0393);
-						codeRequiredHeight = (int)(float.Parse (value, CultureInfo.InvariantCulture) * DPmm);
+						codeSizePx = (int)(float.Parse (value, CultureInfo.InvariantCulture) * DPmm);
 					}
 
 					//trim is to screen if required
-					if (codeRequiredHeight > screenPlusOffsetsWidth) {
-						codeRequiredHeight = screenPlusOffsetsWidth;
+					if (codeSizePx > activityWidth) {
+						codeSizePx = activityWidth;
 					}
 
 					//featured barcodes may override and ignore the style rules
@@ -203,15 +203,13 @@ namespace Core
 					// The width fallback is the activity width minus the left and right margin and
 					// padding. With 1080 px, margins 20+20 and padding 10+10, the code gets 1020
 					// px.
-					int logicWidth = screenPlusOffsetsWidth - (totalHorizontalMarginSize + totalHorizontalPaddingSize);
-
-					codeRequiredHeight = logicWidth;
+					codeSizePx = activityWidth - (totalHorizontalMarginSize + totalHorizontalPaddingSize);
 				}
 			} catch (Exception fe) {
 			}
 
 			imgVoucherCode = fragmentView.FindViewById (Resource.Id.imgVoucherCode) as ImageView;
-			imgVoucherCode.LayoutParameters.Width = codeRequiredHeight;
+			imgVoucherCode.LayoutParameters.Width = codeSizePx;
 
 			layoutVoucherImageHost = fragmentView.FindViewById (Resource.Id.layoutVoucherImageHost) as RelativeLayout;
 			layoutExpired = fragmentView.FindViewById (Resource.Id.layoutExpired) as FrameLayout;
@@ -239,7 +237,7 @@ namespace Core
 			// added. GetVoucherCode later looks a row up by node ID, so the size stored here is
 			// the size used when the barcode is redrawn.
 			activity.voucherCodeRows.RemoveAll (v => v.Item1.ID == voucherBarCode.ID);
-			activity.voucherCodeRows.Add (new Tuple<INode, View, int> (voucherBarCode, fragmentView, codeRequiredHeight));
+			activity.voucherCodeRows.Add (new Tuple<INode, View, int> (voucherBarCode, fragmentView, codeSizePx));
 
 
 			//image
@@ -249,7 +247,7 @@ namespace Core
 			if (this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.active || this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.none) {
 				// This first bitmap is keyed by the raw logic string, not by its result.
 				// RunBarCodeLogicAndRender then stores a second bitmap under the evaluated value.
-				Bitmap barcodeImageBitmap = Utilities.GenerateBarCodeBitmap (voucherBarCode, voucherBarCode.Logic, codeRequiredHeight);
+				Bitmap barcodeImageBitmap = Utilities.GenerateBarCodeBitmap (voucherBarCode, voucherBarCode.Logic, codeSizePx);
 				activity.BitmapCache [voucherBarCode.Logic] = barcodeImageBitmap;
 				if (barcodeImageBitmap != null) {
 					imgVoucherCode.SetImageBitmap (barcodeImageBitmap);
@@ -368,12 +366,9 @@ namespace Core
 			Node.Voucher.BarCode barCode = match.Item1 as Node.Voucher.BarCode;
 			LinearLayout viewLayout = (LinearLayout)match.Item2;
 			
-			int imageHeight = 0;
-
-			imageHeight = match.Item3;
+			int codeSizePx = match.Item3;
 			
-			Bitmap barcodeImageBitmap = Utilities.GenerateBarCodeBitmap (barCode, code, imageHeight);
-			return barcodeImageBitmap;
+			return Utilities.GenerateBarCodeBitmap (barCode, code, codeSizePx);
 		}
 		
 		public override void UpdateContent (INode _node)
@@ -385,7 +380,7 @@ namespace Core
 			FragmentViewTag tag = new FragmentViewTag (node, tagName);
 			fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (tag);
 			
-			((Activity)activity).RunOnUiThread (() => {
+			activity.RunOnUiThread (() => {
 				// UpdateContent only switches to the expired view. It never re-renders the
 				// barcode.
 				if (this.activity.voucherStatus == ABS_Browser_Activity.VoucherStatus.expired) {

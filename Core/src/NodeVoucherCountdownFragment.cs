@@ -45,12 +45,10 @@ namespace Core
 
         public static NodeVoucherCountdownFragment newInstance (INode _node, string _tagName)
         {
-            var fragment = new NodeVoucherCountdownFragment { 
+            return new NodeVoucherCountdownFragment { 
                 node = _node, 
                 tagName = _tagName 
             };
-
-            return fragment;
         }
 
         public override void OnAttach(Android.App.Activity _activity)
@@ -78,7 +76,7 @@ namespace Core
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle bundle)
         {
-            app = (CoreApplication)((Activity)activity).Application;
+            app = (CoreApplication)activity.Application;
 
             // A fragment recreated by the system has no node, so it is restored from the saved
             // bundle. The store lookup is tried first, with the saved JSON as fallback. If the
@@ -131,7 +129,7 @@ namespace Core
             // The voucher is the parent of this node, looked up by ParentID in the shared store.
             // If it is null, the else branch below shows the rendering error instead of a
             // countdown.
-            nodeVoucher = ((CoreApplication)((Android.App.Activity)activity).Application).NodeStore.NodeWithID(node.ParentID) as Node.Voucher;
+            nodeVoucher = ((CoreApplication)activity.Application).NodeStore.NodeWithID(node.ParentID) as Node.Voucher;
 
             // The short layout has no days views, so the days label and digits are only looked up,
             // and later styled, in the long layout.
@@ -274,7 +272,7 @@ namespace Core
                             bool roundExpiryDown = false;
                             if (app.ShowVoucherRoundDownExpiry)
                             {
-                                string roundedExpiryTime = string.Empty;
+                                string roundDownValue = string.Empty;
                                 if (nodeVoucher.Tags != null)
                                 {
                                     var ticketTags = nodeVoucher.GetAllTags();
@@ -282,10 +280,10 @@ namespace Core
                                     {
                                         if (tag.Key == "Ticket.RoundExpiryDownToTime")
                                         {
-                                            roundedExpiryTime = tag.Value;
+                                            roundDownValue = tag.Value;
                                         }
                                     }
-                                    if (!string.IsNullOrEmpty(roundedExpiryTime))
+                                    if (!string.IsNullOrEmpty(roundDownValue))
                                     {
                                         roundExpiryDown = true;
                                     }
@@ -481,16 +479,16 @@ namespace Core
             node = _node;
             // Only the node, voucher and view tag are refreshed. voucherExpiry and the running
             // timer keep the values from OnCreateView.
-            nodeVoucher = ((CoreApplication)((Android.App.Activity)activity).Application).NodeStore.NodeWithID(node.ParentID) as Node.Voucher;
+            nodeVoucher = ((CoreApplication)activity.Application).NodeStore.NodeWithID(node.ParentID) as Node.Voucher;
             FragmentViewTag fragmentViewTag = new FragmentViewTag(node, tagName);
             fragmentView.Tag = new Utilities.JavaLangObjectWrapper<FragmentViewTag> (fragmentViewTag);
             activity.RunOnUiThread (() => {
             });
         }
 
-        public override void OnActivityCreated (Bundle p0)
+        public override void OnActivityCreated (Bundle savedInstanceState)
         {
-            base.OnActivityCreated (p0);
+            base.OnActivityCreated (savedInstanceState);
         }
 
         public override void OnDestroyView ()

@@ -300,10 +300,10 @@ namespace Core
 							// exception is swallowed.
 							if (imgAnimatedBrowserTicket != null)
 							{
-								AnimationDrawable animTemp = (AnimationDrawable)imgAnimatedBrowserTicket.Drawable;
-								if (animTemp != null)
+								AnimationDrawable bannerAnimation = (AnimationDrawable)imgAnimatedBrowserTicket.Drawable;
+								if (bannerAnimation != null)
 								{
-									animTemp.Start ();
+									bannerAnimation.Start ();
 								}
 							}
 						}
@@ -312,9 +312,9 @@ namespace Core
 						}
 
 						// Set Fonts
-							Typeface robotoRegular = Typeface.CreateFromAsset(this.Activity.Assets,"HelveticaWorld-Regular-AZNumeric.ttf");
-							textTicketCode.SetTypeface(robotoRegular, TypefaceStyle.Bold);
-							textTicketTime.SetTypeface(robotoRegular, TypefaceStyle.Bold);
+							Typeface ticketTypeface = Typeface.CreateFromAsset(this.Activity.Assets,"HelveticaWorld-Regular-AZNumeric.ttf");
+							textTicketCode.SetTypeface(ticketTypeface, TypefaceStyle.Bold);
+							textTicketTime.SetTypeface(ticketTypeface, TypefaceStyle.Bold);
 
                         // Is there anything in node.Tags that matches a specific known Ticket_CustomerField ID? Ie. Photo ID
                         if (nodeFlashPass.Tags != null && nodeFlashPass.Tags.ContainsKey("Ticket_PhotoID"))
@@ -366,9 +366,9 @@ namespace Core
 									// This is the top margin that centres the code vertically. For
 									// example, a 600 px frame and 200 px text give a margin of
 									// 200.
-									int height = (frameLayoutVoucher.MeasuredHeight - textTicketCode.MeasuredHeight) / 2;
+									int topMargin = (frameLayoutVoucher.MeasuredHeight - textTicketCode.MeasuredHeight) / 2;
 									FrameLayout.LayoutParams layoutParams = (FrameLayout.LayoutParams) textTicketCode.LayoutParameters;
-									layoutParams.SetMargins(layoutParams.LeftMargin,height,layoutParams.RightMargin,layoutParams.BottomMargin);
+									layoutParams.SetMargins(layoutParams.LeftMargin,topMargin,layoutParams.RightMargin,layoutParams.BottomMargin);
 									textTicketCode.LayoutParameters = layoutParams;
 									// Both text views share one LayoutParams instance, so the time
 									// keeps the same position as the code.
@@ -426,11 +426,11 @@ namespace Core
 			try
 			{
 				// Convert the string version to a byte
-				byte[] decodedString = Android.Util.Base64.Decode(encodedImage, Base64Flags.Default);
+				byte[] decodedBytes = Android.Util.Base64.Decode(encodedImage, Base64Flags.Default);
 
 				// The full-size bitmap is kept in a field for OnScaleUpClicked and is recycled in
 				// OnDestroyView.
-				bitmapFromBase64 = await BitmapFactory.DecodeByteArrayAsync(decodedString, 0, decodedString.Length);
+				bitmapFromBase64 = await BitmapFactory.DecodeByteArrayAsync(decodedBytes, 0, decodedBytes.Length);
 				if (bitmapFromBase64 != null)
 				{
 					// A scaled copy is displayed while the original stays in the field.
@@ -514,7 +514,7 @@ namespace Core
 				{
 					if (app.ShowVoucherLargeExpiry)
 					{
-						bool shouldShowClockTampered = false;
+						bool roundExpiryDown = false;
 
 						if (app.ShowVoucherRoundDownExpiry)
 						{
@@ -533,7 +533,7 @@ namespace Core
 								}
 								if (!string.IsNullOrEmpty(roundDownTime))
 								{
-									shouldShowClockTampered = true;
+									roundExpiryDown = true;
 								}
 							}
 						}
@@ -543,7 +543,7 @@ namespace Core
 						DateTime localExpiry = voucherExpiry.ToLocalTime();
 
 						// So we can shuffle the expiry "back" a day for some AM<>PM shows
-						if (shouldShowClockTampered)
+						if (roundExpiryDown)
 						{
 							if (app.VoucherRoundDownToPreviousDay)
 							{
@@ -584,15 +584,14 @@ namespace Core
 			});
 			builder.SetNegativeButton(app.Localisation.GetStringWithKey("Close"), (btn, de) =>
 			{
-				AlertDialog dialog = (AlertDialog)btn;
-				dialog.Dismiss();
+				((AlertDialog)btn).Dismiss();
 			});
 			builder.Show();
 		}
 
-		public override void OnActivityCreated(Android.OS.Bundle p0)
+		public override void OnActivityCreated(Android.OS.Bundle savedInstanceState)
 		{
-			base.OnActivityCreated(p0);
+			base.OnActivityCreated(savedInstanceState);
 		}
 
 		/// <summary>
