@@ -74,7 +74,7 @@ namespace Core
 
 		public override View OnCreateView (LayoutInflater inflater, ViewGroup container, Bundle bundle)
 		{
-			this.app = (CoreApplication)(this.Activity as Activity).Application;
+			this.app = (CoreApplication)this.Activity.Application;
 
 			// Only a recreated fragment has a null node; the store is tried first and the saved
 			// JSON is the fallback. A parse failure is swallowed and leaves node null.
@@ -163,8 +163,8 @@ namespace Core
 			// Set font
 			try{
 				if (this.node.Tags.ContainsKey ("Style.Cell.FontName")) {
-					string someTypeface = this.node.Tags ["Style.Cell.FontName"] + ".ttf";
-					Typeface typeface = Typeface.CreateFromAsset (this.Activity.Assets, someTypeface);
+					string fontFileName = this.node.Tags ["Style.Cell.FontName"] + ".ttf";
+					Typeface typeface = Typeface.CreateFromAsset (this.Activity.Assets, fontFileName);
 					title.SetTypeface (typeface, TypefaceStyle.Normal);
 					this.editTextDateDialog.SetTypeface (typeface, TypefaceStyle.Normal);
 				}
@@ -192,7 +192,7 @@ namespace Core
 				this.fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag>(tag);
 
 
-				(this.Activity as Activity).RunOnUiThread (() => {
+				this.Activity.RunOnUiThread (() => {
 					this.SetUpView ();
 					this.SetUpDate();
 				});
@@ -283,9 +283,9 @@ namespace Core
 			this.activity = _activity as ABS_Browser_Activity;
 		}
 
-		public override void OnActivityCreated (Android.OS.Bundle p0)
+		public override void OnActivityCreated (Android.OS.Bundle savedInstanceState)
 		{
-			base.OnActivityCreated (p0);
+			base.OnActivityCreated (savedInstanceState);
 
 		}
 

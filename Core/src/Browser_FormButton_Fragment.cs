@@ -27,7 +27,7 @@ namespace Core
 		bool disableOnClick = false;
 		string strConfirmationMessage = string.Empty;
 		string strSlowRequestMessage = string.Empty;
-		AlertDialog.Builder dialog;
+		AlertDialog.Builder dialogBuilder;
 		public System.Timers.Timer timerSlowRequestMessage;
 		[global::Android.Runtime.Register("btnFormControlButton")]public global::Android.Widget.Button btnFormControlButton;
 		float parentWidthPx;
@@ -62,7 +62,7 @@ namespace Core
 
 		public override View OnCreateView (LayoutInflater inflater, ViewGroup container, Bundle bundle)
 		{
-			this.app = (CoreApplication)(this.Activity as Activity).Application;
+			this.app = (CoreApplication)this.Activity.Application;
 
 			if (this.node == null) {
 				// Rebuild the node
@@ -134,20 +134,20 @@ namespace Core
 		void btnFormControlButton_Click (object sender, EventArgs e)
 		{
 
-			CoreApplication app = (CoreApplication)(this.Activity as Activity).Application;
+			CoreApplication app = (CoreApplication)this.Activity.Application;
 
 			// An empty or missing ConfirmationMessage submits at once with no dialog.
 			if (!string.IsNullOrEmpty (this.strConfirmationMessage)) {
-				dialog = new AlertDialog.Builder (this.Activity);
-				dialog.SetTitle (app.Localisation.GetStringWithKey( "AreYouSure"));
-				dialog.SetMessage (this.strConfirmationMessage);
-				dialog.SetPositiveButton (app.Localisation.GetStringWithKey("OK"), delegate(object btnConfirm, DialogClickEventArgs de) {
+				dialogBuilder = new AlertDialog.Builder (this.Activity);
+				dialogBuilder.SetTitle (app.Localisation.GetStringWithKey( "AreYouSure"));
+				dialogBuilder.SetMessage (this.strConfirmationMessage);
+				dialogBuilder.SetPositiveButton (app.Localisation.GetStringWithKey("OK"), delegate(object btnConfirm, DialogClickEventArgs de) {
 					this.Submit ();
 				});
-				dialog.SetNegativeButton (app.Localisation.GetStringWithKey("Cancel"), delegate(object btn, DialogClickEventArgs de) {
+				dialogBuilder.SetNegativeButton (app.Localisation.GetStringWithKey("Cancel"), delegate(object btn, DialogClickEventArgs de) {
 					(btn as AlertDialog).Dismiss ();
 				});
-				dialog.Show ();
+				dialogBuilder.Show ();
 			} else {
 				this.Submit ();
 			}
@@ -181,7 +181,7 @@ namespace Core
 
 						if (this.activity != null) {
 							this.Activity.RunOnUiThread (() => {
-								((AlertDialog)this.activity.pd).SetMessage (this.strSlowRequestMessage);
+								this.activity.pd.SetMessage (this.strSlowRequestMessage);
 								if (!this.activity.pd.IsShowing) {
 									this.activity.pd.Show ();
 								}
@@ -217,10 +217,10 @@ namespace Core
 						if (node != null) {
 							this.Activity.RunOnUiThread (() => {
 								if (node is Link) {
-									NavigationProcessor.StartNavigationIntent ((INode)node, this.activity);
+									NavigationProcessor.StartNavigationIntent (node, this.activity);
 								} else {
 									Intent articleActivityIntent = new Intent ();
-									articleActivityIntent.SetClass ((Context)this.Activity, typeof(ABS_Browser_Activity));
+									articleActivityIntent.SetClass (this.Activity, typeof(ABS_Browser_Activity));
 									articleActivityIntent.PutExtra ("NodeID", node.ID);
 									this.activity.StartActivity (articleActivityIntent);
 								}
@@ -272,7 +272,7 @@ namespace Core
 			FragmentViewTag tag = new FragmentViewTag (this.node, this.tagName);
 			this.fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag>(tag);
 
-			(this.Activity as Activity).RunOnUiThread (() => {
+			this.Activity.RunOnUiThread (() => {
 				this.SetUpView ();
 
 			});
@@ -299,7 +299,7 @@ namespace Core
 			base.OnResume ();
 			try {
 				if (disableOnClick) {
-					CoreApplication MyApp = (CoreApplication)(this.Activity as Activity).Application;
+					CoreApplication MyApp = (CoreApplication)this.Activity.Application;
 					if (MyApp.ControlsToReEnableByClientAction.Contains (this.node.ID)) {
 						this.btnFormControlButton.Enabled = true;
 						this.btnFormControlButton.Click += this.btnFormControlButton_Click;

@@ -66,7 +66,7 @@ namespace Core
 
 		public override View OnCreateView (LayoutInflater inflater, ViewGroup container, Bundle bundle)
 		{
-			this.app = (CoreApplication)(this.Activity as Activity).Application;
+			this.app = (CoreApplication)this.Activity.Application;
 
 			if (this.node == null) {
 				// Rebuild the node
@@ -150,8 +150,8 @@ namespace Core
 			// Set font
 			try{
 				if (this.node.Tags.ContainsKey ("Style.Cell.FontName")) {
-					string someTypeface = this.node.Tags ["Style.Cell.FontName"] + ".ttf";
-					Typeface typeface = Typeface.CreateFromAsset (this.Activity.Assets, someTypeface);
+					string fontFileName = this.node.Tags ["Style.Cell.FontName"] + ".ttf";
+					Typeface typeface = Typeface.CreateFromAsset (this.Activity.Assets, fontFileName);
 					this.textTitle.SetTypeface (typeface, TypefaceStyle.Normal);
 				}
 			}
@@ -170,8 +170,8 @@ namespace Core
 			this.itemNames = new List<string> ();
 			this.listChildNodes = ((CoreApplication)this.activity.Application).NodeStore.Children (this.node.ID).Where (x => x is KeyValuePair).OrderBy (y => y.SortOrder).ThenBy (z => z.Name).ToList();
 			// Make data available to dropdown
-			listChildNodes.ForEach (delegate(INode childGroupNode) {
-				this.itemNames.Add (childGroupNode.Name);
+			listChildNodes.ForEach (delegate(INode optionNode) {
+				this.itemNames.Add (optionNode.Name);
 			});
 
 			SpinnerAdapter<string> adapter = new SpinnerAdapter<string> (this.itemNames, this.Activity, Resource.Layout.Custom_Spinner_Row);
@@ -243,7 +243,7 @@ namespace Core
 			FragmentViewTag tag = new FragmentViewTag (this.node, this.tagName);
 			this.fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag>(tag);
 
-			(this.Activity as Activity).RunOnUiThread (() => {
+			this.Activity.RunOnUiThread (() => {
 				this.SetUpView ();
 				this.PopulatePicker();
 			});

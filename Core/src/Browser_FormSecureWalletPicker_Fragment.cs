@@ -43,13 +43,11 @@ namespace Core
 		}
 		public static Browser_FormSecureWalletPicker_Fragment newInstance (INode _node, string _tagName, float _parentWidthPx = 0f)
 		{
-			var browser_formsecurewalletpicker_fragment = new Browser_FormSecureWalletPicker_Fragment {
+			return new Browser_FormSecureWalletPicker_Fragment {
 				node = _node,
 				tagName = _tagName,
 				parentWidthPx = _parentWidthPx
 			};
-
-			return browser_formsecurewalletpicker_fragment;
 		}
 		/// <summary>
 		/// Saves the node ID, tag name and any serialised node JSON so OnCreateView can rebuild the
@@ -92,7 +90,7 @@ namespace Core
 
 			// Spinner fires ItemSelected once when the adapter is first set. This flag makes that
 			// first event only arm the handler, so position 0 is not treated as a user choice.
-			bool hasSpinnerHasLoaded = false;
+			bool spinnerHasLoaded = false;
 
 			SetUpView ();
 
@@ -105,16 +103,16 @@ namespace Core
 			dictAdapterWalletItems.Add (app.Localisation.GetStringWithKey ("AddNew"), string.Empty);
 
 			spinnerFormSecureWalletPicker.ItemSelected += (sender, e) => {
-				if (hasSpinnerHasLoaded && e.Position != 0) {
+				if (spinnerHasLoaded && e.Position != 0) {
 					// Position 1 is "AddNew". It only navigates when the device is connected.
 					// While connecting or offline it shows a toast instead.
 					if (e.Position == 1){
 						if (Utilities.DeviceIsConnected(activity) == Utilities.DeviceConnectionStatus.Connected){
-							var _dict = new Dictionary<string, string>();
-							_dict.Add("InitType", "GetWalletAdditionForm");
-							_dict.Add("SecureWalletPickerItemType", nodeSecureWalletPicker.ItemType);
+							var requestValues = new Dictionary<string, string>();
+							requestValues.Add("InitType", "GetWalletAdditionForm");
+							requestValues.Add("SecureWalletPickerItemType", nodeSecureWalletPicker.ItemType);
 
-							NavigationProcessor.GetNodeIDForNavAction(_dict, activity, new Action<string>(strNodeID => 
+							NavigationProcessor.GetNodeIDForNavAction(requestValues, activity, strNodeID => 
 							{
 								activity.RunOnUiThread(() => {
 									var intent = new Intent();
@@ -127,7 +125,7 @@ namespace Core
 									spinnerFormSecureWalletPicker.SetSelection(0);
 								});
 
-							}));
+							});
 
 						} else {
 							if (Utilities.DeviceIsConnected(activity) == Utilities.DeviceConnectionStatus.Connecting){
@@ -147,7 +145,7 @@ namespace Core
 						}
 					}
 				}
-				hasSpinnerHasLoaded = true;
+				spinnerHasLoaded = true;
 			};
 
 			CheckPinning ();

@@ -43,13 +43,11 @@ namespace Core
 		}
 		public static Browser_FormTextBox_Fragment newInstance (INode _node, string _tagName, float _parentWidthPx = 0f)
 		{
-			var browser_formtextbox_fragment = new Browser_FormTextBox_Fragment {
+			return new Browser_FormTextBox_Fragment {
 				node = _node,
 				tagName = _tagName,
 				parentWidthPx = _parentWidthPx
 			};
-
-			return browser_formtextbox_fragment;
 		}
 		public override void OnSaveInstanceState (Bundle savedInstanceState)
 		{
@@ -102,7 +100,7 @@ namespace Core
 				if (!node.Tags.ContainsKey("Style.Cell.AutoCompleteDelay") || !Int32.TryParse (node.Tags["Style.Cell.AutoCompleteDelay"], out autoCompleteDelay)) {
 					autoCompleteDelay = 1;
 				}
-				string strQuery = node.Tags["Style.Cell.PostbackUri"];
+				string strPostbackUri = node.Tags["Style.Cell.PostbackUri"];
 
 				// Set while this field drives the activity's content.
 				activity.activityUpdatingDisabled = true;
@@ -118,7 +116,7 @@ namespace Core
 						isGettingResults = true;
 
 						activity.RunOnUiThread(() => { progressBar.Visibility = ViewStates.Visible; });
-						NodeFactory.FetchNodesWithPartUri(activity, strQuery, async (results) => {
+						NodeFactory.FetchNodesWithPartUri(activity, strPostbackUri, async (results) => {
 							try {
 								if (results != null && results.Count() > 0) {
 									// Applies results only if the first result matches the
@@ -134,8 +132,7 @@ namespace Core
 											.ToList ().DistinctBy (n => n.ID);
 										// The store must finish adding the nodes before the list
 										// fragment reloads, so the UI update waits on this task.
-										var taskAdd = app.NodeStore.Add (results, false, false, false, true);
-										await taskAdd;
+										await app.NodeStore.Add (results, false, false, false, true);
 										activity.RunOnUiThread (() => {
 											progressBar.Visibility = ViewStates.Invisible;
 											activity.SetActivityProperties (activity.nodeRoot);

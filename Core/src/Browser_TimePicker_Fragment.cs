@@ -106,7 +106,7 @@ namespace Core
             // do.
             editTextTimeDialog.AfterTextChanged += delegate (object sender, Android.Text.AfterTextChangedEventArgs e)
             {
-                OnTimeSet(editTextTimeDialog.Text.ToString());
+                OnTimeSet(editTextTimeDialog.Text);
             };
             return fragmentView;
         }
@@ -218,9 +218,9 @@ namespace Core
 			}
 			// The text is expected to be "HH:mm". Any other form makes int.Parse or the index
 			// throw.
-			string[] temp = timeSet.Split (':');
-			int hours = int.Parse (temp [0]);
-			int minutes = int.Parse (temp [1]);
+			string[] timeParts = timeSet.Split (':');
+			int hours = int.Parse (timeParts [0]);
+			int minutes = int.Parse (timeParts [1]);
 			// The date is fixed at 1/1/1, so the limits are compared correctly only if their date
 			// part is also 1/1/1.
 			timeToSet =  new DateTime(1,1,1,hours,minutes,0);
@@ -244,9 +244,9 @@ namespace Core
 			base.OnAttach (_activity);
 			activity = (ABS_Browser_Activity) _activity;
 		}
-		public override void OnActivityCreated (Bundle p0)
+		public override void OnActivityCreated (Bundle savedInstanceState)
 		{
-			base.OnActivityCreated (p0);
+			base.OnActivityCreated (savedInstanceState);
 		}
 		public  override void OnDestroyView ()
 		{
