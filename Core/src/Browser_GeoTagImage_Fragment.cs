@@ -80,7 +80,7 @@ namespace Core
 		
 		public override View OnCreateView (LayoutInflater inflater, ViewGroup container, Bundle bundle) 
 		{
-			app = (CoreApplication)((Activity)activity).Application;
+			app = (CoreApplication)activity.Application;
 			
 			if (node == null) {
 				// When node is null the bundle must hold the saved state; a fresh fragment with no
@@ -194,7 +194,7 @@ namespace Core
 			FragmentViewTag tag = new FragmentViewTag (node, tagName);
 			fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag> (tag);
 			
-			((Activity)activity).RunOnUiThread (() => {
+			activity.RunOnUiThread (() => {
 				SetUpView ();
 			});
 

@@ -81,7 +81,7 @@ namespace Core
 		
 		public override View OnCreateView (LayoutInflater inflater, ViewGroup container, Bundle bundle) 
 		{
-			app = (CoreApplication)((Activity)activity).Application;
+			app = (CoreApplication)activity.Application;
 			
 			if (node == null) {
 				// When node is null the bundle must hold the saved state; a fresh fragment with no
@@ -201,7 +201,7 @@ namespace Core
 			
 			// The height follows the stored aspect: SizeX 800 and SizeY 600 at 400 px wide give
 			// 300 px. With no stored aspect the height is the image's own.
-			int imageViewWidthPx = Convert.ToInt32 (innerWidthPx);
+			int imageViewWidthPx = innerWidthPx;
 			int imageViewHeightPx = Convert.ToInt32 (imageAspectYX * imageViewWidthPx);
 			
 			imgView.LayoutParameters.Width = imageViewWidthPx;
@@ -243,8 +243,6 @@ namespace Core
 		/// </summary>
 		public int CalculateFragmentHeight (BrowserViewHelper.CellStyle cellStyles)
 		{
-			int totalFragmentHeight = 0;
-			
 			// calculate the dimensions of this fragment
 			// account for margins
 			Tuple<int, int, int, int> marginTuple = BrowserViewHelper.HandsetSpacingSet(activity.activityWidthPx, cellStyles.strStyleCellMargin);
@@ -260,7 +258,7 @@ namespace Core
 				paddingV = paddingTuple.Item2 + paddingTuple.Item4;
 			}
 			
-			return totalFragmentHeight = marginV + paddingV;
+			return marginV + paddingV;
 		}
 		
 		public override void UpdateContent (INode _node)
@@ -275,7 +273,7 @@ namespace Core
 				FragmentViewTag tag = new FragmentViewTag (node, tagName);
 				fragmentView.Tag = new JavaLangObjectWrapper<FragmentViewTag> (tag);
 				
-				((Activity)activity).RunOnUiThread (() => {
+				activity.RunOnUiThread (() => {
 					// The shown view is set up again in place, so its click handlers stay; as in
 					// OnCreateView, the fragment's tag goes back on it afterwards.
 					SetUpView (false);

@@ -19,7 +19,6 @@ using ZXing.Mobile;
 using System.Globalization;
 using Core.Controls;
 using MarkdownSharp = HeyRed.MarkdownSharp;
-using ICharSequence = Java.Lang.ICharSequence;
 
 namespace Core
 {
@@ -38,7 +37,7 @@ namespace Core
 		public static Browser_Label_Fragment newInstance(INode _node, String _tagName, float _parentWidthPx = 0f)
 		{
 			var myFragment = new Browser_Label_Fragment ();
-			myFragment.node = _node as INode;
+			myFragment.node = _node;
 			myFragment.tagName = _tagName;
 			myFragment.parentWidthPx = _parentWidthPx;
 			return myFragment;
@@ -84,7 +83,7 @@ namespace Core
 			// The node may be swapped for its JavaScript-evaluated copy. The flag tells OnResume
 			// to evaluate it again against a fresh copy from the store.
 			if (node.Tags != null && node.Tags.ContainsKey ("Node.HasJavascript") && node.Tags ["Node.HasJavascript"] == "1") {
-				node = (this as Browser_Base_Fragment).EvaluateNodeJavascript (app as CoreApplication, node);
+				node = EvaluateNodeJavascript (app, node);
 				hasEvaluatedJavascript = true;
 			}
 
@@ -173,7 +172,7 @@ namespace Core
 					String tempHTMLText = markdown.Transform (text);
 					// remove <p> and </p> tags around whole text block
 					tempHTMLText = tempHTMLText.Replace ("<p>", String.Empty).Replace ("</p>", String.Empty);
-					txtBrowserLabel.TextFormatted = (ICharSequence)Html.FromHtml (tempHTMLText);
+					txtBrowserLabel.TextFormatted = Html.FromHtml (tempHTMLText);
 				} else {
 					// Plain text
 					txtBrowserLabel.Text = Utilities.StripTagsCharArray(Utilities.CleanText (text));
@@ -210,10 +209,10 @@ namespace Core
 						var tempDescendants = this.app.NodeStore.Descendants (activity.nodeRoot.ID, "Node.Orderable.Purchaseable");
 						// The "From " prefix is set when any purchasable descendant has a non-zero
 						// price.
-						Boolean prefix = tempDescendants.Any (n => (n as Node.Orderable.Purchaseable).Price != 0);
+						Boolean hasPricedDescendant = tempDescendants.Any (n => (n as Node.Orderable.Purchaseable).Price != 0);
 
-						if (prefix) {
-							tempPricePrefix = (app as CoreApplication).Localisation.GetStringWithKey ("From") + " ";
+						if (hasPricedDescendant) {
+							tempPricePrefix = app.Localisation.GetStringWithKey ("From") + " ";
 						}
 						text += tempPricePrefix;
 
@@ -248,7 +247,7 @@ namespace Core
 				// set to true only after this check.
 				if (this.hasEvaluatedJavascript && this.fragmentIsActive) {
 					INode reloadNode = this.app.NodeStore.NodeWithID (node.ID);
-					this.node = (this as Browser_Base_Fragment).EvaluateNodeJavascript ((this.app as CoreApplication), reloadNode);
+					this.node = EvaluateNodeJavascript (this.app, reloadNode);
 
 					this.UpdateContent(this.node);
 
@@ -265,8 +264,8 @@ namespace Core
 			activity = (ABS_Browser_Activity)_activity;
 		}
 		
-		public override void OnActivityCreated (Android.OS.Bundle p0){
-			base.OnActivityCreated (p0);
+		public override void OnActivityCreated (Android.OS.Bundle savedInstanceState){
+			base.OnActivityCreated (savedInstanceState);
 		}
 		
 		

@@ -85,9 +85,9 @@ namespace Core
 			fragmentView = inflater.Inflate(Resource.Layout.browser_orderable_option, container, false);
 			LinearLayout layoutBrowserOrderableOption = fragmentView.FindViewById (Resource.Id.layoutBrowserOrderableOption) as LinearLayout;
 			Node.Orderable.Option nodeOption = this.node as Node.Orderable.Option;
-			object[] temp = GetOptionChoiceType (nodeOption.MinimumChoices, nodeOption.MaximumChoices);
-			OrderableOptions.OptionChoiceType choiceType = (OrderableOptions.OptionChoiceType) temp[0];
-			string strChileSelectOptionText = temp [1].ToString();
+			object[] choiceTypeAndText = GetOptionChoiceType (nodeOption.MinimumChoices, nodeOption.MaximumChoices);
+			OrderableOptions.OptionChoiceType choiceType = (OrderableOptions.OptionChoiceType) choiceTypeAndText[0];
+			string strChildSelectOptionText = choiceTypeAndText [1].ToString();
 			OrderableOptions.ChkOptionGroupTag chkOptionGroupTag = new OrderableOptions.ChkOptionGroupTag ();
 			chkOptionGroupTag.node = nodeOption;
 			chkOptionGroupTag.choiceType = choiceType;
@@ -103,7 +103,7 @@ namespace Core
 			// scan.
 			layoutTitle.Tag = "header";
 			TextView txtSectionName = layoutTitle.FindViewById (Resource.Id.txtSectionName) as TextView;
-			txtSectionName.Text = nodeOption.Name + " - " + strChileSelectOptionText;
+			txtSectionName.Text = nodeOption.Name + " - " + strChildSelectOptionText;
 				
 			layoutBrowserOrderableOption.AddView (layoutTitle);
 
@@ -257,8 +257,7 @@ namespace Core
 					// widget state. It must be changed only through the two SetCheckBoxOptionItem
 					// helpers so the two stay in step.
 					OrderableOptions.ChkOptionItemTag tagNodeSender = ((Utilities.JavaLangObjectWrapper<OrderableOptions.ChkOptionItemTag>)chkSender.Tag).Value;
-					LinearLayout layoutParent = layoutBrowserOrderableOption;
-					OrderableOptions.ChkOptionGroupTag nodeOptionGroup = ((Utilities.JavaLangObjectWrapper<OrderableOptions.ChkOptionGroupTag>)layoutParent.Tag).Value;
+					OrderableOptions.ChkOptionGroupTag nodeOptionGroup = ((Utilities.JavaLangObjectWrapper<OrderableOptions.ChkOptionGroupTag>)layoutBrowserOrderableOption.Tag).Value;
 
 					// find all of the rows
 					List<LinearLayout> optionRowLayouts = new List<LinearLayout> ();
@@ -355,7 +354,7 @@ namespace Core
 						if (!tagNodeSender.isChecked) {
 							// get the current time in ms
 							TimeSpan currentTimeSpan = DateTime.Now - DateTime.Today;
-							double currentTimeSincemidnightMs = currentTimeSpan.TotalMilliseconds;
+							double earliestMsSinceMidnight = currentTimeSpan.TotalMilliseconds;
 
 							// loop through and find the earliest time
 							int lowestIndex = 0;
@@ -367,23 +366,23 @@ namespace Core
 								OrderableOptions.ChkOptionItemTag tagInnerOption = ((Utilities.JavaLangObjectWrapper<OrderableOptions.ChkOptionItemTag>)chkInnerOption.Tag).Value;
 
 								if (tagInnerOption.isChecked) {
-									if (tagInnerOption.msSinceMidnight < currentTimeSincemidnightMs) {
-										currentTimeSincemidnightMs = tagInnerOption.msSinceMidnight;
+									if (tagInnerOption.msSinceMidnight < earliestMsSinceMidnight) {
+										earliestMsSinceMidnight = tagInnerOption.msSinceMidnight;
 										lowestIndex = innerCheckedIndex;
 									}
 									innerCheckedIndex++;
 								}
 							}
-							int counter = 0;
+							int checkedIndex = 0;
 							foreach (LinearLayout layoutOptionItem in optionRowLayouts) {
 								CheckBox chkInnerOption = layoutOptionItem.FindViewById (Resource.Id.chkOption) as CheckBox;
 								OrderableOptions.ChkOptionItemTag tagInnerOption = ((Utilities.JavaLangObjectWrapper<OrderableOptions.ChkOptionItemTag>)chkInnerOption.Tag).Value;
 
 								if (tagInnerOption.isChecked) {
-									if (lowestIndex == counter) {
+									if (lowestIndex == checkedIndex) {
 										SetCheckBoxOptionItem_ToUnchecked (chkInnerOption);
 									}
-									counter++;
+									checkedIndex++;
 								}
 							}
 						}
@@ -415,8 +414,7 @@ namespace Core
 			OrderableOptions.ChkOptionItemTag tagNode = ((Utilities.JavaLangObjectWrapper<OrderableOptions.ChkOptionItemTag>)_checkboxOrderableOption.Tag).Value;
 			tagNode.isChecked = true;
 			TimeSpan span = DateTime.Now - DateTime.Today;
-			double ms = span.TotalMilliseconds;  
-			tagNode.msSinceMidnight = ms;
+			tagNode.msSinceMidnight = span.TotalMilliseconds;
 		}
 
 		private static void SetCheckBoxOptionItem_ToUnchecked (CheckBox _checkboxOrderableOption)
@@ -425,8 +423,7 @@ namespace Core
 			OrderableOptions.ChkOptionItemTag tagNode = ((Utilities.JavaLangObjectWrapper<OrderableOptions.ChkOptionItemTag>)_checkboxOrderableOption.Tag).Value;
 			tagNode.isChecked = false;
 			TimeSpan span = DateTime.Now - DateTime.Today;
-			double ms = span.TotalMilliseconds;  
-			tagNode.msSinceMidnight = ms;
+			tagNode.msSinceMidnight = span.TotalMilliseconds;
 		}
 
 
@@ -438,28 +435,28 @@ namespace Core
 		/// </summary>
 		public static object[] GetOptionChoiceType(int _minChoices, int _maxChoices)
 		{
-			string strChileSelectOptionText = string.Empty;
+			string strChildSelectOptionText = string.Empty;
 			OrderableOptions.OptionChoiceType choiceType = OrderableOptions.OptionChoiceType.mand_one_only;
 
 			if (_minChoices == 1 && _maxChoices == 1) {
-				strChileSelectOptionText = " (only one option)";
+				strChildSelectOptionText = " (only one option)";
 				choiceType = OrderableOptions.OptionChoiceType.mand_one_only;
 			} else if (_minChoices == 0 && _maxChoices == 0) {
-				strChileSelectOptionText = " (optional)";
+				strChildSelectOptionText = " (optional)";
 				choiceType = OrderableOptions.OptionChoiceType.opt_to_max;
 			} else if (_minChoices == 0) {
-				strChileSelectOptionText = " (up to " + _maxChoices.ToString () + ")";
+				strChildSelectOptionText = " (up to " + _maxChoices.ToString () + ")";
 				choiceType = OrderableOptions.OptionChoiceType.opt_to_max;
 			} else if (_minChoices > 0 && _minChoices < _maxChoices) {
-				strChileSelectOptionText = " (" + _minChoices.ToString () + " to " + _maxChoices.ToString () + ")";
+				strChildSelectOptionText = " (" + _minChoices.ToString () + " to " + _maxChoices.ToString () + ")";
 				choiceType = OrderableOptions.OptionChoiceType.mand_min_to_max;
 			} else if (_minChoices > 0 && _minChoices == _maxChoices) {
-				strChileSelectOptionText = " (you must select " + _minChoices + ")";
+				strChildSelectOptionText = " (you must select " + _minChoices + ")";
 				choiceType = OrderableOptions.OptionChoiceType.mand_singlevalue;
 			}
 			// Index 0 is the choice type and index 1 is the header text, and callers cast by that
 			// position.
-			return new object[] { choiceType, strChileSelectOptionText };
+			return new object[] { choiceType, strChildSelectOptionText };
 		}
 
 		public override void UpdateContent (INode _node)
