@@ -105,7 +105,7 @@ namespace Core
 		/// <summary>
 		/// The text size in sp from a font size tag such as "18" or "18sp".
 		/// </summary>
-		public static float SetFontSizeInSp(string fontSize)
+		public static float GetFontSizeInSp(string fontSize)
 		{
 			float size;
 			return float.TryParse(new string(fontSize.TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()), NumberStyles.Float, CultureInfo.InvariantCulture, out size) ? size : 14f;

@@ -113,7 +113,7 @@ namespace Core
 		/// <summary>
 		/// Opens or closes a collapse set and shows or hides its cells in the list.
 		/// </summary>
-		public void AddCollapseTrigger(string setID)
+		public void ToggleCollapseSet(string setID)
 		{
 			bool open = !(activity.collapseGroupState.ContainsKey(setID) && activity.collapseGroupState[setID]);
 			activity.collapseGroupState[setID] = open;

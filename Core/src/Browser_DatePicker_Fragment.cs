@@ -154,8 +154,8 @@ namespace Core
 			}
 
 			if (!string.IsNullOrEmpty (cellStyle.strStyleCellFontSize)) {
-				title.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp (cellStyle.strStyleCellFontSize));
-				this.editTextDateDialog.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp (cellStyle.strStyleCellFontSize));
+				title.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp (cellStyle.strStyleCellFontSize));
+				this.editTextDateDialog.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp (cellStyle.strStyleCellFontSize));
 
 			}
 

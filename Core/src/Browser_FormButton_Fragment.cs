@@ -250,7 +250,7 @@ namespace Core
 
 			// Formcontrol style override
 			if(!string.IsNullOrEmpty(cellStyle.strStyleCellFontSize))
-				this.btnFormControlButton.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp (cellStyle.strStyleCellFontSize));
+				this.btnFormControlButton.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp (cellStyle.strStyleCellFontSize));
 
 			string foregroundColour = string.Empty;
 			if (!string.IsNullOrEmpty(((ABS_Browser_Activity)this.Activity).styleBodyForegroundColor))

@@ -143,7 +143,7 @@ namespace Core
 			}
 
 			if (!string.IsNullOrEmpty (cellStyle.strStyleCellFontSize)) {
-				this.textTitle.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp (cellStyle.strStyleCellFontSize));
+				this.textTitle.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp (cellStyle.strStyleCellFontSize));
 
 			}
 

@@ -178,7 +178,7 @@ namespace Core
 				// spinner doesn't have 'setTextColor', see later in Spinner adapter initialisation - requires colour for each dropdown item
 			}
 			if (!string.IsNullOrEmpty(cellStyle.strStyleCellFontSize)){
-				textTitle.SetTextSize(ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp(cellStyle.strStyleCellFontSize));
+				textTitle.SetTextSize(ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp(cellStyle.strStyleCellFontSize));
 			}
 			try {
 				if (node.Tags.ContainsKey("Style.Cell.FontName")){

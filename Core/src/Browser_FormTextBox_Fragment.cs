@@ -236,8 +236,8 @@ namespace Core
 				editText.SetTextColor(color);
 			}
 			if (!string.IsNullOrEmpty(cellStyle.strStyleCellFontSize)){
-				textTitle.SetTextSize(ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp(cellStyle.strStyleCellFontSize));
-				editText.SetTextSize(ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp(cellStyle.strStyleCellFontSize));
+				textTitle.SetTextSize(ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp(cellStyle.strStyleCellFontSize));
+				editText.SetTextSize(ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp(cellStyle.strStyleCellFontSize));
 			}
 			try {
 				if (!string.IsNullOrEmpty(cellStyle.strStyleCellHideNativeWidgets)){

@@ -169,7 +169,7 @@ namespace Core
 		/// </summary>
 		void imgView_Collapse (object sender, EventArgs e)
 		{
-			AddCollapseTrigger (node.GetTag ("Style.Cell.Collapse.SetID"));
+			ToggleCollapseSet (node.GetTag ("Style.Cell.Collapse.SetID"));
 		}
 		
 		/// <summary>

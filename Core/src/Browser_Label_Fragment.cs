@@ -119,7 +119,7 @@ namespace Core
 				} else {
 					txtBrowserLabel = fragmentView.FindViewById(Resource.Id.txtBrowserLabel) as TextView;
 					if (!String.IsNullOrEmpty (cellStyle.strStyleCellFontSize)) {
-						txtBrowserLabel.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp (cellStyle.strStyleCellFontSize));
+						txtBrowserLabel.SetTextSize (ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp (cellStyle.strStyleCellFontSize));
 					}
 				}
 

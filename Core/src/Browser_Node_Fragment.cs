@@ -60,7 +60,7 @@ namespace Core
 				txtNodeDesc.SetTextColor(Utilities.GetColorFromHexString(foregroundColour));
 			}
 			if (!string.IsNullOrEmpty(cellStyle.strStyleCellFontSize))
-				txtNodeName.SetTextSize(Android.Util.ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp(cellStyle.strStyleCellFontSize));
+				txtNodeName.SetTextSize(Android.Util.ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp(cellStyle.strStyleCellFontSize));
 		}
 
 		/// <summary>

@@ -119,7 +119,7 @@ namespace Core
 			txtSectionName.Text = this.node.Name.ToUpperInvariant();
             if (!string.IsNullOrEmpty(cellStyle.strStyleCellFontSize))
             {
-                txtSectionName.SetTextSize(Android.Util.ComplexUnitType.Sp, BrowserViewHelper.SetFontSizeInSp(cellStyle.strStyleCellFontSize));
+                txtSectionName.SetTextSize(Android.Util.ComplexUnitType.Sp, BrowserViewHelper.GetFontSizeInSp(cellStyle.strStyleCellFontSize));
             }
 		}
 

@@ -200,12 +200,12 @@ namespace Core
 			bool confirmed = false;
 			app.CurrentActivity.RunOnUiThread(() =>
 				{
-					var dialog = new AlertDialog.Builder(app.CurrentActivity);
-					dialog.SetTitle(app.Localisation.GetStringWithKey("AreYouSure"));
-					dialog.SetPositiveButton(app.Localisation.GetStringWithKey("OK"), (s, e) => { confirmed = true; answered.Set(); });
-					dialog.SetNegativeButton(app.Localisation.GetStringWithKey("Cancel"), (s, e) => answered.Set());
-					dialog.SetCancelable(false);
-					dialog.Show();
+					var builder = new AlertDialog.Builder(app.CurrentActivity);
+					builder.SetTitle(app.Localisation.GetStringWithKey("AreYouSure"));
+					builder.SetPositiveButton(app.Localisation.GetStringWithKey("OK"), (s, e) => { confirmed = true; answered.Set(); });
+					builder.SetNegativeButton(app.Localisation.GetStringWithKey("Cancel"), (s, e) => answered.Set());
+					builder.SetCancelable(false);
+					builder.Show();
 				});
 			answered.Wait();
 			return confirmed;

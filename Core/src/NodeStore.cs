@@ -124,15 +124,15 @@ namespace Core
 					var below = list.ToLookup(n => n.ParentID ?? string.Empty);
 					// The first node and each node of the reply below it (groups, dictionaries)
 					// keep just the children that the reply gives them.
-					var page = new Stack<string>(new[] { list[0].ID });
-					while (page.Count > 0)
+					var parentIDs = new Stack<string>(new[] { list[0].ID });
+					while (parentIDs.Count > 0)
 					{
-						var parentID = page.Pop();
+						var parentID = parentIDs.Pop();
 						List<string> stored;
 						if (children.TryGetValue(parentID, out stored))
 							stored.Where(id => !ids.Contains(id)).ToList().ForEach(Remove);
 						foreach (var child in below[parentID])
-							page.Push(child.ID);
+							parentIDs.Push(child.ID);
 					}
 				}
 				foreach (var node in list)

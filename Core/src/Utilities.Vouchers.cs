@@ -63,10 +63,10 @@ namespace Core
 		/// </summary>
 		public static Tuple<string, string, string, bool> ActivateVoucherCheck(ABS_Browser_Activity activity, Node.Voucher voucher)
 		{
-			var strings = ((CoreApplication)activity.Application).Localisation;
+			var localisation = ((CoreApplication)activity.Application).Localisation;
 			if (ABS_Browser_Activity.StatusOf(voucher, DateTime.UtcNow) == ABS_Browser_Activity.VoucherStatus.expired)
-				return Tuple.Create(strings.GetStringWithKey("Sorry"), strings.GetStringWithKey("VoucherHasExpired"), "none", false);
-			return Tuple.Create(strings.GetStringWithKey("ActivateNow"), strings.GetStringWithKey("AreYouSure"), "Client", true);
+				return Tuple.Create(localisation.GetStringWithKey("Sorry"), localisation.GetStringWithKey("VoucherHasExpired"), "none", false);
+			return Tuple.Create(localisation.GetStringWithKey("ActivateNow"), localisation.GetStringWithKey("AreYouSure"), "Client", true);
 		}
 
 		/// <summary>
