@@ -343,7 +343,7 @@ namespace Core.Tests
 			}
 		}
 
-		// Issue 10, item 2: an active voucher's flash pass is valid, not expired.
+		// An active voucher's flash pass is valid, not expired.
 		[Fact]
 		public void FlashPassOfAnActiveVoucherIsAnimated()
 		{
